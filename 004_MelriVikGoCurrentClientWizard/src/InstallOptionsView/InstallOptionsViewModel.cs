@@ -1,0 +1,15 @@
+namespace MelriVik.GoCurrent.Client.Wizard.InstallOptionsView
+{
+    public class InstallOptionsViewModel : IViewModel
+    {
+        /// <summary>
+        /// A null or blank strategy is later treated as Latest by the overview page.
+        /// </summary>
+        public InstallOptionsViewModel(string _updateStrategy)
+        {
+            UpdateStrategy = _updateStrategy;
+        }
+
+        public string UpdateStrategy { get; set; }
+    }
+}

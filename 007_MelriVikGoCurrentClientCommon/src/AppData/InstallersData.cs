@@ -1,0 +1,11 @@
+using MelriVik.GoCurrent.Client.Common.Models;
+
+namespace MelriVik.GoCurrent.Client.Common.AppData;
+
+/// <summary>
+/// Installers list, starting empty.
+/// </summary>
+public class InstallersData
+{
+	public List<Installer> Installers { get; set; } = new();
+}

@@ -1,0 +1,26 @@
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+
+namespace MelriVik.GoCurrent.Common
+{
+  /// <summary>
+  /// Callbacks run one at a time on WCF threads, not a captured synchronization context, so a
+  /// waiting UI thread cannot block them.
+  /// </summary>
+  [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Single, UseSynchronizationContext = false)]
+  public class ComDebugClient : DuplexClientBase<IComDebugService>, IComDebugService
+  {
+    public ComDebugClient(InstanceContext inst, Binding ps, EndpointAddress add)
+            : base(inst, ps, add) { }
+
+    public void SetDebugMode(int level)
+    {
+            Channel.SetDebugMode(level);
+    }
+
+    public void SetFileDebugLevel(int level)
+    {
+            Channel.SetFileDebugLevel(level);
+    }
+  }
+}
