@@ -57,7 +57,7 @@ namespace MelriVik.Modules.Forms.Wpf.Views
         
         protected override void RenderField(Field field, Form form)
         {
-            var widget = field.Widget as Widget;
+            var widget = field.Widget as Wpf.Widgets.Widget;
 
             var label = new Label { Content = field.Title, Style = _fieldTitleStyle};
             Panel.RowDefinitions.Add(new RowDefinition());
