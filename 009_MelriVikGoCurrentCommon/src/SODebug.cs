@@ -63,6 +63,18 @@ namespace MelriVik.GoCurrent.Common
       WriteDbg(DebugLevel.Main, $"AppData loaded for {AppDomain.CurrentDomain.FriendlyName} listen port {port} version {fileVer.ProductVersion}");
       if (port != 0)
       {
+        return OpenDebugPort(port);
+      }
+      return true;
+    }
+
+    /// <summary>
+    /// Hosts the debug service on the port. Kept out of Init because runtimes without the WCF
+    /// service host reject a whole method that names it, even when this branch is not taken.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool OpenDebugPort(int port)
+    {
         comdebug = new ComDebugService();
         comdebug.OnDebugMode += new ComDebugService.DebugModeEventHandler(debugservice_OnDebugMode);
         comdebug.OnDebugFileLevel += new ComDebugService.DebugFileLevelEventHandler(debugservice_OnDebugFileLevel);
@@ -85,8 +97,7 @@ namespace MelriVik.GoCurrent.Common
           return false;
         }
         WriteDbg(DebugLevel.Detail, "Debug ports open");
-      }
-      return true;
+        return true;
     }
     public static void Close()
     {

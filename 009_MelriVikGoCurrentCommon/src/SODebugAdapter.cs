@@ -7,9 +7,9 @@ namespace MelriVik.GoCurrent.Common
     public class SODebugAdapter : ILogAdapter
     {
         /// <summary>
-        /// Fixed at Info.
+        /// Fixed at Informational.
         /// </summary>
-        public LogLevel LogLevel => LogLevel.Info;
+        public LogLevel LogLevel => LogLevel.Informational;
 
         /// <summary>
         /// Warning has no own DebugLevel and maps to Main. A LogLevel missing here makes Write
@@ -18,7 +18,7 @@ namespace MelriVik.GoCurrent.Common
         private Dictionary<LogLevel, DebugLevel> _levelMap = new Dictionary<LogLevel, DebugLevel>
         {
             {LogLevel.Debug, DebugLevel.Detail},
-            {LogLevel.Info, DebugLevel.Main },
+            {LogLevel.Informational, DebugLevel.Main },
             {LogLevel.Warning, DebugLevel.Main },
             {LogLevel.Error, DebugLevel.Error },
             {LogLevel.None, DebugLevel.None }

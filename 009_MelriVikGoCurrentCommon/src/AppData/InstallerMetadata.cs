@@ -61,7 +61,7 @@ namespace MelriVik.GoCurrent.Common.AppData
     /// One record serves as both a REST server (Url) and a WCF server (Host, Port, UseSsl,
     /// Identity).
     /// </summary>
-    public class InstallerMetadataServer : IRestServerInstance, IWcfServerInstance
+    public class InstallerMetadataServer : IServerInstance
     {
         public Guid Guid { get; set; }
         public string Name { get; set; }

@@ -63,7 +63,8 @@ namespace MelriVik.GoCurrent.Common.Downloader
             {
                 FileSize = fileSize,
                 Stream = response.File,
-                Hash = hash
+                Hash = hash,
+                CompressedHash = response.CompressedHash
             };
         }
     }

@@ -20,12 +20,12 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
 
         public FileRegistry(string dir, Func<TDataType, string> fileNameGenerator = null)
         {
-            // Dir has to end with a backslash because later code builds relative names by removing
-            // Dir from full paths. Without it, "C:\data" would leave "\a.json" behind instead of
-            // "a.json".
-            if (!dir.EndsWith("\\"))
+            // Dir has to end with a directory separator because later code builds relative names by
+            // removing Dir from full paths. Without it, "C:\data" would leave "\a.json" behind instead
+            // of "a.json".
+            if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                dir += "\\";
+                dir += Path.DirectorySeparatorChar;
             }
             // Without a generator, only the overloads that take a file name work. The overloads
             // that take data throw NotSupportedException.

@@ -80,7 +80,7 @@ namespace MelriVik.GoCurrent.Common.Files
         }
 
         /// <summary>
-        /// Only the last two '\'-separated parts are used, so leading folders are ignored. An odd
+        /// Only the last two '\'- or '/'-separated parts are used, so leading folders are ignored. An odd
         /// trailing hex character is dropped.
         /// </summary>
         public static byte[] ConvertHexFilenameToBytes(string fileName)
@@ -93,7 +93,7 @@ namespace MelriVik.GoCurrent.Common.Files
             //      2) get rid of extension (.package)
             //      3) convert the hex chars to bytes
 
-            var splitStr = fileName.Split('\\');
+            var splitStr = fileName.Split('\\', '/');
 
             var result = string.Join("", splitStr.Skip(splitStr.Length - 2).Take(2));
             result = Path.GetFileNameWithoutExtension(result);

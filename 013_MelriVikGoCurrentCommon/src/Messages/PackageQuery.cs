@@ -72,6 +72,11 @@ namespace MelriVik.GoCurrent.Common.Messages
 
         [DataMember] public bool NotSelected { get; set; }
 
+        /// <summary>
+        /// Set when the query may update an instance that already exists.
+        /// </summary>
+        public bool UpdateInstance { get; set; }
+
         public VersionQueryWithVariables GetVersionQuery()
         {
             return _versionQuery ?? (_versionQuery = VersionQueryWithVariables.Parse(VersionQuery));

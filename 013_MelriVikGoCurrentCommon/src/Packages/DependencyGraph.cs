@@ -72,9 +72,7 @@ namespace MelriVik.GoCurrent.Common.Packages
         public void Revert(string key)
         {
             Node<TType> nodeToRevert = GetNode(key);
-            // The guard only fires for several dependents together with no dependencies; this
-            // method does not check the wording of its message.
-            if (nodeToRevert.Dependents.Count > 1 && nodeToRevert.DependsOn.Count == 0)
+            if (nodeToRevert.Dependents.Count > 1 || nodeToRevert.DependsOn.Count > 0)
             {
                 throw new InvalidProgramException("Can only revert node with none or one dependent and no dependencies.");
             }

@@ -32,7 +32,7 @@ namespace MelriVik.GoCurrent.Common.Utils
             if (!String.IsNullOrEmpty(instanceName))
             {
                 instanceName = instanceName.ToLower();
-                filename = instanceName + "\\" + filename;
+                filename = Path.Combine(instanceName, filename);
             }
 
             return filename + "." + extension;

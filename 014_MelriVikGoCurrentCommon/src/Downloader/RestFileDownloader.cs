@@ -11,7 +11,6 @@ using Microsoft.Azure.Storage.Blob;
 using Microsoft.Azure.Storage.DataMovement;
 using Microsoft.Azure.Storage.RetryPolicies;
 using Microsoft.Azure.Storage.Shared.Protocol;
-using Microsoft.Identity.Client;
 using Azure.Core;
 using Azure;
 using MelriVik.GoCurrent.Common.Exceptions;
