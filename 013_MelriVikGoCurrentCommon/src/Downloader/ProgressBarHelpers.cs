@@ -27,9 +27,12 @@ namespace MelriVik.GoCurrent.Common.Downloader
 
         /// <summary>
         /// Updates the bars until every bag added so far is downloaded and extracted, then removes
-        /// them when removeWhenDone is set. A failed download sets Error and rethrows.
+        /// them. Between updates it blocks the calling thread rather than awaiting, so the bars are
+        /// updated on the thread that called it (cmdlets may write progress only from their own
+        /// thread). A failed download marks the first bar as failed and is rethrown unless
+        /// ignoreErrors is set (the caller then learns of it from the downloader itself).
         /// </summary>
-        public static async Task ShowDownloadProgressBars(Downloader downloader, IProgressBar progressBar, IProgressBar subProgressBar, bool removeWhenDone = true)
+        public static async Task ShowDownloadProgressBars(Downloader downloader, IProgressBar progressBar, IProgressBar subProgressBar, bool ignoreErrors = true)
         {
             await UpdateProgressBarsInitial(downloader, progressBar, subProgressBar).ConfigureAwait(false);
             Task done;
@@ -37,26 +40,21 @@ namespace MelriVik.GoCurrent.Common.Downloader
             while (!(done = downloader.WhenDone()).IsCompleted)
             {
                 await UpdateProgressBars(downloader, progressBar, subProgressBar).ConfigureAwait(false);
-                await Task.WhenAny(done, Task.Delay(UpdateInterval, downloader.CancellationToken)).ConfigureAwait(false);
-                downloader.CancellationToken.ThrowIfCancellationRequested();
-            }
-
-            try
-            {
-                await done.ConfigureAwait(false);
-            }
-            catch
-            {
-                progressBar.Error = true;
-                await progressBar.Update().ConfigureAwait(false);
-                throw;
+                Task.WaitAny(new[] { done }, (int)UpdateInterval.TotalMilliseconds, downloader.CancellationToken);
             }
 
             await UpdateProgressBars(downloader, progressBar, subProgressBar).ConfigureAwait(false);
-            if (removeWhenDone)
+            if (done.IsFaulted)
             {
-                await subProgressBar.Remove().ConfigureAwait(false);
-                await progressBar.Remove().ConfigureAwait(false);
+                progressBar.Error = true;
+                await progressBar.Update().ConfigureAwait(false);
+            }
+
+            await subProgressBar.Remove().ConfigureAwait(false);
+            await progressBar.Remove().ConfigureAwait(false);
+            if (!ignoreErrors || done.IsCanceled)
+            {
+                await done.ConfigureAwait(false);
             }
         }
 

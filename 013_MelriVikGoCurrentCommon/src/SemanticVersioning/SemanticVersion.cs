@@ -232,7 +232,15 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
                     hash = hash * 31 + Part(i);
                 }
 
-                return hash * 31 + StringComparer.OrdinalIgnoreCase.GetHashCode(PreRelease);
+                // Hashed the way ComparePreRelease compares, so equal versions hash alike.
+                foreach (var identifier in PreRelease.Split('.'))
+                {
+                    hash = hash * 31 + (long.TryParse(identifier, NumberStyles.None, CultureInfo.InvariantCulture, out long number)
+                        ? number.GetHashCode()
+                        : StringComparer.OrdinalIgnoreCase.GetHashCode(identifier));
+                }
+
+                return hash;
             }
         }
 
