@@ -40,7 +40,7 @@ namespace MelriVik.Modules.Forms.Dialogs
             // 
             // pnlSave
             // 
-            this.pnlSave.AutoSize = true;
+            this.pnlSave.AutoSize = false;
             this.pnlSave.Controls.Add(this.btnSave);
             this.pnlSave.Controls.Add(this.btnCancel);
             this.pnlSave.Dock = System.Windows.Forms.DockStyle.Bottom;
