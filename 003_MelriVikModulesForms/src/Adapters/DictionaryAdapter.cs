@@ -52,5 +52,23 @@ namespace MelriVik.Modules.Forms.Adapters
                 }
             }
         }
+
+        public override bool HasField(Field field, object dataSource)
+        {
+            return ((Dictionary<string, object>)dataSource).ContainsKey(string.IsNullOrEmpty(field.Link) ? field.Id : field.Link);
+        }
+
+        public override object GetDataForField(Field field, object dataSource)
+        {
+            // A missing key gives null, as ReflectionAdapter does for a missing property.
+            Dictionary<string, object> d = (Dictionary<string, object>)dataSource;
+            string key = string.IsNullOrEmpty(field.Link) ? field.Id : field.Link;
+            return d.ContainsKey(key) ? d[key] : null;
+        }
+
+        public override void SetDataForField(Field field, object dataSource, object data)
+        {
+            ((Dictionary<string, object>)dataSource)[string.IsNullOrEmpty(field.Link) ? field.Id : field.Link] = data;
+        }
     }
 }

@@ -157,7 +157,7 @@ namespace MelriVik.Modules.Forms.Winforms.Views
             for (int i = 0; i < Columns; i++)
             {
                 var table = Tables[i];
-                _columnTable.Controls.Add(table, i, table.RowStyles.Count - 1);
+                _columnTable.Controls.Add(table, i, 0);
                 _columnTable.SetColumnSpan(table, 1);
                 table.ResumeLayout();
             }

@@ -71,6 +71,10 @@ namespace MelriVik.Modules.Forms.Winforms.Widgets
                         {
                             SetValue(dialog.FileName);
                         }
+                        finally
+                        {
+                            OnValueChangedByUser(null);
+                        }
 
             }
             else
@@ -88,6 +92,10 @@ namespace MelriVik.Modules.Forms.Winforms.Widgets
                     catch (Exception)
                     {
                         SetValue(dialog.FileName);
+                    }
+                    finally
+                    {
+                        OnValueChangedByUser(null);
                     }
             }
         }

@@ -102,7 +102,7 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.SQL
                 });
             }
             else {
-                SaveCredentials = AddField(new Field<CheckBoxWidget, string>(SAVE_CREDENTIALS, "Save Credentials") {
+                SaveCredentials = AddField(new Field<CheckBoxWidget, bool>(SAVE_CREDENTIALS, "Save Credentials") {
                     InitialValue = true
                 });
             }
@@ -162,7 +162,7 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.SQL
         public void SetAlwaysSave()
         {
             SaveCredentials.Widget.SetValue(true);
-            (SaveCredentials.Widget as MelriVik.Modules.Forms.Winforms.Widgets.Widget).Panel.Enabled = false;
+            if (SaveCredentials.Widget is MelriVik.Modules.Forms.Winforms.Widgets.Widget widget) widget.Panel.Enabled = false;
         }
 
         public void SetServerHistoryList(List<string> list)
@@ -505,6 +505,14 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.SQL
         /// </summary>
         private void SetIndicationByConnection(string message = "", bool error = false)
         {
+            // Before the window exists (a connection tried during LoadData) there is nothing to
+            // invoke on yet; the indication is set once the handle is created.
+            if (!Server.Widget.Control.IsHandleCreated)
+            {
+                Server.Widget.Control.HandleCreated += (sender, args) => SetIndicationByConnection(message, error);
+                return;
+            }
+
             Server.Widget.Control.BeginInvoke(new MethodInvoker(() =>
             {
                 if (!error && _connection != null && _connection.State == ConnectionState.Open)

@@ -8,14 +8,15 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.Windows {
         public Field<HiddenWidget, string> _Username { get; }
         public Field<PasswordWidget, string> Password { get; }
         public Field<HiddenWidget, string> Domain { get; }
-        public Field<CheckBoxWidget, string> NetOnly { get; }
-        public Field<CheckBoxWidget, string> AskForCredentials { get; }
+        public Field<CheckBoxWidget, bool> NetOnly { get; }
+        public Field<CheckBoxWidget, bool> AskForCredentials { get; }
 
         public WindowsCredentialsForm(bool showAskForCredentials = false) {
             Title = "Run as Different Windows User";
+            ShowAskForCredentials = showAskForCredentials;
 
             if (showAskForCredentials) {
-                AskForCredentials = AddField(new Field<CheckBoxWidget, string>("AskForCredentials", "Ask on Startup", "", false));
+                AskForCredentials = AddField(new Field<CheckBoxWidget, bool>("AskForCredentials", "Ask on Startup", "", false));
                 AskForCredentials.Widget.ValueChangedByUser += Widget_ValueChangedByUser;
             }
 
@@ -25,7 +26,7 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.Windows {
             Password = AddField(new Field<PasswordWidget, string>("Password", "Password"));
             _Username = AddField(new Field<HiddenWidget, string>("Username", "Username"));
             Domain = AddField(new Field<HiddenWidget, string>("Domain", "Domain"));
-            NetOnly = AddField(new Field<CheckBoxWidget, string>("NetOnly", "Net Only", "", false));
+            NetOnly = AddField(new Field<CheckBoxWidget, bool>("NetOnly", "Net Only", "", false));
         }
 
         public System.Func<string, string> Decrypter {
