@@ -7,5 +7,5 @@ namespace MelriVik.GoCurrent.Client.Common.AppData;
 /// </summary>
 public class InstallersData
 {
-	public List<Installer> Installers { get; set; } = new();
+	public List<Models.Installer> Installers { get; set; } = new();
 }

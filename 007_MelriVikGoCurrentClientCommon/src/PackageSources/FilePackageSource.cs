@@ -24,7 +24,7 @@ namespace MelriVik.GoCurrent.Client.Common.PackageSources
     /// <summary>
     /// Source for packages imported from a folder or zip archive, kept in memory only.
     /// </summary>
-    public class FilePackageSource : IPackageSourceContract, IPackageSource
+    public class FilePackageSource : IPackageSourceContract, IPackageSource, MelriVik.GoCurrent.Common.Servers.ServerContract.Interfaces.IServerContractFactory<IPackageSourceContract>
     {
         private readonly Dictionary<string, Dictionary<string, List<PackageFile>>> _packageFileLists = new Dictionary<string, Dictionary<string, List<PackageFile>>>();
         private readonly PackageRegistry _packageRegistry;

@@ -24,7 +24,7 @@ namespace MelriVik.GoCurrent.Client.Common.PackageSources
     /// Source built from package file lists already on disk, served as if from a server with a
     /// fixed guid.
     /// </summary>
-    public class LocalPackageSource : IPackageSourceContract
+    public class LocalPackageSource : IPackageSourceContract, MelriVik.GoCurrent.Common.Servers.ServerContract.Interfaces.IServerContractFactory<IPackageSourceContract>
     {
         private readonly PackageRegistry _packageRegistry;
         private SourceList _sourceList;

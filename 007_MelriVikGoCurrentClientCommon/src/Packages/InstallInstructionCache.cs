@@ -1,5 +1,3 @@
-using MelriVik.GoCurrent.Common.Packages.Interfaces;
-using MelriVik.GoCurrent.Common.Packages.Models;
 using System.Collections.Generic;
 
 namespace MelriVik.GoCurrent.Client.Common.Packages

@@ -3,7 +3,6 @@ using MelriVik.GoCurrent.Common.ExtensionMethods;
 using MelriVik.GoCurrent.Common.Files;
 using MelriVik.GoCurrent.Common.Messages;
 using MelriVik.GoCurrent.Common.Models;
-using MelriVik.GoCurrent.Common.Packages.Helpers;
 using MelriVik.GoCurrent.Common.Utils;
 using MelriVik.Libraries.Logger;
 using System;

@@ -16,14 +16,16 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
 
         /// <summary>
         /// Adds the package under its dependency key, then recurses into its installed
-        /// dependencies. The graph returns null for a node it already holds, which stops the
-        /// recursion on repeated or cyclic dependencies.
+        /// dependencies. A node the graph already held only gains the new dependent, which stops
+        /// the recursion on repeated or cyclic dependencies.
         /// </summary>
         public void Add(PackageContext packageContext, Node<PackageContext> dependantNode = null)
         {
-            var currentNode = _graph.Add(packageContext.Package.GetDependencyKey(), dependantNode, packageContext);
+            var key = packageContext.Package.GetDependencyKey();
+            var alreadyAdded = _graph.Exists(key);
+            var currentNode = _graph.Add(key, dependantNode, packageContext, null, false);
 
-            if (currentNode == null) return;
+            if (alreadyAdded) return;
 
             foreach (var dependency in GetDependencies(packageContext))
             {

@@ -113,7 +113,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
 
         public static bool WasSelected(PackageContext packageContext, PackageRegistry packageRegistry)
         {
-            var fileName = packageContext.Package.ToFileName();
+            var fileName = packageContext.Package.ToFileName("json");
             var installedPackage = packageRegistry.InstalledPackages.GetData(fileName);
             // Selected means the registry entry for this package's file name still holds a version
             // query. A package with no registry entry counts as not selected.

@@ -1,6 +1,5 @@
 using MelriVik.GoCurrent.Client.Common.Interfaces;
 using MelriVik.GoCurrent.Common.ExtensionMethods;
-using MelriVik.GoCurrent.Common.Packages.Interfaces;
 using System;
 using System.DirectoryServices.AccountManagement;
 using System.Net.NetworkInformation;

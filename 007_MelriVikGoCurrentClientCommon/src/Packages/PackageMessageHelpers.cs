@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using MelriVik.GoCurrent.Common.Configs;
+using MelriVik.GoCurrent.Client.Common.Utils;
 using MelriVik.GoCurrent.Common.Exceptions;
-using MelriVik.GoCurrent.Common.Features;
 using MelriVik.GoCurrent.Common.Models;
 
 namespace MelriVik.GoCurrent.Client.Common.Packages
@@ -14,7 +14,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         /// first appearance.
         /// </summary>
         public static IList<OperationReport> GetReportsWithMessageOrErrors(
-            IEnumerable<OperationReport> originalReports)
+            this IEnumerable<OperationReport> originalReports)
         {
             if (originalReports == null)
             {
@@ -117,7 +117,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         /// Order of checks matters: pure removals win, then a selected package without an instance
         /// being installed, then per-instance results, then updates.
         /// </summary>
-        public static CommandType GetBaseCommandType(InstallInstruction installInstruction)
+        public static CommandType GetBaseCommandType(this InstallInstruction installInstruction)
         {
             // Only removals and nothing to install, for example RemovePackages with two entries
             // and Install empty or null, means Remove.
@@ -181,7 +181,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         /// Only the first errored report is raised; a null or error-free list returns without
         /// throwing.
         /// </summary>
-        public static void ThrowIfError(IList<OperationReport> reports)
+        public static void ThrowIfError(this IList<OperationReport> reports)
         {
             var erroredReport = reports?.FirstOrDefault(r => r.IsError);
             if (erroredReport != null)

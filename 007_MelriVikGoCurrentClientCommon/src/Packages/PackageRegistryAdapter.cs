@@ -1,3 +1,4 @@
+using MelriVik.GoCurrent.Common.Interfaces;
 using MelriVik.GoCurrent.Common.Packages;
 using MelriVik.GoCurrent.Common.SemanticVersioning;
 

@@ -3,6 +3,7 @@ using MelriVik.GoCurrent.Common.Exceptions;
 using MelriVik.GoCurrent.Common.Interfaces;
 using MelriVik.GoCurrent.Common.Packages;
 using MelriVik.GoCurrent.Common.SemanticVersioning;
+using MelriVik.GoCurrent.Common.Utils;
 
 namespace MelriVik.GoCurrent.Client.Common.Packages;
 
@@ -42,6 +43,6 @@ public class PackageRegistrySourceAdapter : IPackageAdapter
 				$"No installed package with {packageId} in instance {_instanceName} that satisfies {versionQuery}");
 		}
 
-		yield return installedPackage.Package.ConvertToPackageVersion();
+		yield return installedPackage.Package.ToPackageVersion();
 	}
 }

@@ -65,7 +65,7 @@ public class SourceListAdapterWithUpdating : IPackageAdapter<PackageVersion>
 
 						// A failed refresh is recorded against the server and the next server is
 						// tried.
-						_serversCache.OnlineServers.HandleException(ex, server);
+						_serversCache.OnlineServers.HandleException(ex, server, false);
 						Log.Instance.Error(ex);
 						continue;
 					}

@@ -21,7 +21,10 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         PreUpdate,
         PostInstall,
         PostUpdate,
-        PreRemove
+        PreRemove,
+        Cancel,
+        RemoveInstanceFailed,
+        Completed
     }
 
     public enum PackageMessageType
