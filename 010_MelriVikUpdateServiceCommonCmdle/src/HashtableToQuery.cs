@@ -61,7 +61,7 @@ namespace MelriVik.UpdateService.Common.Cmdlets
                 // version key the query stays at the empty aggressive default.
                 version = VersionQueryWithVariables.Parse(versionValue.ToString());
             }
-            return new PackageQuery(id, version, instanceName, updateStrategy, null) { Servers = servers };
+            return new PackageQuery(id, version, instanceName, updateStrategy, null) { Servers = servers, UpdateInstance = updateInstance };
         }
 
         public static PackageQuery ConvertToPackageQuery(Hashtable hashtable, string instanceName, UpdateStrategy? updateStrategy = null, bool updateInstance = false, Guid[] servers = null)
