@@ -11,9 +11,9 @@ namespace MelriVik.GoCurrent.Client.Agent
 {
     /// <summary>
     /// Multiple concurrency lets Cancel be dispatched while Install is still blocked waiting on its
-    /// command.
+    /// command; a duplex callback takes this from CallbackBehavior.
     /// </summary>
-    [ServiceBehavior(ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class IsolatedAgentCallback : IIsolatedAgentCallback
     {
         private readonly TaskQueue _taskQueue;
@@ -64,16 +64,9 @@ namespace MelriVik.GoCurrent.Client.Agent
 
                 Log.Instance.Debug("Reporting back to GC client.");
                 var task = _taskQueue.Enqueue(token => Task.Run(() => { _channel.InstallReport(taskCommand.Result); }, token));
-                // Waits at most one second for the report, then exits either way, so a slow parent
-                // may never receive it.
-                if (task.Wait(1000))
-                {
-                    Log.Instance.Debug("Reported.");    
-                }
-                else
-                {
-                    Log.Instance.Debug("Not reported.");    
-                }
+                // Waits until the report is sent; a report that cannot be sent ends in exit code 20.
+                task.Wait();
+                Log.Instance.Debug("Reported.");
                 Executed = true;
                 // Environment.Exit does not return, so the finally block only runs when an
                 // exception is caught.

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using MelriVik.Libraries.Logger;
 using MelriVik.GoCurrent.Client.Common.IsolatedAgents;
+using MelriVik.GoCurrent.Common.Clients;
 using MelriVik.GoCurrent.Common.ClientsNew;
 using MelriVik.GoCurrent.Common.Downloader;
 
@@ -31,17 +32,18 @@ namespace MelriVik.GoCurrent.Client.Agent
         {
             // The host and port are passed as "localhost" and 0 for a named pipe; only the service
             // name identifies the parent endpoint.
-            var channel = ContractsRegistrations.RegisterContracts().Create<IIsolatedAgentContract>("localhost", 0, false, null, new ClientCreationOptions
-            {
-                ServiceNameOverwrite = "GO-" + _name,
-                Instance = _isolatedCallback
-            });
-
-            // The callback needs the channel before Authenticate, because the parent may call back
-            // at any point after the connection is open.
-            _isolatedCallback.SetChannel(channel.Channel);
+            IChannelWrapper<IIsolatedAgentContract> channel = null;
             try
             {
+                channel = ContractsRegistrations.RegisterContracts().Create<IIsolatedAgentContract>("localhost", 0, false, null, new ClientCreationOptions
+                {
+                    ServiceNameOverwrite = "GO-" + _name,
+                    Instance = _isolatedCallback
+                });
+
+                // The callback needs the channel before Authenticate, because the parent may call back
+                // at any point after the connection is open.
+                _isolatedCallback.SetChannel(channel.Channel);
                 Authenticate(channel.Channel);
                 Log.Instance.Info("Authenticated...");
                 // Ready tells the parent it may send commands, so it is sent only after

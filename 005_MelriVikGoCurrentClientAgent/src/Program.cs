@@ -12,7 +12,7 @@ namespace MelriVik.GoCurrent.Client.Agent
         
         /// <summary>
         /// Exit codes: 22 when neither the isolated nor the fallback arguments are present, 100
-        /// when authentication throws.
+        /// when connecting or authentication throws.
         /// </summary>
         static void Main(string[] args)
         {

@@ -30,8 +30,8 @@ namespace MelriVik.GoCurrent.Client.Agent
             try
             {
                 // Written locally first so the line survives even if the pipe call fails.
-                SODebug.WriteDbg(DebugLevel.High, message);
-                _taskQueue.Enqueue(token => Task.Run(() => { _service.Channel.Log(message, null, LogLevel); }, token));
+                SODebug.WriteDbg(DebugLevel.Detail, message);
+                _taskQueue.Enqueue(token => Task.Run(() => { _service.Channel.Log(message, null, logLevel); }, token));
             }
             catch (Exception ex)
             {

@@ -113,6 +113,13 @@ namespace MelriVik.GoCurrent.Client.Common.IsolatedAgents
                 Log.Instance.Error($"Isolated process stopped unexpectedly with exit code: {_process.ExitCode}.");
                 throw new GoCurrentException($"Isolated process stopped unexpectedly with exit code: {_process.ExitCode}. For further information, see logs in {_dir} and Windows Event viewer.");
             }
+
+            // The agent exits only after sending its report, so an exit without one is an error
+            // once the report has had time to arrive.
+            if (_process.HasExited && !SpinWait.SpinUntil(() => _redirectProxy.Report != null, TimeSpan.FromSeconds(5)))
+            {
+                throw new GoCurrentException($"Isolated process exited without a report. For further information, see logs in {_dir}.");
+            }
         }
     }
 }

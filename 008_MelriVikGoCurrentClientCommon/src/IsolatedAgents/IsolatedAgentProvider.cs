@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using System.ServiceModel.Configuration;
 using System.Text;
@@ -57,10 +59,28 @@ namespace MelriVik.GoCurrent.Client.Common.IsolatedAgents
             _service = new IsolatedAgentService(_secret);
             _service.AgentConnected += OnAgentConnected;
 
-            var sh = WcfUtil.GetServiceHostPipe(typeof(IIsolatedAgentContract), _service, NamedPipePrefix + _pipeName);
-            sh.Open(new TimeSpan(0,0,10));
+            try
+            {
+                OpenServiceHost();
+            }
+            catch (Exception e)
+            {
+                // Where no named-pipe host can be opened (no WCF server in this runtime), every
+                // agent runs in fallback mode.
+                Log.Instance.Error(e, "Could not open the isolated agent host.");
+                _fallbackMode = true;
+                Log.Instance.Info("Activating agent fallback mode.");
+                return;
+            }
             
             StartAgents();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OpenServiceHost()
+        {
+            var sh = WcfUtil.GetServiceHostPipe(typeof(IIsolatedAgentContract), _service, NamedPipePrefix + _pipeName);
+            sh.Open(new TimeSpan(0,0,10));
         }
 
         private void OnAgentConnected(AgentConnectedArgs args)
@@ -112,7 +132,21 @@ namespace MelriVik.GoCurrent.Client.Common.IsolatedAgents
             {
                 process.Exited += exitHandler;
             }
-            process.Start();
+            try
+            {
+                process.Start();
+            }
+            catch (Win32Exception)
+            {
+                // The exe cannot be started directly where there is no .NET Framework (Linux): its
+                // Main then runs inside PowerShell 7 (pwsh, found through PATH).
+                var agentArgs = new List<string> { "--parent", parent.ToString(), "--directory", dir };
+                agentArgs.AddRange(arguments.SelectMany(pair => new[] { "--" + pair.Key, pair.Value }));
+                process.StartInfo.FileName = "pwsh";
+                process.StartInfo.Arguments = "-NoProfile -NonInteractive -Command \"[Reflection.Assembly]::LoadFrom('" + agentExe.Replace("'", "''") +
+                    "').EntryPoint.Invoke($null, (,[string[]]@(" + string.Join(",", agentArgs.Select(a => "'" + a.Replace("'", "''") + "'")) + ")))\"";
+                process.Start();
+            }
             Log.Instance.Debug($"Started isolated process: {agentArgsString}, parent: {parent}, pid: {process.Id}, directory: {dir}");
             return new IsolatedAgentProcess
             {
