@@ -1,52 +1,53 @@
-using System.IO.Compression;
-using MelriVik.GoCurrent.Common.AppData;
+using MelriVik.GoCurrent.Client.Common.PackageSources;
+using MelriVik.GoCurrent.Client.Common.Packages;
 using MelriVik.GoCurrent.Common.Configs;
-using MelriVik.GoCurrent.Common.Exceptions;
 using MelriVik.GoCurrent.Common.Files;
 using MelriVik.GoCurrent.Common.Messages;
 using MelriVik.GoCurrent.Common.Models;
-using MelriVik.GoCurrent.Common.Packages;
-using MelriVik.GoCurrent.Common.Utils;
+using MelriVik.GoCurrent.Common.SemanticVersioning;
 
 namespace PackageServer
 {
     /// <summary>
     /// The packages the server holds: every package folder or zip under the data folder's
-    /// "packages" folder, imported the way the client imports a local package (manifest
-    /// validation, SHA-1 file hashes, one zip per file named by its hash, the package hash from
-    /// PackageHasher), plus the compressed size and hash of each stored zip.
+    /// "packages" folder, imported by the client's own FilePackageSource (manifest validation,
+    /// file hashes, one zip per file named by its hash, the package hash), plus the compressed
+    /// size and hash of each stored zip, which a local import leaves empty.
     /// </summary>
     public class PackageStore
     {
+        private readonly FilePackageSource _source;
         private readonly Dictionary<string, Manifest> _manifests = new Dictionary<string, Manifest>();
-        private readonly Dictionary<string, List<PackageFile>> _fileLists = new Dictionary<string, List<PackageFile>>();
 
-        public PackageStore(string packagesDir, string storeDir)
+        public PackageStore(string packagesDir, string workDir)
         {
-            StoreDir = storeDir;
+            StoreDir = Path.Combine(workDir, "files");
+            _source = new FilePackageSource(new PackageRegistry(Path.Combine(workDir, "registry")), StoreDir);
             SourceList.Timestamp = DateTime.UtcNow;
             if (!Directory.Exists(packagesDir))
                 return;
 
-            foreach (var dir in Directory.GetDirectories(packagesDir).OrderBy(d => d))
-                Import(dir, Directory.GetFiles(dir));
-
-            foreach (var zip in Directory.GetFiles(packagesDir, "*.zip").OrderBy(f => f))
+            foreach (var path in Directory.GetDirectories(packagesDir).Concat(Directory.GetFiles(packagesDir, "*.zip")).OrderBy(p => p))
             {
-                var dir = Path.Combine(storeDir, "import", Path.GetRandomFileName());
-                ZipFile.ExtractToDirectory(zip, dir);
-                Import(dir, Directory.GetFiles(dir, "*", SearchOption.AllDirectories));
-                Directory.Delete(dir, true);
+                var manifest = _source.Add(path);
+                _manifests[Key(manifest.Id, manifest.Version)] = manifest;
+                foreach (var file in _source.GetFileList(manifest.Id, manifest.GetVersion()))
+                {
+                    var storedFile = GetStoredFile(file.Hash);
+                    file.CompressedSize = new FileInfo(storedFile).Length;
+                    file.CompressedHash = HashHelpers.GetBase64Encoded(HashHelpers.GetSha1HashFromFile(storedFile));
+                }
             }
         }
 
         public string StoreDir { get; }
 
-        public SourceList SourceList { get; } = new SourceList();
+        public SourceList SourceList => _source.GetSourceList();
 
         public Manifest GetManifest(string id, string version) => _manifests.GetValueOrDefault(Key(id, version));
 
-        public List<PackageFile> GetFileList(string id, string version) => _fileLists.GetValueOrDefault(Key(id, version));
+        public List<PackageFile> GetFileList(string id, string version) =>
+            SemanticVersion.TryParse(version, out var semanticVersion) ? _source.GetFileList(id.ToLower(), semanticVersion) : null;
 
         /// <summary>
         /// The stored zip of a file, by the file's base64 hash; null when the server has no such file.
@@ -64,72 +65,7 @@ namespace PackageServer
             }
         }
 
-        private static string Key(string id, string version) => id.ToLower() + "/" + VersionKey(version);
-
-        private static string VersionKey(string version)
-        {
-            try
-            {
-                return ManifestValidation.ValidateVersion(version);
-            }
-            catch (ManifestValidationError)
-            {
-                return version;
-            }
-        }
-
-        private void Import(string dir, IEnumerable<string> files)
-        {
-            var manifest = JsonData<Manifest>.DeserializeFromFile(Path.Combine(dir, Manifest.MANIFEST_FILENAME), false, false);
-            ManifestValidation.ValidateManifest(manifest);
-            var specialFiles = ManifestHelpers.GetSpecialFilesFromManifest(manifest);
-            var packageHasher = new PackageHasher();
-            var fileList = new List<PackageFile>();
-
-            foreach (var file in files)
-            {
-                var hash = HashHelpers.GetSha1HashFromFile(file);
-                var storeFile = Path.Combine(StoreDir, HashHelpers.GetHexFilename(hash) + ".zip");
-                if (!File.Exists(storeFile))
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(storeFile));
-                    CompressUtils.CreateEntryFromFile(file, storeFile, Path.GetFileName(file));
-                }
-
-                var destination = Path.GetRelativePath(dir, file);
-                var packageFile = new PackageFile
-                {
-                    Hash = HashHelpers.GetBase64Encoded(hash),
-                    Destination = destination,
-                    Size = new FileInfo(file).Length,
-                    CompressedSize = new FileInfo(storeFile).Length,
-                    CompressedHash = HashHelpers.GetBase64Encoded(HashHelpers.GetSha1HashFromFile(storeFile)),
-                    Prefetch = specialFiles.Prefetch.Contains(destination.ToLower()),
-                    Store = specialFiles.Store.Contains(destination.ToLower()),
-                };
-                fileList.Add(packageFile);
-                packageHasher.Add(packageFile.Destination, packageFile.Hash);
-            }
-
-            var id = manifest.Id.ToLower();
-            _manifests[Key(id, manifest.Version)] = manifest;
-            _fileLists[Key(id, manifest.Version)] = fileList;
-
-            if (!SourceList.Packages.ContainsKey(id))
-                SourceList.Packages[id] = new List<PackageVersion>();
-            SourceList.Packages[id].Add(new PackageVersion
-            {
-                AlwaysUpdateDependencies = manifest.AlwaysUpdateDependencies,
-                DateTime = DateTime.UtcNow,
-                Hash = packageHasher.GetHash(),
-                Dependencies = manifest.Dependencies,
-                Id = id,
-                Instance = manifest.Instance,
-                Name = string.IsNullOrWhiteSpace(manifest.DisplayName) ? manifest.Name : manifest.DisplayName,
-                NormalizedVersion = manifest.GetVersion().ToNormalizedString(),
-                Version = manifest.Version,
-                SubstituteFor = manifest.SubstituteFor
-            });
-        }
+        private static string Key(string id, string version) =>
+            id.ToLower() + "/" + (SemanticVersion.TryParse(version, out var semanticVersion) ? semanticVersion.ToNormalizedString() : version);
     }
 }

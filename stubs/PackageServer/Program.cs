@@ -46,12 +46,12 @@ namespace PackageServer
             builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, port));
             var app = builder.Build();
 
-            var storeDir = Path.Combine(Path.GetTempPath(), "PackageServer-" + Path.GetRandomFileName());
-            var store = new PackageStore(Path.Combine(dataDir, "packages"), storeDir);
+            var workDir = Path.Combine(Path.GetTempPath(), "PackageServer-" + Path.GetRandomFileName());
+            var store = new PackageStore(Path.Combine(dataDir, "packages"), workDir);
             app.Lifetime.ApplicationStopped.Register(() =>
             {
-                if (Directory.Exists(storeDir))
-                    Directory.Delete(storeDir, true);
+                if (Directory.Exists(workDir))
+                    Directory.Delete(workDir, true);
             });
 
             var serverInfo = ReadJson<ServerInfoDto>(Path.Combine(dataDir, "server.json"));
