@@ -13,6 +13,6 @@ public static class ManifestExtensions
 	/// </summary>
 	public static PackageQuery ToPackageQuery(this Manifest manifest, string instanceName, UpdateStrategy? updateStrategy, Guid serverGuid)
 	{
-		return new PackageQuery(manifest.Id, VersionQuery.Parse(manifest.GetVersion().ToNormalizedString()), instanceName, updateStrategy, serverGuid);
+		return new PackageQuery(manifest.Id, VersionQuery.Parse("=" + manifest.GetVersion().ToNormalizedString()), instanceName, updateStrategy, serverGuid);
 	}
 }
