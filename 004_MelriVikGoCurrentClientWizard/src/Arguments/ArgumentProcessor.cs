@@ -133,7 +133,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.Arguments
             }
 
             var currentVersion = WizardInstall.GetCurrentVersion();
-            var installerLatestVersion = WizardInstall.GetLatestVersion(ClientConstants.DefaultClientDirectory, null);
+            var installerLatestVersion = WizardInstall.GetLatestVersion(wizardArguments.ClientDirectory ?? ClientConstants.DefaultClientDirectory, currentVersion);
 
 
             if (installIfNecessary)
@@ -157,7 +157,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.Arguments
             if (Assembly.GetEntryAssembly().Location.EndsWith("MelriVik.GoCurrent.Client.Wizard.exe", StringComparison.InvariantCultureIgnoreCase) || (openLatestVersion && installerLatestVersion > currentVersion))
             {
                 //Open latest client
-                String targetPath = System.IO.Path.Combine(System.IO.Path.Combine(ClientConstants.DefaultClientDirectory, "Wizard", installerLatestVersion.ToString(true, false)), "MelriVik.UpdateService.Client.exe");
+                String targetPath = System.IO.Path.Combine(System.IO.Path.Combine(wizardArguments.ClientDirectory ?? ClientConstants.DefaultClientDirectory, "Wizard", installerLatestVersion.ToString(true, false)), "MelriVik.UpdateService.Client.exe");
                 System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = targetPath,

@@ -12,7 +12,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallOptionsView
         {
             // These values are parsed as UpdateStrategy member names, so each must match an enum
             // member exactly.
-            List<string> optionsList = new List<string> { "Manual", "Automatic" };
+            List<string> optionsList = new List<string> { "Default", "Automatic" };
             UpdateStrategy = AddField(new Field<DropDownWidget, string>("UpdateStrategy", "Update Strategy") { DataSource = optionsList });
         }
     }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using MelriVik.GoCurrent.Client.Common.Packages;
 using MelriVik.GoCurrent.Client.Common.Parameters;
+using MelriVik.GoCurrent.Client.Common.Utils;
 using MelriVik.GoCurrent.Client.Wizard.InstallingView;
 using MelriVik.GoCurrent.Client.Wizard.InstallOptionsView;
 using MelriVik.GoCurrent.Client.Wizard.Languages;

@@ -10,7 +10,6 @@ using MelriVik.GoCurrent.Client.Common.Interfaces;
 using MelriVik.GoCurrent.Client.Common.Packages;
 using MelriVik.GoCurrent.Client.Wizard.Forms;
 using MelriVik.GoCurrent.Common.Utils;
-using MelriVik.UpdateService.Client.Common.Agent;
 using Form = MelriVik.Modules.Forms.Form;
 using IComponent = MelriVik.GoCurrent.Client.Common.Interfaces.IPackage;
 

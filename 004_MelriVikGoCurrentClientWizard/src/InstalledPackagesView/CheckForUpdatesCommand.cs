@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using System.Windows.Navigation;
+using MelriVik.GoCurrent.Client.Common.Exceptions;
 using MelriVik.GoCurrent.Client.Wizard.ErrorView;
 using MelriVik.GoCurrent.Client.Wizard.InstallOverviewView;
 using MelriVik.GoCurrent.Client.Wizard.LoginView;

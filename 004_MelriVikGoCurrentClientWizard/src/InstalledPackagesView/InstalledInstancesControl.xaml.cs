@@ -6,8 +6,6 @@ using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Collections.Generic;
 using MelriVik.GoCurrent.Client.Common.Packages;
-using MelriVik.GoCurrent.Client.Wizard.Extensions;
-using MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView.DialogContorll;
 using MelriVik.GoCurrent.Client.Wizard.InstallOptionsView;
 using MelriVik.GoCurrent.Common;
 using MelriVik.GoCurrent.Common.Enums;
@@ -69,7 +67,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
             foreach (var package in packagesWithInstanceName)
             {
                 // A strategy string that does not parse to UpdateStrategy leaves every package
-                // unchanged, though the "Current" check below still runs.
+                // unchanged, though the "Automatic" check below still runs.
                 if (package != null && Enum.TryParse(selectedUpdateStrategy, out UpdateStrategy updateStrategy))
                 {
                     package.UpdateStrategy = updateStrategy;
@@ -77,7 +75,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
                 }
             }
 
-            if (selectedUpdateStrategy == UpdateStrategy.Current.ToString())
+            if (selectedUpdateStrategy == UpdateStrategy.Automatic.ToString())
             {
                 var clientServicePackages = WizardService.Instance.PackageRegistry.InstalledPackages.GetAll();
                 // The client service counts as installed when any installed package's file path

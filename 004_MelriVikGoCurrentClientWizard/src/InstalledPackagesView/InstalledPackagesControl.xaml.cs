@@ -92,8 +92,8 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
 			packageJson.Save();
 			_viewModel.UpdateStrategy = updateStrategy;
 
-			// Only a switch to Stable can need the background client service.
-			if (updateStrategy != UpdateStrategy.Stable)
+			// Only a switch to Automatic can need the background client service.
+			if (updateStrategy != UpdateStrategy.Automatic)
 			{
 				return;
 			}

@@ -1,3 +1,4 @@
+using MelriVik.GoCurrent.Client.Common.Exceptions;
 using MelriVik.GoCurrent.Client.Common.Packages;
 using MelriVik.GoCurrent.Common.Enums;
 using MelriVik.GoCurrent.Common.Messages;

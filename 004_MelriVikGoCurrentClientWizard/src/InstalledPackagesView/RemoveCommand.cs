@@ -6,7 +6,6 @@ using MelriVik.GoCurrent.Client.Wizard.InstallerView;
 using MelriVik.GoCurrent.Client.Wizard.RemovePackageView;
 using MelriVik.GoCurrent.Common.FileRegistry;
 using MelriVik.GoCurrent.Common.Utils;
-using MelriVik.UpdateService.Client.Common.Agent;
 
 namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
 {

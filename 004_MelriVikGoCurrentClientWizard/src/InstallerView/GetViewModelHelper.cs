@@ -308,13 +308,13 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 							}
 						}
 
-						var description = installItemModel.Description;
+						var itemDescription = installItemModel.Description;
 						// The server description is fetched only when the item has none and the
 						// query names servers.
-						if (string.IsNullOrEmpty(description) && 
+						if (string.IsNullOrEmpty(itemDescription) && 
 						    package.Servers.Length > 0)
 						{
-							description = GetPackageDescription(serversCache,
+							itemDescription = GetPackageDescription(serversCache,
 							                                    connectionBucket,
 							                                    package.Id,
 							                                    result1.Version,
@@ -325,7 +325,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 						{
 							installItemModel.OptionalDependencies = new List<PackageQuery>();
 						}
-						installItemModel.Description = description;
+						installItemModel.Description = itemDescription;
 						if (string.IsNullOrWhiteSpace(installItemModel.Name))
 						{
 							installItemModel.Name = result1.Name;

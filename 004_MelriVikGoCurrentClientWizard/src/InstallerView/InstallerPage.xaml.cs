@@ -82,7 +82,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
                     // offered.
                     if (alreadyInstalled == null)
                     {
-                        var selectedPackge = GetViewModelHelper.SelectVersionHelper(new SourceListAdapter(WizardService.Instance.ServersCache.GetSourceListForPackage(optionalDependency.Id)), optionalDependency.Id, optionalDependency.VersionQuery);
+                        var selectedPackge = GetViewModelHelper.SelectVersionHelper(new SourceListAdapter(WizardService.Instance.ServersCache.GetSourceListForPackage(optionalDependency.Id)), optionalDependency.Id, optionalDependency.VersionQuery, optionalDependency.Servers);
                         if (selectedPackge != null)
                             optionalPackages.Add(new OptionalPackageModel
                             {

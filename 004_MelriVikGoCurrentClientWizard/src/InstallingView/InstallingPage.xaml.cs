@@ -34,7 +34,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallingView
         /// </summary>
         private readonly CancellationTokenSource _cancellationTokenSource;
         /// <summary>
-        /// This is not readonly because cancelling replaces it with Completed, and that value is
+        /// This is not readonly because cancelling replaces it with Cancel, and that value is
         /// what the finished page receives.
         /// </summary>
         private CommandType _baseCommandType;
@@ -137,6 +137,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallingView
             }
 
             var viewModel = FinishedPage.GetViewModel(_baseCommandType, report);
+            viewModel.InstallException = exception as InstallPackageException;
             navigationService.Navigate(new FinishedPage(viewModel, _installInstruction));
         }
 
@@ -172,9 +173,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallingView
 
         private void CommandBinding_OnExecuted(object sender, ExecutedRoutedEventArgs e)
         {
-            // This is set before cancelling, so the finished page is built with Completed instead
+            // This is set before cancelling, so the finished page is built with Cancel instead
             // of the original command type.
-            _baseCommandType = CommandType.Completed;
+            _baseCommandType = CommandType.Cancel;
             Log.Instance.Debug("User canceled installation.");
             _cancellationTokenSource.Cancel();
         }

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using MelriVik.GoCurrent.Client.Common.Packages;
+using MelriVik.GoCurrent.Common.Enums;
 using MelriVik.GoCurrent.Common.Messages;
 
 namespace MelriVik.GoCurrent.Client.Wizard.NoUpdatesAvailableView
@@ -57,7 +58,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.NoUpdatesAvailableView
         }
 
         /// <summary>
-        /// The strategy comes from the selected package if it is installed with a non-Manual
+        /// The strategy comes from the selected package if it is installed with a non-Default
         /// strategy. Failing that, it comes from any installed package with one, else it is
         /// "Manual". The selected package is the first one not marked NotSelected, or else the
         /// first at all. An empty Install list leaves PackageId and Package null.
@@ -73,12 +74,12 @@ namespace MelriVik.GoCurrent.Client.Wizard.NoUpdatesAvailableView
             string updateStrategyOverview = null;
             if (selectedPackage != null)
             {
-                updateStrategyOverview = installInstruction.Cache.AlreadyInstalledPackages.FirstOrDefault(p => p.Package.Id == selectedPackage.Id && p.UpdateStrategy != PackageContext.UpdateStrategyType.Manual)?.UpdateStrategy.ToString();
+                updateStrategyOverview = installInstruction.Cache.AlreadyInstalledPackages.FirstOrDefault(p => p.Package.Id == selectedPackage.Id && p.UpdateStrategy != UpdateStrategy.Default)?.UpdateStrategy.ToString();
             }
 
             if (updateStrategyOverview == null)
             {
-                updateStrategyOverview = installInstruction.Cache.AlreadyInstalledPackages.FirstOrDefault(p => p.UpdateStrategy != PackageContext.UpdateStrategyType.Manual)?.UpdateStrategy.ToString() ?? "Manual";
+                updateStrategyOverview = installInstruction.Cache.AlreadyInstalledPackages.FirstOrDefault(p => p.UpdateStrategy != UpdateStrategy.Default)?.UpdateStrategy.ToString() ?? "Manual";
             }
 
             var noUpdatesView = new NoUpdatesAvailableViewModel

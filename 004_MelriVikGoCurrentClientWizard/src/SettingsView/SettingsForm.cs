@@ -51,8 +51,8 @@ namespace MelriVik.GoCurrent.Client.Wizard.SettingsView
                         }
 
                         break;
-                    case int intVal:
-                        if (intVal <= 0)
+                    case int intValue:
+                        if (intValue <= 0)
                         {
                             return "The interval must be a positive number.";
                         }
