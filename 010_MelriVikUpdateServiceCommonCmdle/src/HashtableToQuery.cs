@@ -111,6 +111,11 @@ namespace MelriVik.UpdateService.Common.Cmdlets
             return null;
         }
 
+        public static object GetValue(this Hashtable hashtable, string field)
+        {
+            return GetValue(hashtable, new[] { field });
+        }
+
         public static object GetValueOrDefault(Hashtable hashtable, string[] fields, object defaultValue)
         {
             var value = GetValue(hashtable, fields);

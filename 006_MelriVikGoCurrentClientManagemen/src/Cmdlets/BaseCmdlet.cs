@@ -82,20 +82,22 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
             get
             {
                 // Normalises the key so "C:\Dir\" and "c:\dir" share one cache.
-                string path = ClientDirectory.ToLower().TrimEnd('\\');
+                string path = ServersCacheKey;
                 if (ServersCachePerDir.ContainsKey(path))
                 {
                     return ServersCachePerDir[path];
                 }
 
                 // The cache keeps the ServersData and settings of the first cmdlet that uses this
-                // directory; later calls reuse those objects.
+                // directory; later calls reuse those objects (BeginProcessing hands them the same ServersData).
                 return ServersCachePerDir[path] = new ServersCache(ServersData, ClientDirectory,
                     Headers.GetHeaders(),
                     new LocalPackageSource(PackageRegistry, ClientSettings.Data.FileStorageDirectory),
                     ServersAuthCacheService);
             }
         }
+
+        private string ServersCacheKey => ClientDirectory.ToLower().TrimEnd('\\', '/');
 
         protected PackageEngine GetPackageEngine() =>
             new PackageEngine(PackageRegistry, ClientSettings, ClientData, ServersCache);
@@ -108,7 +110,9 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
             // actually needs the id.
             Headers.SetClientId(() => ClientData.Data.Id);
             ClientSettings = new JsonData<ClientSettings>(System.IO.Path.Combine(ClientDirectory, "ClientSettings.json"), true);
-            ServersData = new JsonData<ServersData>(System.IO.Path.Combine(ClientDirectory, "Servers.json"), true);
+            ServersData = ServersCachePerDir.TryGetValue(ServersCacheKey, out var serversCache)
+                ? serversCache.ServersDataService.ServersData
+                : new JsonData<ServersData>(System.IO.Path.Combine(ClientDirectory, "Servers.json"), true);
             InstallersData = new JsonData<InstallersData>(System.IO.Path.Combine(ClientDirectory, "Installers.json"), true);
             SODebug.Init(0, 0, 7, false, ClientDirectory);
 

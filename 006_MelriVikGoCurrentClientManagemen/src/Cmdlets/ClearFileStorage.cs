@@ -15,7 +15,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
             // An explicit RetentionDays overrides the configured cleanup interval, and 0 is passed
             // through as given.
-            PackageCleanup.FileCleanUp(PackageRegistry, true, ClientSettings.Data.FileStorageDirectory, RetentionDays ?? ClientSettings.Data.FileCleanupIntervalDays);
+            PackageCleanup.FileCleanUp(PackageRegistry, false, ClientSettings.Data.FileStorageDirectory, RetentionDays ?? ClientSettings.Data.FileCleanupIntervalDays);
         }
     }
 }

@@ -157,7 +157,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
                     },
                     connectionBucket,
                     prioritizedServers,
-                    ref usedServerGuid);
+                    out usedServerGuid);
 
                 // A null result means no prioritized online server returned packages for this
                 // installer, whether the installer is unknown or every server failed or was
@@ -367,7 +367,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
             base.ProcessRecord();
             if (InputHashtable != null)
             {
-                _requestedPackages.Add(Helpers.HashtableToQueryClient.ConvertToPackageQuery(InputHashtable));
+                _requestedPackages.Add(Helpers.HashtableToQueryClient.ConvertToPackageQuery(InputHashtable, null));
             }
             else
             {
@@ -380,7 +380,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
             using (var packageEngine = GetPackageEngine())
             {
-                var installInstruction = packageEngine.PrepareInstall(_requestedPackages, null, UpdateInstanceMode.JustPackages, informAboutMissingPackages: true);
+                var installInstruction = packageEngine.PrepareInstall(_requestedPackages, null, GoCurrent.Common.Enums.UpdateInstanceMode.JustPackages, informAboutMissingPackages: true);
                 var unfilledParameters = new Dictionary<string, Dictionary<string, string>>();
                 foreach (var packageTree in installInstruction.Cache.ParameterRequests)
                 {

@@ -8,14 +8,12 @@ using MelriVik.GoCurrent.Client.Common;
 using MelriVik.GoCurrent.Client.Common.PackageSources;
 using MelriVik.GoCurrent.Client.Common.Packages;
 using MelriVik.GoCurrent.Client.Common.Utils;
-using MelriVik.GoCurrent.Client.Common.Utils.Extensions;
 using MelriVik.GoCurrent.Client.Management.Helpers;
 using MelriVik.GoCurrent.Client.Management.Models;
 using MelriVik.GoCurrent.Common.Configs;
 using MelriVik.GoCurrent.Common.Enums;
 using MelriVik.GoCurrent.Common.Messages;
 using MelriVik.GoCurrent.Common.SemanticVersioning;
-using MelriVik.GoCurrent.Common.Web.Client;
 using MelriVik.UpdateService.Common.Cmdlets.Helpers;
 using UpdateInstanceMode = MelriVik.GoCurrent.Client.Management.Models.UpdateInstanceMode;
 

@@ -17,11 +17,9 @@ using MelriVik.GoCurrent.Client.Common.UserManagement.Libraries;
 using MelriVik.GoCurrent.Client.Common.Utils;
 using MelriVik.GoCurrent.Client.Management.Helpers;
 using MelriVik.GoCurrent.Client.Management.Models;
-using MelriVik.GoCurrent.Client.Management.Utils;
 using MelriVik.GoCurrent.Common.Clients;
 using MelriVik.GoCurrent.Common.ClientsNew;
 using MelriVik.GoCurrent.Common.Configs;
-using MelriVik.GoCurrent.Common.Configs.Validation;
 using MelriVik.GoCurrent.Common.Downloader;
 using MelriVik.GoCurrent.Common.Enums;
 using MelriVik.GoCurrent.Common.Exceptions;
@@ -97,7 +95,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
         [Alias("Parameters")]
         [Parameter(Mandatory = false, Position = 5)]
-        public Arguments Arguments { get; set; }
+        public GoCurrent.Common.Management.Models.Arguments Arguments { get; set; }
 
         [Parameter(Mandatory = false, ValueFromPipelineByPropertyName = true)]
         public string InstanceName { get; set; }
@@ -239,12 +237,12 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
         private void Process(List<PackageQuery> requested, PackageEngine packageEngine)
         {
-            // Without -UpdateInstance, naming an instance that is already installed is refused.
+            // Without -UpdateInstance (or UpdateInstance in a hashtable), naming an instance that is already installed is refused.
             // The match ignores case, e.g. "Pos1" collides with an installed "pos1".
             if (!UpdateInstance)
             {
                 var requestedInstanceNames = requested
-                    .Where(r => !string.IsNullOrWhiteSpace(r.InstanceName))
+                    .Where(r => !r.UpdateInstance && !string.IsNullOrWhiteSpace(r.InstanceName))
                     .Select(r => r.InstanceName)
                     .Distinct();
 
@@ -442,7 +440,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
         private bool ProcessOperationReports(IList<OperationReport> operationReports, InstallInstruction instructions)
         {
-            var reportsWithError = operationReports.GetReportsWithMessageOrErrors();
+            var reportsWithError = PackageMessageHelpers.GetReportsWithMessageOrErrors(operationReports);
 
             PackageMessageHelpers.InstallationLabels(
                 PackageMessageHelpers.GetBaseCommandType(instructions),
@@ -479,7 +477,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
             try
             {
-                operationReports.ThrowIfError();
+                PackageMessageHelpers.ThrowIfError(operationReports);
                 return true;
             }
             catch (Exception e)

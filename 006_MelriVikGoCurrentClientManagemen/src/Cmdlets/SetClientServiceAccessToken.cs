@@ -141,7 +141,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
         private PatServiceCredentialRepository GetPatService()
         {
-            return new PatServiceCredentialRepository(Path.Combine(ClientDirectory, "AccessTokens.dat"), "DeserializeFromFile");
+            return new PatServiceCredentialRepository(Path.Combine(ClientDirectory, "AccessTokens.dat"));
         }   
     }
 }

@@ -2,7 +2,6 @@ using System.Management.Automation;
 using MelriVik.GoCurrent.Client.Common.Utils;
 using MelriVik.GoCurrent.Common.Exceptions;
 using MelriVik.GoCurrent.Common.Utils;
-using MelriVik.GoCurrent.Common.Web.Client;
 
 namespace MelriVik.GoCurrent.Client.Management.Cmdlets {
 	/// <summary>

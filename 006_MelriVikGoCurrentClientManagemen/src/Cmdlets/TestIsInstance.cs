@@ -39,11 +39,11 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets {
 			if (list == null)
 				WriteWarning($"Package \"{PackageId}\" not found on any known servers.");
 
-			if (list == null || !list.Packages.ContainsKey(PackageId) || list.Packages[PackageId].Count == 0)
+			if (list == null || !list.Packages.ContainsKey(PackageId.ToLower()) || list.Packages[PackageId.ToLower()].Count == 0)
 				return;
 
 			// Only the last package entry for the id decides the result.
-			var package = list.Packages[PackageId].Last();
+			var package = list.Packages[PackageId.ToLower()].Last();
 
 			if (package.Instance) {
 				_foundInstance = true;
