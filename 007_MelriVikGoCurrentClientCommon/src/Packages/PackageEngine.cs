@@ -658,6 +658,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
                 PreviousVersion = context.Cache.PreviousVersion,
                 InstanceName = context.Package.InstanceName,
                 Process = commandType.ToString(),
+                ProcessType = ComponentType.Value.ToString(),
                 ProcessTypeVersion = Headers.CurrentVersion.ToString()
             });
             _clientData.Save();
