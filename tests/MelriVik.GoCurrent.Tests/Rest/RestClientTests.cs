@@ -1,8 +1,5 @@
 using System.IO.Compression;
-using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
-using Microsoft.AspNetCore.Builder;
 using MelriVik.GoCurrent.Client.Common.Servers;
 using MelriVik.GoCurrent.Common.Downloader;
 using MelriVik.GoCurrent.Common.Files;
@@ -11,7 +8,6 @@ using MelriVik.GoCurrent.Common.Servers.Models;
 using MelriVik.GoCurrent.Tests.Common;
 using MelriVik.UpdateService.Common.Rest;
 using Newtonsoft.Json;
-using PackageServer;
 using Xunit;
 
 namespace MelriVik.GoCurrent.Tests.Rest;
@@ -23,10 +19,10 @@ namespace MelriVik.GoCurrent.Tests.Rest;
 public sealed class RestServerFixture : IDisposable
 {
     public static readonly Guid InstallerId = Guid.NewGuid();
-    private readonly WebApplication _server;
 
     public TempDir Dir { get; } = new TempDir();
-    public string Url { get; }
+    public TestPackageServer Server { get; }
+    public string Url => Server.Url;
 
     public RestServerFixture()
     {
@@ -38,14 +34,7 @@ public sealed class RestServerFixture : IDisposable
             "[{\"UserId\":\"u1\",\"Email\":\"user@example.com\",\"Enabled\":true,\"Tokens\":[{\"Token\":\"good-token\",\"ExpirationDate\":\"2099-01-01T00:00:00Z\"}]}]");
         Directory.CreateDirectory(Dir.File("data", "installers"));
         File.WriteAllText(Dir.File("data", "installers", InstallerId + ".json"), "{\"Name\":\"tools\",\"Packages\":[{\"PackageId\":\"rest-tool\",\"VersionQuery\":\"^1.0\"}]}");
-
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        _server = PackageServerApp.Create(port, Dir.File("data"));
-        _server.StartAsync().GetAwaiter().GetResult();
-        Url = $"http://127.0.0.1:{port}/";
+        Server = new TestPackageServer(Dir.File("data"));
     }
 
     private static void Package(string dir, string id, string version, string dependency, string content)
@@ -55,11 +44,11 @@ public sealed class RestServerFixture : IDisposable
         File.WriteAllText(Path.Combine(dir, "data.txt"), content);
     }
 
-    public HttpClient Http() => new HttpClient { BaseAddress = new Uri(Url) };
+    public HttpClient Http() => Server.Http();
 
     public void Dispose()
     {
-        _server.StopAsync().GetAwaiter().GetResult();
+        Server.Dispose();
         Dir.Dispose();
     }
 }
