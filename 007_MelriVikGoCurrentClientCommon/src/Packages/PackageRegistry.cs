@@ -19,6 +19,7 @@ public class PackageRegistry
 		Directory = clientDirectory;
 		FileListDir = Path.Combine(clientDirectory, "FileLists");
 		InstalledDir = Path.Combine(clientDirectory, "Installed");
+		System.IO.Directory.CreateDirectory(FileListDir);
 		InstalledPackages = new FileRegistry<PackageContext>(InstalledDir, c => c.Package.ToFileName("json"));
 	}
 
