@@ -32,6 +32,7 @@ namespace MelriVik.GoCurrent.Client.Common.IsolatedAgents
         private readonly SemaphoreSlim _createSemaphore;
         private readonly SemaphoreSlim _agentReadySemaphore;
         private IsolatedAgentService _service;
+        private IDisposable _serviceHost;
         private int _agentsNeeded;
         private int _agentsStarted;
         private int _agentsUsed;
@@ -81,6 +82,7 @@ namespace MelriVik.GoCurrent.Client.Common.IsolatedAgents
         {
             var sh = WcfUtil.GetServiceHostPipe(typeof(IIsolatedAgentContract), _service, NamedPipePrefix + _pipeName);
             sh.Open(new TimeSpan(0,0,10));
+            _serviceHost = sh;
         }
 
         private void OnAgentConnected(AgentConnectedArgs args)
@@ -278,6 +280,8 @@ namespace MelriVik.GoCurrent.Client.Common.IsolatedAgents
                     }
                 }
             }
+
+            _serviceHost?.Dispose();
         }
     }
 }

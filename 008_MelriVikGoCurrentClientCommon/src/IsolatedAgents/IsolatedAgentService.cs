@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ServiceModel;
 using System.Threading.Tasks;
@@ -11,7 +12,7 @@ namespace MelriVik.GoCurrent.Client.Common.IsolatedAgents
     public class IsolatedAgentService : IIsolatedAgentContract
     {
         private readonly string _secret;
-        private readonly Dictionary<string, IsolatedAgentRedirectProxy> _sessionToRedirectProxies = new Dictionary<string, IsolatedAgentRedirectProxy>();
+        private readonly ConcurrentDictionary<string, IsolatedAgentRedirectProxy> _sessionToRedirectProxies = new ConcurrentDictionary<string, IsolatedAgentRedirectProxy>();
 
         public delegate void AgentConnectedHandler(AgentConnectedArgs args);
 
