@@ -23,7 +23,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets {
 				string error = ValidateHelpers.ValidateInstancesDirectory(InstancesInstallDir);
 
 				if (!string.IsNullOrEmpty(error))
-					throw new GoCurrentException("InstancesInstallDir not valid: $" + error);
+					throw new GoCurrentException("InstancesInstallDir not valid: " + error);
 			}
 
 			var serialize = false;
