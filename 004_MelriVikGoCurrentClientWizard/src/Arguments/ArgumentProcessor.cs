@@ -133,7 +133,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.Arguments
             }
 
             var currentVersion = WizardInstall.GetCurrentVersion();
-            var installerLatestVersion = WizardInstall.GetLatestVersion(wizardArguments.ClientDirectory ?? ClientConstants.DefaultClientDirectory, currentVersion);
+            var installerLatestVersion = WizardInstall.GetLatestVersion(wizardArguments.ClientDirectory ?? ClientConstants.DefaultClientDirectory, null);
 
 
             if (installIfNecessary)
