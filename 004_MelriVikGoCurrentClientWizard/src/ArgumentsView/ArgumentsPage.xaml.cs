@@ -35,7 +35,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.ArgumentsView
             foreach (var request in viewModel.InstallInstruction.Cache.ParameterRequests)
             {
                 var values = _values[request] = new Dictionary<string, Dictionary<string, object>>();
-                foreach (var unfilled in request.UnfilledParameters)
+                foreach (var unfilled in request.UnfilledParameters.Where(IsPackageParameters))
                 {
                     var form = new Form { Title = request.PackageIdToNameMap.TryGetValue(unfilled.Key, out var name) ? name : unfilled.Key };
                     var data = values[unfilled.Key] = new Dictionary<string, object>();
@@ -58,6 +58,12 @@ namespace MelriVik.GoCurrent.Client.Wizard.ArgumentsView
             ButtonService.Instance.RegisterButtons(this, _buttonCustomization);
             DataContext = viewModel;
         }
+
+        /// <summary>
+        /// The system and environment groups are not asked for, as Get-PackageFile leaves them out.
+        /// </summary>
+        private static bool IsPackageParameters(KeyValuePair<string, List<ParameterDto>> unfilled) =>
+            unfilled.Key != "system" && unfilled.Key != "environment";
 
         private static System.Type GetWidgetType(WidgetEnum widget)
         {
@@ -83,7 +89,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.ArgumentsView
         /// </summary>
         public static ArgumentsViewModel GetViewModelIfNecessary(InstallInstruction installInstruction, string genericMessage)
         {
-            if (installInstruction.Cache.ParameterRequests.All(r => r.UnfilledParameters.Count == 0))
+            if (!installInstruction.Cache.ParameterRequests.Any(r => r.UnfilledParameters.Any(IsPackageParameters)))
             {
                 return null;
             }
