@@ -29,11 +29,11 @@ public sealed class RestServerFixture : IDisposable
         Package(Dir.File("data", "packages", "rest-app-1.0.0"), "rest-app", "1.0.0", "", "one");
         Package(Dir.File("app-1.1.0"), "rest-app", "1.1.0", "", "two");
         ZipFile.CreateFromDirectory(Dir.File("app-1.1.0"), Dir.File("data", "packages", "rest-app-1.1.0.zip"));
-        Package(Dir.File("data", "packages", "rest-tool-1.0.0"), "rest-tool", "1.0.0", "{\"PackageId\":\"rest-app\",\"VersionQuery\":\"^1.0.0\"}", "tool");
+        Package(Dir.File("data", "packages", "rest-tool-1.0.0"), "rest-tool", "1.0.0", "{\"PackageId\":\"rest-app\",\"VersionQuery\":\">=1.0.0 <2.0.0\"}", "tool");
         File.WriteAllText(Dir.File("data", "users.json"),
             "[{\"UserId\":\"u1\",\"Email\":\"user@example.com\",\"Enabled\":true,\"Tokens\":[{\"Token\":\"good-token\",\"ExpirationDate\":\"2099-01-01T00:00:00Z\"}]}]");
         Directory.CreateDirectory(Dir.File("data", "installers"));
-        File.WriteAllText(Dir.File("data", "installers", InstallerId + ".json"), "{\"Name\":\"tools\",\"Packages\":[{\"PackageId\":\"rest-tool\",\"VersionQuery\":\"^1.0\"}]}");
+        File.WriteAllText(Dir.File("data", "installers", InstallerId + ".json"), "{\"Name\":\"tools\",\"Packages\":[{\"PackageId\":\"rest-tool\",\"VersionQuery\":\">=1.0\"}]}");
         Server = new TestPackageServer(Dir.File("data"));
     }
 
