@@ -114,12 +114,14 @@ public class CmdletTests : IClassFixture<ModuleFixture>
     }
 
     [Fact]
-    public void ConnectServer_AddsTheServerAndSignsInWithAPersonalToken()
+    public void ConnectServer_AddsAServerLaterCmdletsSee_AndSignsInWithAPersonalToken()
     {
         var url = _m.Server.Url;
         File.Delete(Dir("Servers.json"));
+        Assert.Contains("not found", Run("Get-PackageVersion -Id test-app -Directory $d").Warnings.Single());
         Assert.Empty(Run("Connect-Server -Server $srv -Directory $d").Errors);
         Assert.Contains(url, File.ReadAllText(Dir("Servers.json")));
+        Assert.Equal(2, Run("Get-PackageVersion -Id test-app -Directory $d").Output.Count);
 
         Assert.Empty(Run("Connect-Server -Server $srv -Directory $d -Credential ([pscredential]::new('sample@example.com', (ConvertTo-SecureString sample-token -AsPlainText -Force)))").Errors);
         Assert.Contains("401", Run("Connect-Server -Server $srv -Directory $d -Credential ([pscredential]::new('sample@example.com', (ConvertTo-SecureString wrong -AsPlainText -Force)))").Errors.Single());
