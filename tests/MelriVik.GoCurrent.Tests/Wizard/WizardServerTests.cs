@@ -52,7 +52,6 @@ public sealed class WizardServerTests : IDisposable
         using var client = new TempDir();
         var service = WizardService.Instance;
         service.Init(new WizardArguments { ClientDirectory = client.Path });
-        Directory.CreateDirectory(service.PackageRegistry.FileListDir);
         service.PackageRegistry.UpdateInstalled(new PackageContext { Package = new PackageInfo { Id = "sample-tools", Name = "sample-tools", Version = "2.0.0", Selected = true } });
 
         var installerId = Guid.NewGuid();
