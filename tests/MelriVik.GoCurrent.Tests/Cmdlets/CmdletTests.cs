@@ -267,11 +267,14 @@ public class CmdletTests : IClassFixture<ModuleFixture>
     [Fact]
     public void RegisterAndUnregisterTestScript_SaveTheSettings()
     {
+        // After saving they restart the client service if it exists; asking the service control
+        // manager is the Windows-only step, which reports an error elsewhere.
+        static void OnlyServiceControlErrors(List<string> errors) => Assert.All(errors, e => Assert.Contains("Windows services", e));
         Assert.Contains("does not exists", Run("Register-TestScript -Path (Join-Path $d none.ps1) -Directory $d").Warnings.Single());
         File.WriteAllText(Dir("test.ps1"), "");
-        Assert.Empty(Run("Register-TestScript (Join-Path $d test.ps1) '-Quick' ok result -Directory $d").Errors);
+        OnlyServiceControlErrors(Run("Register-TestScript (Join-Path $d test.ps1) '-Quick' ok result -Directory $d").Errors);
         Assert.Contains("\"TestScriptArguments\": \"-Quick\"", File.ReadAllText(Dir("ClientSettings.json")));
-        Assert.Empty(Run("Unregister-TestScript -Directory $d").Errors);
+        OnlyServiceControlErrors(Run("Unregister-TestScript -Directory $d").Errors);
         Assert.Contains("\"TestScript\": null", File.ReadAllText(Dir("ClientSettings.json")));
     }
 
