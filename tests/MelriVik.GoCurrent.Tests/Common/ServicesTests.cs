@@ -6,6 +6,9 @@ using MelriVik.GoCurrent.Common.Servers.ServerContract.Models;
 using MelriVik.Libraries.Logger;
 using Xunit;
 
+// SODebug, Log.Instance and the cmdlets' client state are process-wide: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelriVik.GoCurrent.Tests.Common;
 
 public class ServicesTests
