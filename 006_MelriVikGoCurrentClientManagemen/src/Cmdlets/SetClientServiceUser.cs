@@ -116,7 +116,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
             settings.ServiceUser = Credential.UserName;
             // The password is stored encrypted, never in plain text.
-            settings.ServiceUserPassword = EncryptDecrypt.Encrypt(password, "ENCRYPTION_KEY_PLACEHOLDER");
+            settings.ServiceUserPassword = EncryptDecrypt.Encrypt(password, "Unique Key for current machine");
         }
 
     }
