@@ -71,7 +71,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
                 if (package != null && Enum.TryParse(selectedUpdateStrategy, out UpdateStrategy updateStrategy))
                 {
                     package.UpdateStrategy = updateStrategy;
-                    WizardService.Instance.PackageRegistry.InstalledPackages.NewData(package).Save();
+                    WizardService.Instance.PackageRegistry.InstalledPackages.NewData(package, true).Save();
                 }
             }
 
