@@ -1,5 +1,6 @@
 using MelriVik.GoCurrent.Client.Common.Exceptions;
 using MelriVik.GoCurrent.Client.Common.Packages;
+using MelriVik.GoCurrent.Client.Common.Utils;
 using MelriVik.GoCurrent.Common.Enums;
 using MelriVik.GoCurrent.Common.Messages;
 using MelriVik.GoCurrent.Common.Models;
@@ -277,10 +278,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
                     }
                     catch (Exception ex)
                     {
-                        // Only a LoginRequiredException carried as InnerException marks
-                        // LoginRequired; any other failure, including an unwrapped one, marks
-                        // Error.
-                        if (ex.InnerException is LoginRequiredException)
+                        // A LoginRequiredException anywhere in the chain marks LoginRequired;
+                        // any other failure marks Error.
+                        if (ex.EnumerateAll().OfType<LoginRequiredException>().Any())
                         {
                             await Application.Current.Dispatcher.InvokeAsync(() =>
                             {
@@ -326,7 +326,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
                     }
                     catch (Exception ex)
                     {
-                        if (ex.InnerException is LoginRequiredException)
+                        if (ex.EnumerateAll().OfType<LoginRequiredException>().Any())
                         {
                             await Application.Current.Dispatcher.InvokeAsync(() =>
                             {
