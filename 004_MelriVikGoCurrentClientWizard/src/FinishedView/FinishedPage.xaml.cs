@@ -47,11 +47,11 @@ public partial class FinishedPage : Page   {
         }
     }
 
-    public static FinishedViewModel GetViewModel(CommandType commandType, IEnumerable<OperationReport> reports) {
+    public static FinishedViewModel GetViewModel(CommandType commandType, IEnumerable<OperationReport> reports, InstallPackageException installException = null) {
         // Only reports with messages or errors are kept, so HasError, HasMessages and
         // RestartRequired are computed on this filtered set.
         var filteredReports = PackageMessageHelpers.GetReportsWithMessageOrErrors(reports);
-        var finishedViewModel = new FinishedViewModel {CommandType = commandType, PackageReports = filteredReports};
+        var finishedViewModel = new FinishedViewModel {CommandType = commandType, PackageReports = filteredReports, InstallException = installException};
         PackageMessageHelpers.InstallationLabels(commandType, finishedViewModel.HasError, out var title, out var message);
         finishedViewModel.Title = title;
         finishedViewModel.Message = message;

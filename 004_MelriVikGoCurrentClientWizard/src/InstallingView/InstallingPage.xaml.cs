@@ -136,8 +136,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallingView
                 }
             }
 
-            var viewModel = FinishedPage.GetViewModel(_baseCommandType, report);
-            viewModel.InstallException = exception as InstallPackageException;
+            var viewModel = FinishedPage.GetViewModel(_baseCommandType, report, exception as InstallPackageException);
             navigationService.Navigate(new FinishedPage(viewModel, _installInstruction));
         }
 
