@@ -65,12 +65,38 @@ namespace MelriVik.GoCurrent.Client.Wizard.LoginView
 
         private async void SignIn_OnClick(object sender, RoutedEventArgs e)
         {
-            if (await CheckTokenAsync())
+            if (await CheckTokenAsync() && await Task.Run(() => SignInServer(Token)))
             {
                 NavigationService?.GoBack();
                 return;
             }
             Failed.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>
+        /// Signs the server in with the Microsoft token, so the servers cache holds the server's
+        /// token and the request that needed the sign-in succeeds when it is made again.
+        /// </summary>
+        private bool SignInServer(string microsoftToken)
+        {
+            var serversCache = WizardService.Instance.ServersCache;
+            var credentialProvider = serversCache.CredentialProvider;
+            serversCache.CredentialProvider = (clientId, authority, serverName, serverId) => microsoftToken;
+            try
+            {
+                using var connectionBucket = serversCache.NewConnectionBucket();
+                serversCache.UpdateToken(_viewModel.ServerId, connectionBucket);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Instance.Error(e);
+                return false;
+            }
+            finally
+            {
+                serversCache.CredentialProvider = credentialProvider;
+            }
         }
     }
 
