@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
-using Newtonsoft.Json;
 
 namespace MelriVik.GoCurrent.Common.SemanticVersioning
 {
@@ -11,10 +10,9 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
     /// A version of the form X.Y[.Z[.C]][-pre-release][+metadata]. It remembers how many numeric
     /// parts were written, so "3.6" stays "3.6" when printed and increments to "3.7". Missing parts
     /// count as 0 when comparing, so "1.0" equals "1.0.0". Metadata takes no part in comparing.
-    /// Over WCF it travels as its text in the data member "Version"; in JSON it is a plain string.
+    /// Over WCF it travels as its text in the data member "Version".
     /// </summary>
     [DataContract]
-    [JsonConverter(typeof(SemanticVersionJsonConverter))]
     public class SemanticVersion : IComparable, IComparable<SemanticVersion>, IEquatable<SemanticVersion>
     {
         /// <summary>
@@ -43,16 +41,9 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
         public int Revision => Part(3);
 
         /// <summary>
-        /// How many numeric parts the version was written with (2 to 4).
-        /// </summary>
-        public int PartCount => _parts.Length;
-
-        /// <summary>
         /// The label after '-', empty for a release.
         /// </summary>
         public string PreRelease => _preRelease;
-
-        public string Metadata => _metadata;
 
         public bool IsPreRelease => _preRelease.Length > 0;
 
@@ -263,19 +254,5 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
         public SemanticVersionParseException(string message) : base(message)
         {
         }
-    }
-
-    /// <summary>
-    /// Writes a SemanticVersion as its text and reads it back with Parse.
-    /// </summary>
-    public class SemanticVersionJsonConverter : JsonConverter
-    {
-        public override bool CanConvert(Type objectType) => objectType == typeof(SemanticVersion);
-
-        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) =>
-            reader.TokenType == JsonToken.Null ? null : SemanticVersion.Parse((string)reader.Value);
-
-        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) =>
-            writer.WriteValue(value?.ToString());
     }
 }
