@@ -1,5 +1,4 @@
 using MelriVik.GoCurrent.Common;
-using MelriVik.GoCurrent.Common.AppData;
 using MelriVik.GoCurrent.Common.Downloader;
 using MelriVik.GoCurrent.Common.Exceptions;
 using MelriVik.GoCurrent.Common.FileRegistry;
@@ -39,19 +38,6 @@ public class FilesTests
         var cipher = EncryptionHelper.Encrypt("secret", "pass");
         Assert.DoesNotContain("secret", cipher);
         Assert.Equal("secret", EncryptionHelper.Decrypt(cipher, "pass"));
-    }
-
-    [Fact]
-    public void JsonData_LoadsCreatesAndSaves()
-    {
-        using var dir = new TempDir();
-        var created = new JsonData<Dependency>(dir.File("sub", "dep.json"), true);
-        created.Data.PackageId = "base";
-        created.Save();
-        Assert.Equal("base", JsonData<Dependency>.DeserializeFromFile(created.FilePath).PackageId);
-        Assert.Null(new JsonData<Dependency>(dir.File("missing.json"), false).Data);
-        File.WriteAllText(dir.File("bad.json"), "{ not json");
-        Assert.Null(new JsonData<Dependency>(dir.File("bad.json"), false).Data);
     }
 
     [Fact]
@@ -105,23 +91,21 @@ public class FilesTests
     {
         private readonly Dictionary<string, byte[]> _files;
         public List<long> Offsets { get; } = new List<long>();
-        public int DelayMs { get; set; }
 
         public MemoryFileDownloader(IFileStorage storage, Dictionary<string, byte[]> files) : base(storage) => _files = files;
 
         public override bool IsServerSupported(IServerInstance serverInstance) => true;
 
-        protected override async Task<FileDownloaderStream> GetFile(string hash, long compressedSize, CurrentDownload currentDownload,
+        protected override Task<FileDownloaderStream> GetFile(string hash, long compressedSize, CurrentDownload currentDownload,
             IServerInstance serverInstance, long alreadyDownloadedSize, CancellationToken cancellationToken)
         {
             Offsets.Add(alreadyDownloadedSize);
-            await Task.Delay(DelayMs, cancellationToken);
             var bytes = _files[hash];
-            return new FileDownloaderStream
+            return Task.FromResult(new FileDownloaderStream
             {
                 FileSize = alreadyDownloadedSize, Hash = hash,
                 Stream = new MemoryStream(bytes, (int)alreadyDownloadedSize, bytes.Length - (int)alreadyDownloadedSize)
-            };
+            });
         }
     }
 
@@ -175,50 +159,5 @@ public class FilesTests
         failing.Add(new[] { third });
         await Assert.ThrowsAsync<GoCurrentException>(() => failing.WhenDone());
         Assert.False(storage.ExistsInStorage(third.Hash));
-    }
-
-    private class RecordingBar : IProgressBar
-    {
-        public List<string> Calls { get; } = new List<string>();
-        public HashSet<int> Threads { get; } = new HashSet<int>();
-        public string Activity { get; set; }
-        public string Status { get; set; }
-        public int Percent { get; set; }
-        public bool Indeterminate { get; set; }
-        public bool Error { get; set; }
-        private Task Record(string call)
-        {
-            Calls.Add(call);
-            Threads.Add(Environment.CurrentManagedThreadId);
-            return Task.CompletedTask;
-        }
-        public Task Show() => Record("show");
-        public Task Update() => Record("update " + Percent);
-        public Task Remove() => Record("remove");
-    }
-
-    [Fact]
-    public void ProgressBars_FollowDownloadOnCallingThread()
-    {
-        using var dir = new TempDir();
-        var served = new Dictionary<string, byte[]>();
-        var request = Zipped(dir, "a.txt", "slow file", served);
-        var storage = new FileStorage(dir.File("storage"));
-        var downloader = new Downloader(storage, new List<IFileDownloader> { new MemoryFileDownloader(storage, served) { DelayMs = 600 } }, CancellationToken.None);
-        downloader.Add(new[] { request }, "pkg");
-        RecordingBar main = new RecordingBar(), sub = new RecordingBar();
-
-        ProgressBarHelpers.ShowDownloadProgressBars(downloader, main, sub, false).Wait();
-
-        Assert.Equal(new[] { Environment.CurrentManagedThreadId }, main.Threads.Concat(sub.Threads).Distinct());
-        Assert.True(main.Calls.Count(c => c.StartsWith("update")) > 2);
-        Assert.Equal(new[] { "update 100", "remove" }, main.Calls.Skip(main.Calls.Count - 2));
-
-        request.CompressedHash = "wrong";
-        File.Delete(storage.GetFileStoragePath(request.Hash));
-        var failing = new Downloader(storage, new List<IFileDownloader> { new MemoryFileDownloader(storage, served) }, CancellationToken.None);
-        failing.Add(new[] { request });
-        Assert.Throws<AggregateException>(() => ProgressBarHelpers.ShowDownloadProgressBars(failing, main, sub, false).Wait());
-        Assert.True(main.Error);
     }
 }

@@ -25,14 +25,18 @@ public class ResolverTests
         Pv("base", "1.0.0"), Pv("base", "1.1.0"), Pv("base", "2.0.0"),
         Pv("app", "1.0.0"), Pv("app", "1.2.0", false, new Dependency("base", depQuery)));
 
-    [Theory]
-    [InlineData(">=1.1", "base 1.1.0")] // no modifiers: the lowest matching version
-    [InlineData("^ >=1.1", "base 2.0.0")]
-    public void Resolver_OrdersDependenciesFirstAndSelectsVersions(string depQuery, string expectedBase)
+    [Fact]
+    public void Resolver_OrdersDependenciesFirstAndSelectsVersions()
     {
-        var resolver = new DependencyResolver(AppAndBase(depQuery), new EmptyInstalledAdapter());
-        resolver.Add(new Guid[0], "app", VersionQuery.EmptyAggressive, null, null);
-        Assert.Equal(new[] { expectedBase, "app 1.2.0" }, resolver.Resolve().Select(p => $"{p.Id} {p.Version}"));
+        string Resolve(string depQuery)
+        {
+            var resolver = new DependencyResolver(AppAndBase(depQuery), new EmptyInstalledAdapter());
+            resolver.Add(new Guid[0], "app", VersionQuery.EmptyAggressive, null, null);
+            return string.Join(", ", resolver.Resolve().Select(p => $"{p.Id} {p.Version}"));
+        }
+        // Without modifiers the lowest matching version is taken; "^" takes the highest.
+        Assert.Equal("base 1.1.0, app 1.2.0", Resolve(">=1.1"));
+        Assert.Equal("base 2.0.0, app 1.2.0", Resolve("^ >=1.1"));
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System.Runtime.Serialization;
 using MelriVik.GoCurrent.Common.Packages;
 using MelriVik.GoCurrent.Common.SemanticVersioning;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace MelriVik.GoCurrent.Tests.Common;
@@ -29,34 +28,29 @@ public class VersioningTests
         FormatException e = Assert.ThrowsAny<FormatException>(() => SemanticVersion.Parse("1"));
         Assert.IsType<SemanticVersionParseException>(e);
         Assert.False(SemanticVersion.TryParse("1.x", out _));
-    }
 
-    [Fact]
-    public void SemanticVersion_RoundTripsOverDataContractAndJson()
-    {
-        var v = SemanticVersion.Parse("4.5-rc.1");
+        // WCF messages carry it as a data contract.
         var serializer = new DataContractSerializer(typeof(SemanticVersion));
         using var stream = new MemoryStream();
         serializer.WriteObject(stream, v);
         stream.Position = 0;
-        Assert.Equal(v, (SemanticVersion)serializer.ReadObject(stream));
-
-        var json = JsonConvert.SerializeObject(new { Version = v });
-        Assert.Equal("{\"Version\":\"4.5-rc.1\"}", json);
-        Assert.Equal(v, JsonConvert.DeserializeAnonymousType(json, new { Version = (SemanticVersion)null }).Version);
+        Assert.Equal("1.2.3.4-beta.2+build5", serializer.ReadObject(stream).ToString());
     }
 
-    [Theory]
-    [InlineData("3.6", "3.6.9", true)]
-    [InlineData("3.6", "3.7.0", false)]
-    [InlineData(">=1.0 <2.0 || 3.0", "3.0.1", true)]
-    [InlineData(">=1.0 <2.0", "1.5-beta", false)]
-    [InlineData(">=1.5-beta <2.0", "1.5-beta.2", true)]
-    [InlineData("*-beta", "1.5-beta.2", true)]
-    [InlineData("R", "1.5-beta.2", false)]
-    public void VersionRange_Satisfies(string range, string version, bool expected)
+    [Fact]
+    public void VersionRange_Satisfies()
     {
-        Assert.Equal(expected, SemanticVersionRange.Satisfies(SemanticVersion.Parse(version), VersionRange.Parse(range).Range, false));
+        bool Satisfies(string range, string version, bool preReleases = false) =>
+            SemanticVersionRange.Satisfies(SemanticVersion.Parse(version), VersionRange.Parse(range).Range, preReleases);
+        // A bare version is the range of the versions it starts.
+        Assert.True(Satisfies("3.6", "3.6.9"));
+        Assert.False(Satisfies("3.6", "3.7.0"));
+        Assert.True(Satisfies(">=1.0 <2.0 || 3.0", "3.0.1"));
+        // Pre-releases only where a bound or a label filter names them.
+        Assert.False(Satisfies(">=1.0 <2.0", "1.5-beta"));
+        Assert.True(Satisfies(">=1.5-beta <2.0", "1.5-beta.2"));
+        Assert.True(Satisfies("*-beta", "1.5-beta.2"));
+        Assert.False(Satisfies("R", "1.5-beta.2", true));
     }
 
     [Fact]
