@@ -129,14 +129,6 @@ public class PackageRegistry
 		JsonData<PendingInstall>.SerializeToFile(new PendingInstall { InstallInstruction = installInstruction }, PendingInstallFile);
 	}
 
-	/// <summary>
-	/// Null when no install is waiting.
-	/// </summary>
-	public InstallInstruction? GetPending()
-	{
-		return File.Exists(PendingInstallFile) ? JsonData<PendingInstall>.DeserializeFromFile(PendingInstallFile).InstallInstruction : null;
-	}
-
 	public void RemovePending()
 	{
 		if (File.Exists(PendingInstallFile))
