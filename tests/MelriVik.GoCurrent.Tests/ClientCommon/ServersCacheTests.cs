@@ -4,6 +4,7 @@ using MelriVik.GoCurrent.Client.Common.Packages;
 using MelriVik.GoCurrent.Client.Common.Servers;
 using MelriVik.GoCurrent.Client.Common.Servers.ServerClientService.Contracts;
 using MelriVik.GoCurrent.Common.AppData;
+using MelriVik.GoCurrent.Common.Messages;
 using MelriVik.GoCurrent.Common.Packages;
 using MelriVik.GoCurrent.Common.SemanticVersioning;
 using MelriVik.GoCurrent.Common.Servers.Authentication.Pat.Services;
@@ -13,6 +14,7 @@ using MelriVik.GoCurrent.Common.Servers.ServerContract.Contracts;
 using MelriVik.GoCurrent.Common.Utils;
 using MelriVik.GoCurrent.Tests.Common;
 using MelriVik.GoCurrent.Tests.Rest;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace MelriVik.GoCurrent.Tests.ClientCommon;
@@ -104,5 +106,22 @@ public class ServersCacheTests : IClassFixture<ClientServerFixture>
         Assert.False(registry.TestFileListForPackage(version.Hash));
         registry.SaveFileListForPackage(version.Hash, files);
         Assert.Equal(files.Select(f => f.Hash), new PackageRegistry(_fixture.ClientDir).GetFileListForPackage(version.Hash).Select(f => f.Hash));
+    }
+
+    [Fact]
+    public void InstallTelemetry_IsSentToTheServer_UnsetTimesAsNull()
+    {
+        var cache = _fixture.NewCache();
+        var telemetry = new InstallTelemetry { Guid = Guid.NewGuid(), Start = DateTime.UtcNow, End = DateTime.UtcNow, DownloadStart = DateTime.MinValue, InstallStart = DateTime.UtcNow };
+        telemetry.Packages.Add(new InstallTelemetryPackage { PackageId = "sample-app", PackageVersion = "1.0.0" });
+        using (var bucket = cache.NewConnectionBucket())
+        {
+            cache.GetClientRequired<IPackageSourceContract>(_fixture.ServerId, bucket).SendInstallTelemetry(telemetry);
+        }
+
+        var sent = JObject.Parse(File.ReadAllText(Path.Combine(_fixture.Server.DataDir, "telemetry", telemetry.Guid + ".json")));
+        Assert.Equal(JTokenType.Null, sent["DownloadStart"].Type);
+        Assert.Equal(JTokenType.Date, sent["InstallStart"].Type);
+        Assert.Equal("sample-app", (string)sent["Packages"][0]["PackageId"]);
     }
 }
