@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json;
 
 namespace MelriVik.GoCurrent.Common.SemanticVersioning
 {
@@ -10,9 +11,10 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
     /// A version of the form X.Y[.Z[.C]][-pre-release][+metadata]. It remembers how many numeric
     /// parts were written, so "3.6" stays "3.6" when printed and increments to "3.7". Missing parts
     /// count as 0 when comparing, so "1.0" equals "1.0.0". Metadata takes no part in comparing.
-    /// Over WCF it travels as its text in the data member "Version".
+    /// Over WCF it travels as its text in the data member "Version"; in JSON it is a plain string.
     /// </summary>
     [DataContract]
+    [JsonConverter(typeof(SemanticVersionJsonConverter))]
     public class SemanticVersion : IComparable, IComparable<SemanticVersion>, IEquatable<SemanticVersion>
     {
         /// <summary>
@@ -254,5 +256,19 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
         public SemanticVersionParseException(string message) : base(message)
         {
         }
+    }
+
+    /// <summary>
+    /// Writes a SemanticVersion as its text and reads it back with Parse.
+    /// </summary>
+    public class SemanticVersionJsonConverter : JsonConverter
+    {
+        public override bool CanConvert(Type objectType) => objectType == typeof(SemanticVersion);
+
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) =>
+            reader.TokenType == JsonToken.Null ? null : SemanticVersion.Parse((string)reader.Value);
+
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) =>
+            writer.WriteValue(value?.ToString());
     }
 }

@@ -35,6 +35,9 @@ public class VersioningTests
         serializer.WriteObject(stream, v);
         stream.Position = 0;
         Assert.Equal("1.2.3.4-beta.2+build5", serializer.ReadObject(stream).ToString());
+        // In JSON it is a plain string.
+        Assert.Equal("\"3.6\"", Newtonsoft.Json.JsonConvert.SerializeObject(SemanticVersion.Parse("3.6")));
+        Assert.Equal(v, Newtonsoft.Json.JsonConvert.DeserializeObject<SemanticVersion>("\"1.2.3.4-beta.2+build5\""));
     }
 
     [Fact]
