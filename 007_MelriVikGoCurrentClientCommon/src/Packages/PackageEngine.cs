@@ -127,19 +127,13 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         }
 
         /// <summary>
-        /// True when resolving the queries gives any package to install or update.
+        /// True when resolving the queries gives any package to install or update. A server that
+        /// needs sign-in fails it with a ServerInstanceException holding the LoginRequiredException.
         /// </summary>
         public bool CheckForUpdates(List<PackageQuery> queries)
         {
-            try
-            {
-                var installInstruction = Prepare(queries, null, default, false, false);
-                return installInstruction.Cache.PackageWithAction.Any(c => c.Cache.CommandType == CommandType.Install || c.Cache.CommandType == CommandType.Update);
-            }
-            catch (Exception e)
-            {
-                throw new GoCurrentException($"Could not check for updates: {e.Message}", e);
-            }
+            var installInstruction = Prepare(queries, null, default, false, false);
+            return installInstruction.Cache.PackageWithAction.Any(c => c.Cache.CommandType == CommandType.Install || c.Cache.CommandType == CommandType.Update);
         }
 
         public IList<OperationReport> Install(InstallInstruction installInstruction, CancellationToken cancellationToken)
@@ -150,7 +144,8 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         /// <summary>
         /// Downloads the packages of the instruction and runs their commands in agents: removals
         /// first, then the pre, main and post commands of installs and updates, then the finalize
-        /// commands. Stops at the first failed command; its report carries the error.
+        /// commands. Stops at the first failed command, after its package's Rollback command; the
+        /// failed report carries the error.
         /// </summary>
         public async Task<IList<OperationReport>> InstallAsync(InstallInstruction installInstruction, CancellationToken cancellationToken)
         {
@@ -222,6 +217,16 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
                             if (report.IsError)
                             {
                                 OverallUpdate?.Invoke(new OverallProgress(steps.Count, i + 1, $"{context} failed: {report.Error.Message}", true));
+                                // The failed package's Rollback command, where its manifest names one, is told which package failed.
+                                if (HasCommand(context, CommandType.Rollback))
+                                {
+                                    agentProvider.IncreaseAgentCount(1);
+                                    payload.PackageOnError = context.Package.Id;
+                                    var rollbackReport = await ExecuteAsync(agentProvider, context, CommandType.Rollback, payload, cancellationToken).ConfigureAwait(false);
+                                    reports.Add(rollbackReport);
+                                    AddTelemetry(telemetry, rollbackReport);
+                                }
+
                                 break;
                             }
 
@@ -490,6 +495,8 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         private async Task DownloadAsync(List<PackageContext> contexts, bool prefetchOnly, ConnectionBucket bucket, CancellationToken cancellationToken)
         {
             var downloader = ClientDownloaderHelpers.GetDownloader(_clientSettings.Data.FileStorageDirectory, cancellationToken, bucket);
+            var sizeCheck = new DownloadSizeCheck(_clientSettings.Data.FileStorageDirectory);
+            var requests = new List<KeyValuePair<string, List<DownloadRequest>>>();
             foreach (var context in contexts)
             {
                 if (context.Cache.TemporaryDirectory == null)
@@ -501,13 +508,17 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
                 var server = context.ServerSourceGuid ?? Guid.Empty;
                 // Files already in the file storage need no server.
                 var serverInstance = ServersCache.ContainsServer(server) ? ServersCache.GetPackageSource(server).ServerInstance : new ServerInstance { Guid = server };
-                var files = GetFileList(context, bucket)
-                    .Where(f => prefetchOnly ? f.Prefetch || f.Destination == Manifest.MANIFEST_FILENAME : !File.Exists(Path.Combine(context.Cache.TemporaryDirectory, f.Destination)))
+                sizeCheck.SetFilesDestination(context.Cache.TemporaryDirectory);
+                var files = sizeCheck.AddFiles(GetFileList(context, bucket)
+                    .Where(f => prefetchOnly ? f.Prefetch || f.Destination == Manifest.MANIFEST_FILENAME : !File.Exists(Path.Combine(context.Cache.TemporaryDirectory, f.Destination))))
                     .Select(f => f.ToDownloadRequest(serverInstance, context.Cache.TemporaryDirectory))
                     .ToList();
-                downloader.Add(files, context.ToString());
+                requests.Add(new KeyValuePair<string, List<DownloadRequest>>(context.ToString(), files));
             }
 
+            // Free space for the files and their extraction is checked before any download starts.
+            sizeCheck.CheckSize();
+            requests.ForEach(r => downloader.Add(r.Value, r.Key));
             DownloadStarted?.Invoke(this, downloader);
             await downloader.WhenDone().ConfigureAwait(false);
         }
@@ -539,8 +550,8 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         /// </summary>
         private static List<(PackageContext, CommandType)> GetSteps(List<PackageContext> contexts)
         {
-            var removals = contexts.Where(c => c.Cache.CommandType == CommandType.Remove).ToList();
-            var installs = contexts.Where(c => c.Cache.CommandType != CommandType.Remove).ToList();
+            var removals = PackageEngineHelpers.FilterByCommands(contexts, CommandType.Remove).ToList();
+            var installs = PackageEngineHelpers.FilterByNotInCommands(contexts, CommandType.Remove).ToList();
             var steps = new List<(PackageContext, CommandType)>();
             foreach (var context in removals)
             {
@@ -670,7 +681,16 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
             {
                 if (Directory.Exists(directory) && !PackageRegistry.GetAllInstalled().Any(c => c.InstanceDirectory == directory))
                 {
-                    Directory.Delete(directory, true);
+                    try
+                    {
+                        Directory.Delete(directory, true);
+                    }
+                    catch (Exception e)
+                    {
+                        // The packages are removed; the folder left behind shows as a failed progress bar.
+                        Log.Instance.Error(e, $"Instance directory {directory} could not be removed.");
+                        PackageUpdate?.Invoke(new PackageProgress { Id = Path.GetFileName(directory), CommandType = CommandType.RemoveInstanceFailed, Status = e.Message });
+                    }
                 }
             }
         }
@@ -718,14 +738,17 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         private void SendTelemetry(InstallTelemetryCollector telemetry, List<PackageContext> contexts, ConnectionBucket bucket)
         {
             var server = contexts.Select(c => c.ServerSourceGuid).FirstOrDefault(g => g.HasValue && g != Guid.Empty);
-            if (telemetry == null || server == null)
+            if (server == null)
             {
                 return;
             }
 
             try
             {
-                telemetry.SendWithFallback(ServersCache.GetClientRequired<IPackageSourceContract>(server.Value, bucket), PackageRegistry.Directory);
+                var packageSource = ServersCache.GetClientRequired<IPackageSourceContract>(server.Value, bucket);
+                // Reports kept on disk after an earlier send failed go along.
+                InstallTelemetryCollector.SendFromDisk(packageSource, PackageRegistry.Directory);
+                telemetry?.SendWithFallback(packageSource, PackageRegistry.Directory);
             }
             catch (Exception e)
             {

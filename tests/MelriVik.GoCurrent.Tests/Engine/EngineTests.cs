@@ -29,6 +29,8 @@ public class EngineTests
     {
         using var setup = new EngineSetup();
         var shop = setup.Dir.File("instances", "Shop");
+        var unsent = new InstallTelemetry { Guid = Guid.NewGuid(), ClientVersion = "1.0.0" };
+        JsonData<InstallTelemetry>.SerializeToFile(unsent, setup.Dir.File("client", "Telemetry", unsent.Guid + ".json"), true);
 
         var reports = setup.Install("test-app", "1.0.0");
         Assert.All(reports, r => Assert.False(r.IsError, r.Error?.Message));
@@ -37,6 +39,9 @@ public class EngineTests
         Assert.Equal("test-base 1.0.0", File.ReadAllText(Path.Combine(shop, "test-base.txt")).Trim());
         Assert.Equal("test-app 1.0.0 installed", Assert.Single(reports[1].PsMessages).Message);
         Assert.Equal("1.0.0", setup.Registry.GetInstalled("test-base", "Shop").Package.Version);
+        Assert.True(File.Exists(setup.Dir.File("server", "telemetry", unsent.Guid + ".json")));
+        Assert.False(File.Exists(setup.Dir.File("client", "Telemetry", unsent.Guid + ".json")));
+        Assert.True(setup.Engine().CheckForUpdates(new List<PackageQuery> { new PackageQuery("test-app", VersionQuery.Parse("2.0.0"), "Shop") }));
 
         var update = Assert.Single(setup.Install("test-app", "2.0.0"));
         Assert.Equal(CommandType.Update, update.Command);
@@ -56,14 +61,17 @@ public class EngineTests
     }
 
     [Fact]
-    public void FailingScript_GivesAFailedReportWithTheScriptsMessage()
+    public void FailingScript_GivesAFailedReportWithTheScriptsMessage_ThenRunsItsRollback()
     {
         using var setup = new EngineSetup();
 
-        var report = Assert.Single(setup.Install("test-fail", "1.0.0"));
+        var reports = setup.Install("test-fail", "1.0.0");
 
-        Assert.True(report.IsError);
-        Assert.Equal("test-fail cannot be installed", report.Error.Message);
+        Assert.Equal(new[] { CommandType.Install, CommandType.Rollback }, reports.Select(r => r.Command));
+        Assert.True(reports[0].IsError);
+        Assert.Equal("test-fail cannot be installed", reports[0].Error.Message);
+        Assert.False(reports[1].IsError, reports[1].Error?.Message);
+        Assert.Equal("Rollback after test-fail", File.ReadAllText(setup.Dir.File("instances", "Shop", "rollback.txt")).Trim());
         Assert.Null(setup.Registry.GetInstalled("test-fail", "Shop"));
     }
 
