@@ -440,7 +440,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
         private bool ProcessOperationReports(IList<OperationReport> operationReports, InstallInstruction instructions)
         {
-            var reportsWithError = PackageMessageHelpers.GetReportsWithMessageOrErrors(operationReports);
+            var reportsWithError = operationReports.GetReportsWithMessageOrErrors();
 
             PackageMessageHelpers.InstallationLabels(
                 PackageMessageHelpers.GetBaseCommandType(instructions),
@@ -477,7 +477,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
             try
             {
-                PackageMessageHelpers.ThrowIfError(operationReports);
+                operationReports.ThrowIfError();
                 return true;
             }
             catch (Exception e)
