@@ -47,9 +47,6 @@ namespace MelriVik.UpdateService.Common.Rest
 
 		[JsonProperty(ItemConverterType = typeof(StringEnumConverter))]
 		public ICollection<AuthenticationType> ClientAuthenticationType { get; set; }
-
-		[JsonProperty(ItemConverterType = typeof(StringEnumConverter))]
-		public ICollection<AuthenticationType> ServerAuthenticationType { get; set; }
 	}
 
 	public partial class MicrosoftSettingsDto
@@ -60,17 +57,12 @@ namespace MelriVik.UpdateService.Common.Rest
 
 	public partial class UserDto
 	{
-		public string UserId { get; set; }
 		public string Email { get; set; }
-		public bool Enabled { get; set; }
-		public string FirstName { get; set; }
-		public string LastName { get; set; }
 	}
 
 	public partial class LoginDto
 	{
 		public string Token { get; set; }
-		public UserDto User { get; set; }
 		public DateTimeOffset TokenExpires { get; set; }
 	}
 

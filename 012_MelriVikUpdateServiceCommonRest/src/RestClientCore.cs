@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Reflection;
-using System.Runtime.Serialization;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -160,23 +155,9 @@ namespace MelriVik.UpdateService.Common.Rest
 				return "";
 			}
 
-			if (value is Enum)
-			{
-				var name = Enum.GetName(value.GetType(), value);
-				if (name != null)
-				{
-					var field = value.GetType().GetTypeInfo().GetDeclaredField(name);
-					var attribute = field?.GetCustomAttribute(typeof(EnumMemberAttribute)) as EnumMemberAttribute;
-					return attribute?.Value ?? name;
-				}
-			}
-			else if (value is bool)
+			if (value is bool)
 			{
 				return Convert.ToString((bool)value, cultureInfo).ToLowerInvariant();
-			}
-			else if (value is byte[])
-			{
-				return Convert.ToBase64String((byte[])value);
 			}
 
 			return Convert.ToString(value, cultureInfo);

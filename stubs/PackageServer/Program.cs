@@ -62,7 +62,6 @@ namespace PackageServer
             }
             serverInfo.Version = typeof(PackageServerApp).Assembly.GetName().Version.ToString();
             serverInfo.ClientAuthenticationType = new List<AuthenticationType> { AuthenticationType.None };
-            serverInfo.ServerAuthenticationType = new List<AuthenticationType> { AuthenticationType.None };
             store.SourceList.ServerName = serverInfo.Name;
             store.SourceList.ServerGuid = serverInfo.ServerId;
             store.SourceList.ServerVersion = serverInfo.Version;
@@ -137,7 +136,7 @@ namespace PackageServer
                 var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
                 var expires = DateTimeOffset.UtcNow.AddHours(1);
                 sessions[token] = (user, expires);
-                return Json(new LoginDto { Token = token, User = user.ToDto(), TokenExpires = expires });
+                return Json(new { Token = token, User = user.ToDto(), TokenExpires = expires });
             });
 
             app.MapPost("api/v1/PersonalTokens", async (HttpRequest request) =>
@@ -243,11 +242,16 @@ namespace PackageServer
         }
     }
 
-    public class UserRecord : UserDto
+    public class UserRecord
     {
+        public string UserId { get; set; }
+        public string Email { get; set; }
+        public bool Enabled { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
         public List<PersonalTokenRecord> Tokens { get; set; } = new List<PersonalTokenRecord>();
 
-        public UserDto ToDto() => new UserDto { UserId = UserId, Email = Email, Enabled = Enabled, FirstName = FirstName, LastName = LastName };
+        public object ToDto() => new { UserId, Email, Enabled, FirstName, LastName };
     }
 
     public class PersonalTokenRecord : PersonalTokenDto

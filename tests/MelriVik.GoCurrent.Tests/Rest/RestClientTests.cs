@@ -107,7 +107,7 @@ public class RestClientTests : IClassFixture<RestServerFixture>
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.Token);
         Assert.Equal("user@example.com", (await client.GetMeAsync()).Email);
         var issued = await client.NewTokenAsync(new PersonalTokenDto { Name = "new", ExpirationDate = DateTimeOffset.UtcNow.AddDays(1) });
-        Assert.Equal("u1", (await client.AuthenticateTokenAsync("u1", issued)).User.UserId);
+        Assert.NotNull((await client.AuthenticateTokenAsync("u1", issued)).Token);
 
         var refused = await Assert.ThrowsAsync<ApiException>(() => client.AuthenticateTokenAsync("user@example.com", "wrong-token"));
         Assert.Equal(401, refused.StatusCode);
