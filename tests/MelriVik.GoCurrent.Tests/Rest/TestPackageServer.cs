@@ -33,15 +33,20 @@ public sealed class TestPackageServer : IDisposable
     }
 
     /// <summary>
-    /// Copies stubs/PackageServer/sample-data (two packages with two versions each, one installer,
-    /// the user sample@example.com with the token sample-token) to dir, where the server may write.
+    /// stubs/PackageServer/sample-data, found from this source file wherever the tests are built.
+    /// </summary>
+    public static string SampleData { get; } = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(ThisFile())!, "..", "..", "..", "stubs", "PackageServer", "sample-data"));
+
+    /// <summary>
+    /// Copies the sample data (sample-app, sample-tools and the instance package sample-site, two
+    /// versions each; one installer; the user sample@example.com with the token sample-token) to
+    /// dir, where the server may write.
     /// </summary>
     public static string CopySampleData(string dir)
     {
-        var sample = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(ThisFile())!, "..", "..", "..", "stubs", "PackageServer", "sample-data"));
-        foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
+        foreach (var file in Directory.GetFiles(SampleData, "*", SearchOption.AllDirectories))
         {
-            var target = Path.Combine(dir, Path.GetRelativePath(sample, file));
+            var target = Path.Combine(dir, Path.GetRelativePath(SampleData, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target);
         }
