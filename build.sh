@@ -14,6 +14,8 @@ if [ ${#need[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 [ -x .tools/pwsh ] || dotnet tool install --tool-path .tools PowerShell --version 7.6.10 >/dev/null
+# The agent runs package scripts inside pwsh, which the engine finds through PATH.
+export PATH="$PWD/.tools:$PATH"
 
 dotnet build MelriVik.sln -c Release -nologo -v q
 

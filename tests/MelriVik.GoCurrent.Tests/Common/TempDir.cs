@@ -1,3 +1,8 @@
+using Xunit;
+
+// Log.Instance, SODebug and the cmdlets' client state are process-wide: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelriVik.GoCurrent.Tests.Common;
 
 /// <summary>
