@@ -42,8 +42,6 @@ namespace MelriVik.UpdateService.Common.Rest
 		public string Name { get; set; }
 		public Guid ServerId { get; set; }
 		public string Version { get; set; }
-		public string RedirectUrl { get; set; }
-		public bool IsSaaSInstance { get; set; }
 
 		[JsonProperty(ItemConverterType = typeof(StringEnumConverter))]
 		public ICollection<AuthenticationType> ClientAuthenticationType { get; set; }

@@ -12,7 +12,6 @@ namespace MelriVik.GoCurrent.Common.Servers.ServerContract.Models
         public Guid ServerId { get; set; }
         public string Version { get; set; }
         public string RedirectUrl { get; set; }
-        public bool IsSaaSInstance { get; set; }
 
         /// <summary>
         /// How clients sign in to the server.
