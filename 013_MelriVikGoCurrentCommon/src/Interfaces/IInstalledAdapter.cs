@@ -17,8 +17,6 @@ namespace MelriVik.GoCurrent.Common.Interfaces
 
         bool IsInstalled(string packageId, string instanceName);
 
-        SemanticVersion GetInstalledVersion(string packageId, string instanceName);
-
         IInstalledPackage GetInstalledPackage(string packageId, string instanceName);
 
         IEnumerable<IInstalledPackage> GetInstalledInstance(string instanceName);
