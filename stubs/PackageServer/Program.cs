@@ -8,8 +8,8 @@
 //
 //   dotnet run --project stubs/PackageServer -- <port> <data folder>
 //
-// Data folder: server.json {Name, ServerId}, users.json [{UserId, Email, FirstName, LastName,
-// Enabled, Tokens: [{Name, Token, ExpirationDate}]}], packages/ (package folders and zips),
+// Data folder: server.json {Name, ServerId}, users.json [{UserId, Email, Enabled,
+// Tokens: [{Name, Token, ExpirationDate}]}], packages/ (package folders and zips),
 // installers/<guid>.json, instructions/<guid>.json, commands/<guid>.json; telemetry/ is written.
 using System.Collections.Concurrent;
 using System.Net;
@@ -136,7 +136,7 @@ namespace PackageServer
                 var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
                 var expires = DateTimeOffset.UtcNow.AddHours(1);
                 sessions[token] = (user, expires);
-                return Json(new { Token = token, User = user.ToDto(), TokenExpires = expires });
+                return Json(new LoginDto { Token = token, TokenExpires = expires });
             });
 
             app.MapPost("api/v1/PersonalTokens", async (HttpRequest request) =>
@@ -247,11 +247,9 @@ namespace PackageServer
         public string UserId { get; set; }
         public string Email { get; set; }
         public bool Enabled { get; set; }
-        public string FirstName { get; set; }
-        public string LastName { get; set; }
         public List<PersonalTokenRecord> Tokens { get; set; } = new List<PersonalTokenRecord>();
 
-        public object ToDto() => new { UserId, Email, Enabled, FirstName, LastName };
+        public UserDto ToDto() => new UserDto { Email = Email };
     }
 
     public class PersonalTokenRecord : PersonalTokenDto
