@@ -61,7 +61,6 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
     public enum ConnectionEnum
     {
         Unknown,
-        Connected,
-        Disconnected
+        Connected
     }
 }
