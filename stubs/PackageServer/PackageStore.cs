@@ -1,6 +1,7 @@
 using MelriVik.GoCurrent.Client.Common.PackageSources;
 using MelriVik.GoCurrent.Client.Common.Packages;
 using MelriVik.GoCurrent.Common.Configs;
+using MelriVik.GoCurrent.Common.Downloader;
 using MelriVik.GoCurrent.Common.Files;
 using MelriVik.GoCurrent.Common.Messages;
 using MelriVik.GoCurrent.Common.Models;
@@ -17,12 +18,14 @@ namespace PackageServer
     public class PackageStore
     {
         private readonly FilePackageSource _source;
+        private readonly FileStorage _storage;
         private readonly Dictionary<string, Manifest> _manifests = new Dictionary<string, Manifest>();
 
         public PackageStore(string packagesDir, string workDir)
         {
-            StoreDir = Path.Combine(workDir, "files");
-            _source = new FilePackageSource(new PackageRegistry(Path.Combine(workDir, "registry")), StoreDir);
+            var storeDir = Path.Combine(workDir, "files");
+            _storage = new FileStorage(storeDir);
+            _source = new FilePackageSource(new PackageRegistry(Path.Combine(workDir, "registry")), storeDir);
             SourceList.Timestamp = DateTime.UtcNow;
             if (!Directory.Exists(packagesDir))
                 return;
@@ -40,8 +43,6 @@ namespace PackageServer
             }
         }
 
-        public string StoreDir { get; }
-
         public SourceList SourceList => _source.GetSourceList();
 
         public Manifest GetManifest(string id, string version) => _manifests.GetValueOrDefault(Key(id, version));
@@ -56,7 +57,7 @@ namespace PackageServer
         {
             try
             {
-                var path = Path.Combine(StoreDir, HashHelpers.GetHexFilenameFromBase64(hash) + ".zip");
+                var path = _storage.GetFileStoragePath(hash);
                 return File.Exists(path) ? path : null;
             }
             catch (FormatException)
