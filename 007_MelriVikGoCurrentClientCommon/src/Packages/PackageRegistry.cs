@@ -112,13 +112,9 @@ public class PackageRegistry
 		JsonData<List<PackageFile>>.SerializeToFile(fileList, GetFileListPath(packageHash));
 	}
 
-	/// <summary>
-	/// Null when no file list is kept for the hash.
-	/// </summary>
-	public List<PackageFile>? GetFileListForPackage(string packageHash)
+	public List<PackageFile> GetFileListForPackage(string packageHash)
 	{
-		var path = GetFileListPath(packageHash);
-		return File.Exists(path) ? JsonData<List<PackageFile>>.DeserializeFromFile(path) : null;
+		return JsonData<List<PackageFile>>.DeserializeFromFile(GetFileListPath(packageHash));
 	}
 
 	/// <summary>
