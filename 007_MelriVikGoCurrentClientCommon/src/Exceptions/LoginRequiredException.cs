@@ -4,15 +4,13 @@ namespace MelriVik.GoCurrent.Client.Common.Exceptions
 {
 	public class LoginRequiredException : Exception
 	{
-		public LoginRequiredException() : base("Login is required.") { }
 		public string MicrosoftClientId { get; }
 		public string MicrosoftAuthorityEndpoint { get; }
 		public string ServerName { get; }
 		public Guid ServerId { get; }
 
 		/// <summary>
-		/// Carries what is needed to start a sign-in for one server. The other constructors leave
-		/// these properties null and ServerId as Guid.Empty.
+		/// Carries what is needed to start a sign-in for one server.
 		/// </summary>
 		public LoginRequiredException(string microsoftClientId, string microsoftAuthorityEndpoint, string serverName, Guid serverId) : base("Login is required.")
 		{
@@ -21,7 +19,5 @@ namespace MelriVik.GoCurrent.Client.Common.Exceptions
 			ServerName = serverName;
 			ServerId = serverId;
 		}
-		public LoginRequiredException(string message) : base(message) { }
-		public LoginRequiredException(string message, Exception innerException) : base(message, innerException) { }
 	}
 }
