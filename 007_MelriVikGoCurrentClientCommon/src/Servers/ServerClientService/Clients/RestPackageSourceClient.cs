@@ -52,7 +52,7 @@ public class RestPackageSourceClient : IPackageSourceContract
 	}
 
 	/// <summary>
-	/// An empty list means the server does not have the package version.
+	/// Throws when the server does not have the package version.
 	/// </summary>
 	public List<PackageFile> GetFileList(string packageId, SemanticVersion version)
 	{
