@@ -20,6 +20,7 @@ namespace PackageServer
         private readonly FilePackageSource _source;
         private readonly FileStorage _storage;
         private readonly Dictionary<string, Manifest> _manifests = new Dictionary<string, Manifest>();
+        private readonly Dictionary<string, string> _compressedHashes = new Dictionary<string, string>();
 
         public PackageStore(string packagesDir, string workDir)
         {
@@ -38,7 +39,7 @@ namespace PackageServer
                 {
                     var storedFile = GetStoredFile(file.Hash);
                     file.CompressedSize = new FileInfo(storedFile).Length;
-                    file.CompressedHash = HashHelpers.GetBase64Encoded(HashHelpers.GetSha1HashFromFile(storedFile));
+                    file.CompressedHash = _compressedHashes[storedFile] = HashHelpers.GetBase64Encoded(HashHelpers.GetSha1HashFromFile(storedFile));
                 }
             }
         }
@@ -65,6 +66,11 @@ namespace PackageServer
                 return null;
             }
         }
+
+        /// <summary>
+        /// The hash of a stored zip (a path GetStoredFile gave), as worked out at import.
+        /// </summary>
+        public string GetCompressedHash(string storedFile) => _compressedHashes[storedFile];
 
         private static string Key(string id, string version) =>
             id.ToLower() + "/" + (SemanticVersion.TryParse(version, out var semanticVersion) ? semanticVersion.ToNormalizedString() : version);

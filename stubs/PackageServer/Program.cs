@@ -16,7 +16,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using MelriVik.GoCurrent.Common;
-using MelriVik.GoCurrent.Common.Files;
 using MelriVik.UpdateService.Common.Rest;
 using Newtonsoft.Json;
 
@@ -119,7 +118,7 @@ namespace PackageServer
                 if (path == null)
                     return NotFound($"File \"{Uri.UnescapeDataString(hash)}\" does not exist.");
 
-                response.Headers[CommunicationHeaderConstants.GetUsHeaderKey("compressedHash")] = HashHelpers.GetBase64Encoded(HashHelpers.GetSha1HashFromFile(path));
+                response.Headers[CommunicationHeaderConstants.GetUsHeaderKey("compressedHash")] = store.GetCompressedHash(path);
                 return Results.File(path, "application/zip", enableRangeProcessing: true);
             });
 
