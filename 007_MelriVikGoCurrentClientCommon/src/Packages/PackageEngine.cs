@@ -133,7 +133,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         public bool CheckForUpdates(List<PackageQuery> queries)
         {
             var installInstruction = Prepare(queries, null, default, false, false);
-            return installInstruction.Cache.PackageWithAction.Any(c => c.Cache.CommandType == CommandType.Install || c.Cache.CommandType == CommandType.Update);
+            return PackageEngineHelpers.FilterByCommands(installInstruction.Cache.PackageWithAction, CommandType.Install, CommandType.Update).Any();
         }
 
         public IList<OperationReport> Install(InstallInstruction installInstruction, CancellationToken cancellationToken)
@@ -158,7 +158,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
             }
 
             var reports = new List<OperationReport>();
-            var contexts = installInstruction.Cache.PackageWithAction.Where(HasAction).ToList();
+            var contexts = WithAction(installInstruction.Cache.PackageWithAction).ToList();
             if (contexts.Count == 0)
             {
                 return reports;
@@ -258,7 +258,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         /// </summary>
         public bool AddPending(InstallInstruction installInstruction)
         {
-            if (installInstruction == null || installInstruction.Cache != null && !installInstruction.Cache.PackageWithAction.Any(HasAction))
+            if (installInstruction == null || installInstruction.Cache != null && !WithAction(installInstruction.Cache.PackageWithAction).Any())
             {
                 return false;
             }
@@ -787,9 +787,9 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
             }
         }
 
-        private static bool HasAction(PackageContext context)
+        private static IEnumerable<PackageContext> WithAction(IEnumerable<PackageContext> contexts)
         {
-            return context.Cache.CommandType == CommandType.Install || context.Cache.CommandType == CommandType.Update || context.Cache.CommandType == CommandType.Remove;
+            return PackageEngineHelpers.FilterByCommands(contexts, CommandType.Install, CommandType.Update, CommandType.Remove);
         }
 
         private void DeleteTemporaryDirectories()
