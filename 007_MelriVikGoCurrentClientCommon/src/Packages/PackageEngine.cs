@@ -364,24 +364,21 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
                 query.Servers ??= new Guid[0];
             }
 
-            switch (updateInstanceMode)
+            if (updateInstanceMode == UpdateInstanceMode.AlwaysCreateNewInstances)
             {
-                case UpdateInstanceMode.AlwaysCreateNewInstances:
-                    var newNames = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
-                    foreach (var query in packages.Where(q => !string.IsNullOrWhiteSpace(q.InstanceName) && installedAdapter.GetInstalledInstance(q.InstanceName).Any()))
+                var newNames = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+                foreach (var query in packages.Where(q => !string.IsNullOrWhiteSpace(q.InstanceName) && installedAdapter.GetInstalledInstance(q.InstanceName).Any()))
+                {
+                    if (!newNames.ContainsKey(query.InstanceName))
                     {
-                        if (!newNames.ContainsKey(query.InstanceName))
-                        {
-                            newNames[query.InstanceName] = InstanceNameGenerator.Generate();
-                        }
-
-                        query.InstanceName = newNames[query.InstanceName];
+                        newNames[query.InstanceName] = InstanceNameGenerator.Generate();
                     }
 
-                    return queries;
-                default:
-                    return queries;
+                    query.InstanceName = newNames[query.InstanceName];
+                }
             }
+
+            return queries;
         }
 
         private PackageContext NewContext(DependencyDiffResult result, CommandType commandType)
