@@ -81,7 +81,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
             {
                 RemovePackages = packageIds ?? new List<string>(),
                 RemoveInstances = instanceNames ?? new List<string>(),
-                Cache = new InstallInstructionCache { RemoveInstanceDirectories = new List<string>() }
+                Cache = NewCache()
             };
 
             var toRemove = new List<PackageContext>();
@@ -119,10 +119,6 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
             ordered.ForEach(c => c.Cache.CommandType = CommandType.Remove);
 
             installInstruction.Cache.PackageWithAction = ordered;
-            installInstruction.Cache.AlreadyInstalledPackages = new List<PackageContext>();
-            installInstruction.Cache.ResolvedPackages = new List<PackageContext>();
-            installInstruction.Cache.ParameterRequests = new List<ParameterRequest>();
-            installInstruction.Cache.SystemContext = GetSystemContext();
             return installInstruction;
         }
 
@@ -284,15 +280,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
                 Install = packages,
                 Parameters = arguments,
                 UpdateInstanceMode = updateInstanceMode,
-                Cache = new InstallInstructionCache
-                {
-                    PackageWithAction = new List<PackageContext>(),
-                    AlreadyInstalledPackages = new List<PackageContext>(),
-                    ResolvedPackages = new List<PackageContext>(),
-                    ParameterRequests = new List<ParameterRequest>(),
-                    RemoveInstanceDirectories = new List<string>(),
-                    SystemContext = GetSystemContext()
-                }
+                Cache = NewCache()
             };
 
             using (var bucket = ServersCache.NewConnectionBucket())
@@ -353,6 +341,19 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
             }
 
             return installInstruction;
+        }
+
+        private InstallInstructionCache NewCache()
+        {
+            return new InstallInstructionCache
+            {
+                PackageWithAction = new List<PackageContext>(),
+                AlreadyInstalledPackages = new List<PackageContext>(),
+                ResolvedPackages = new List<PackageContext>(),
+                ParameterRequests = new List<ParameterRequest>(),
+                RemoveInstanceDirectories = new List<string>(),
+                SystemContext = GetSystemContext()
+            };
         }
 
         private List<PackageQuery> GetQueries(List<PackageQuery> packages, IInstalledAdapter installedAdapter, UpdateInstanceMode updateInstanceMode)
