@@ -26,7 +26,7 @@ namespace MelriVik.GoCurrent.Client.Wizard
 
         public WizardArguments Arguments { get; set; }
         public string ClientDirectory { get; private set; }
-        public Guid ClientGuid { get; private set; }
+        public Guid ClientGuid => ClientData.Data.Id;
         public JsonData<ClientSettings> ClientSettings { get; private set; }
         public JsonData<ClientData> ClientData { get; private set; }
         public JsonData<ServersData> ServersData { get; private set; }
@@ -60,7 +60,6 @@ namespace MelriVik.GoCurrent.Client.Wizard
             ServersData = new JsonData<ServersData>(Path.Combine(ClientDirectory, "Servers.json"), true);
             InstallersData = new JsonData<InstallersData>(Path.Combine(ClientDirectory, "Installers.json"), true);
             ClientData = ClientDataManagement.LoadData(ClientDirectory);
-            ClientGuid = ClientData.Data.Id;
 
             PackageRegistry = new PackageRegistry(ClientDirectory);
             ServersAuthCacheService = new ServersAuthCacheService(PatCredentialRepositoryProvider.Get());
