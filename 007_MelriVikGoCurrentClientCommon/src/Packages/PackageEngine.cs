@@ -118,6 +118,13 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
             var ordered = toRemove.Select(c => c.Package).OrderByDependencies().Reverse().Select(p => toRemove.First(c => c.Package == p)).ToList();
             ordered.ForEach(c => c.Cache.CommandType = CommandType.Remove);
 
+            // As for an install, the manifests are read now, for the pages and the Windows-update check.
+            using (var bucket = ServersCache.NewConnectionBucket())
+            {
+                DownloadAsync(ordered, true, bucket, CancellationToken.None).GetAwaiter().GetResult();
+            }
+
+            ordered.ForEach(c => PackageEngineHelpers.LoadManifest(c));
             installInstruction.Cache.PackageWithAction = ordered;
             return installInstruction;
         }

@@ -51,7 +51,10 @@ public class EngineTests
 
         using (var engine = setup.Engine())
         {
-            var removal = engine.Install(engine.PrepareRemoval(new List<string>(), new List<string> { "Shop" }), CancellationToken.None);
+            // The wizard's installing page checks the removal's manifests before it starts.
+            var instruction = engine.PrepareRemoval(new List<string>(), new List<string> { "Shop" });
+            Assert.False(PackageMessageHelpers.CheckIfWindowsUpdateSensitive(instruction));
+            var removal = engine.Install(instruction, CancellationToken.None);
             Assert.Equal(new[] { "test-app", "test-base" }, removal.Select(r => r.PackageContext.Package.Id));
         }
 
