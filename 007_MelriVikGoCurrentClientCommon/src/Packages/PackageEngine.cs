@@ -21,6 +21,7 @@ using MelriVik.GoCurrent.Common.Enums;
 using MelriVik.GoCurrent.Common.Interfaces;
 using MelriVik.GoCurrent.Common.Exceptions;
 using MelriVik.GoCurrent.Common.Messages;
+using MelriVik.GoCurrent.Common.Models;
 using MelriVik.GoCurrent.Common.Packages;
 using MelriVik.GoCurrent.Common.SemanticVersioning;
 using MelriVik.GoCurrent.Common.Servers.ConnectionBucket;
@@ -176,11 +177,25 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
                     await DownloadAsync(contexts, false, bucket, cancellationToken).ConfigureAwait(false);
                     var manifests = contexts.Select(PackageEngineHelpers.LoadManifest).ToList();
 
-                    // Packages sensitive to Windows updates wait for the pending restart.
+                    // Packages sensitive to Windows updates wait for the pending restart: a failed report
+                    // of the first of them that requires a restart tells it.
                     if (PackageMessageHelpers.CheckIfWindowsUpdateSensitive(installInstruction) && WindowsUpdatesSensitivity.CheckForWindowsUpdateSensitivity(manifests))
                     {
-                        Log.Instance.Warning("A restart is required before these packages can be installed.");
+                        const string message = "A restart is required before these packages can be installed.";
+                        Log.Instance.Warning(message);
                         OnRestartRequired?.Invoke(this, EventArgs.Empty);
+                        var sensitive = contexts.First(c => c.Cache.Manifest.WindowsUpdateSensitive);
+                        reports.Add(new OperationReport
+                        {
+                            PackageContext = sensitive,
+                            Command = sensitive.Cache.CommandType.Value,
+                            Start = DateTime.UtcNow,
+                            End = DateTime.UtcNow,
+                            Error = new ErrorReport { Message = message },
+                            RestartRequired = true,
+                            TelemetryGuid = Guid.NewGuid(),
+                            PsMessages = new List<PackageMessage>()
+                        });
                         return reports;
                     }
 
