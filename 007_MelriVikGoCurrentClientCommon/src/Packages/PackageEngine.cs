@@ -185,17 +185,9 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
                         Log.Instance.Warning(message);
                         OnRestartRequired?.Invoke(this, EventArgs.Empty);
                         var sensitive = contexts.First(c => c.Cache.Manifest.WindowsUpdateSensitive);
-                        reports.Add(new OperationReport
-                        {
-                            PackageContext = sensitive,
-                            Command = sensitive.Cache.CommandType.Value,
-                            Start = DateTime.UtcNow,
-                            End = DateTime.UtcNow,
-                            Error = new ErrorReport { Message = message },
-                            RestartRequired = true,
-                            TelemetryGuid = Guid.NewGuid(),
-                            PsMessages = new List<PackageMessage>()
-                        });
+                        var heldBack = FailedReport(sensitive, sensitive.Cache.CommandType.Value, DateTime.UtcNow, new ErrorReport { Message = message });
+                        heldBack.RestartRequired = true;
+                        reports.Add(heldBack);
                         return reports;
                     }
 
@@ -640,17 +632,25 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
             catch (Exception e)
             {
                 Log.Instance.Error(e, $"{commandType} of {context} failed.");
-                return new OperationReport
-                {
-                    PackageContext = context,
-                    Command = commandType,
-                    Start = start,
-                    End = DateTime.UtcNow,
-                    Error = e.ToErrorReport(),
-                    TelemetryGuid = Guid.NewGuid(),
-                    PsMessages = new List<PackageMessage>()
-                };
+                return FailedReport(context, commandType, start, e.ToErrorReport());
             }
+        }
+
+        /// <summary>
+        /// The report of a command that did not run, or did not finish.
+        /// </summary>
+        private static OperationReport FailedReport(PackageContext context, CommandType commandType, DateTime start, ErrorReport error)
+        {
+            return new OperationReport
+            {
+                PackageContext = context,
+                Command = commandType,
+                Start = start,
+                End = DateTime.UtcNow,
+                Error = error,
+                TelemetryGuid = Guid.NewGuid(),
+                PsMessages = new List<PackageMessage>()
+            };
         }
 
         /// <summary>
