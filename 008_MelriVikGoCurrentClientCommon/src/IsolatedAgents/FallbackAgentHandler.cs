@@ -30,6 +30,7 @@ namespace MelriVik.GoCurrent.Client.Common.IsolatedAgents
                 try
                 {
                     _process.Kill();
+                    _process.WaitForExit();
                 }
                 catch (Exception e)
                 {
@@ -48,6 +49,8 @@ namespace MelriVik.GoCurrent.Client.Common.IsolatedAgents
                     Log.Instance.Error(e);
                 }
             }
+
+            _process?.Dispose();
         }   
 
         public async Task<OperationReport> Execute(PackageContext packageContext, CommandType commandType, AgentPayload payload, CancellationToken cancellationToken = new CancellationToken())

@@ -105,6 +105,20 @@ public class EngineTests
         Assert.Equal("test-base 1.0.0", File.ReadAllText(dir.File("Shop", "test-base.txt")).Trim());
     }
 
+    [Fact]
+    public async Task FallbackAgent_DisposedWhileItsAgentRuns_StopsItWithoutThrowing()
+    {
+        using var dir = new TempDir();
+        EngineSetup.AddPwshToPath();
+        var context = new PackageContext { Package = new PackageInfo { Id = "test-base", Version = "1.0.0" } };
+        var handler = new FallbackAgentHandler();
+
+        var run = handler.Execute(context, CommandType.Install, new AgentPayload());
+        handler.Dispose();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => run);
+    }
+
     /// <summary>
     /// A client directory and the package server, serving a copy of the test packages.
     /// </summary>
