@@ -20,8 +20,8 @@ namespace MelriVik.UpdateService.Common.Cmdlets
 
             // A hashtable entry overrides the parameter. A key present with a null value falls
             // back to the parameter.
-            instanceName = GetValueOrDefault(hashtable, new[] { "InstanceName", }, instanceName)?.ToString();
-            var updateInstanceTemp = GetValueOrDefault(hashtable, new[] { "UpdateInstance", }, updateInstance);
+            instanceName = GetValueOrDefault(hashtable, new[] { "InstanceName", }, (object)instanceName)?.ToString();
+            var updateInstanceTemp = GetValueOrDefault(hashtable, new[] { "UpdateInstance", }, (object)updateInstance);
 
             try
             {
@@ -130,10 +130,8 @@ namespace MelriVik.UpdateService.Common.Cmdlets
 
         public static TType GetValueOrThrow<TType>(Hashtable hashtable, string[] fields)
         {
-            // The cast runs before the null check. A value of the wrong type throws
-            // InvalidCastException, not ArgumentException.
-            var value = (TType)GetValue(hashtable, fields);
-            if(value != null) return value;
+            var value = GetValue(hashtable, fields);
+            if(value != null) return (TType)value;
             throw new ArgumentException("Could not find field on hashtable.", fields.First());
         }
     }
