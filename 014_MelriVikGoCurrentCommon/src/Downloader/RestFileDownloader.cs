@@ -217,6 +217,7 @@ namespace MelriVik.GoCurrent.Common.Downloader
                 // requested again from byte 0.
                 if (statusCode == 416)
                 {
+                    response.Dispose();
                     response = await restClient.GetFile(hash, 0, cancellationToken).ConfigureAwait(false);
                     isPartial = false;
                 }
