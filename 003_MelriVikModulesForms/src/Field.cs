@@ -156,13 +156,9 @@ namespace MelriVik.Modules.Forms
         {
         }
 
-        /// <summary>
-        /// Reads the backing field directly, so this is null until the base Widget or Value has
-        /// been accessed once.
-        /// </summary>
         public TWidget Widget
         {
-            get { return (TWidget)_widget; }
+            get { return (TWidget)base.Widget; }
         }
     }
 
@@ -179,7 +175,7 @@ namespace MelriVik.Modules.Forms
 
         public TWidget Widget
         {
-            get { return (TWidget)_widget; }
+            get { return (TWidget)base.Widget; }
         }
         /// <summary>
         /// The widget value is cast to TType, so GetValue must return that type.
