@@ -34,6 +34,10 @@ namespace MelriVik.Modules.Forms.Winforms.Widgets
         public override void SetDataSource(object obj)
         {
             m_code = null;
+            // Buttons of an earlier list go, so that codes stay parallel to the buttons.
+            foreach (var radio in m_controls)
+                radio.Dispose();
+            m_controls.Clear();
             if (!(obj is IList) || !obj.GetType().IsGenericType)
                 throw new NotImplementedException();
 
@@ -90,7 +94,8 @@ namespace MelriVik.Modules.Forms.Winforms.Widgets
         {
             if (obj == null)
             {
-                SetValue(0);
+                if (m_controls.Count > 0)
+                    SetValue(0);
                 return;
             }
             // An int within range is always taken as an index, even when codes are set. A code not
