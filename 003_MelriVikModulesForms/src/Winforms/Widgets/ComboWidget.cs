@@ -111,13 +111,13 @@ namespace MelriVik.Modules.Forms.Winforms.Widgets
             {
                 foreach (var item in m_control.Items)
                 {
-                    if (GetPropertyValue(item, ValueMember).Equals(obj))
+                    if (Equals(GetPropertyValue(item, ValueMember), obj))
                     {
                         m_control.SelectedItem = item;
                         return;
                     }
-                    m_control.Text = obj.ToString();
                 }
+                m_control.Text = obj.ToString();
             }
             else if (obj is int)
             {
