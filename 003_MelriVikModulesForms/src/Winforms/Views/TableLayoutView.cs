@@ -120,6 +120,7 @@ namespace MelriVik.Modules.Forms.Winforms.Views
             _columnTable.ColumnStyles.Clear();
             _columnTable.Controls.Clear();
             Tables.Clear();
+            _maxSizes.Clear();
 
             for (int i = 0; i < Columns; i++)
             {
@@ -216,7 +217,8 @@ namespace MelriVik.Modules.Forms.Winforms.Views
 
             // The title width is measured in the label's font to size the title column after
             // rendering.
-            var nameLength = titleLabel.CreateGraphics().MeasureString(titleLabel.Text, titleLabel.Font);
+            using var graphics = titleLabel.CreateGraphics();
+            var nameLength = graphics.MeasureString(titleLabel.Text, titleLabel.Font);
             if (_maxSizes[columnIndex] < nameLength.Width)
                 _maxSizes[columnIndex] = nameLength.Width;
 
@@ -296,8 +298,9 @@ namespace MelriVik.Modules.Forms.Winforms.Views
             // Render vertically - adding fields into each column
             var fieldsSplitNumber = Math.Max(1, (int)Math.Ceiling((double)_fieldCount / Columns));
 
+            // A title after the last field stays in the last column.
             var columnIndex = 0;
-            while (_renderCount >= (fieldsSplitNumber * (columnIndex+1)))
+            while (columnIndex < Columns - 1 && _renderCount >= (fieldsSplitNumber * (columnIndex+1)))
             {
                 columnIndex++;
             }
