@@ -207,6 +207,7 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.SQL
                     _connection.Close();
                     _connection.Dispose();
                 }
+                _lastConnectionString = "";
                 return;
             }
 
@@ -237,6 +238,7 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.SQL
             if (connectionStringBuilder == null)
             {
                 _lastServer = "";
+                _lastConnectionString = "";
                 Database.Widget.SetDataSource(null);
                 return;
             }
@@ -263,12 +265,24 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.SQL
             SetWaitColorIndication();
 
             // Open runs off the UI thread; its results reach the controls only through
-            // BeginInvoke.
+            // BeginInvoke. Each task opens its own connection: one replaced by a later edit before
+            // its turn is not opened, and one replaced while opening is closed again.
+            var connection = _connection;
             TaskQueue.Instance.AddTask(() =>
             {
+                if (connection != _connection)
+                {
+                    return;
+                }
+
                 try
                 {
-                    _connection.Open();
+                    connection.Open();
+                    if (connection != _connection)
+                    {
+                        connection.Dispose();
+                        return;
+                    }
                     _lastFailedConnectionString = "";
 
                     AddServerToHistoryList(server);
@@ -303,6 +317,12 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.SQL
         /// </summary>
         private void OnConnectionChanged(object sender, StateChangeEventArgs e)
         {
+            // A connection already replaced by a later edit no longer speaks for the form.
+            if (sender != _connection)
+            {
+                return;
+            }
+
             // BeginInvoke needs a window handle; this pumps messages until the server box has one.
             while (!Server.Widget.Control.IsHandleCreated)
             {
