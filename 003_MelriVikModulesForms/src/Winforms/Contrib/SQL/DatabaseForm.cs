@@ -488,11 +488,10 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.SQL
             // The most recent entry goes last; readers reverse the list to show it first.
             _serverHistory.Add(server);
             
-            // Keeps the first ten entries, the oldest, so an added eleventh entry, the newest, is
-            // dropped at once.
+            // Keeps the ten newest entries.
             if (_serverHistory.Count > 10)
             {
-                _serverHistory.RemoveRange(10, _serverHistory.Count - 10);
+                _serverHistory.RemoveRange(0, _serverHistory.Count - 10);
             }
         }
 
