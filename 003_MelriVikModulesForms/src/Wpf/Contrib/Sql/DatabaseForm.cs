@@ -181,6 +181,7 @@ namespace MelriVik.Modules.Forms.Wpf.Contrib.Sql
             // shown while checking.
             SetDatabaseList(null, null);
             Server.Widget.SetConnection(ConnectedWidgetState.Disconnected, SERVER_STATUS_DISCONNECTED);
+            ConnectedToServer = false;
 
             // Without a server or credentials no connection is tried and the form stays
             // disconnected.
@@ -199,7 +200,6 @@ namespace MelriVik.Modules.Forms.Wpf.Contrib.Sql
             await Task.Run(
                 async () =>
                     {
-                        ConnectedToServer = false;
                         try
                         {
                             using (var connection = new DbWrapper(connectionString))
@@ -211,6 +211,9 @@ namespace MelriVik.Modules.Forms.Wpf.Contrib.Sql
                                     new Action(
                                         () =>
                                             {
+                                                // A check for inputs changed since is dropped whole.
+                                                if (connectionString != GetConnectionString(_uiConnectionTimeout, excludeDatabase: true))
+                                                    return;
                                                 SetDatabaseList(dbList, connectionString);
                                                 Server.Widget.SetConnection(
                                                     ConnectedWidgetState.Connected,
@@ -228,6 +231,8 @@ namespace MelriVik.Modules.Forms.Wpf.Contrib.Sql
                                 new Action(
                                     () =>
                                         {
+                                            if (connectionString != GetConnectionString(_uiConnectionTimeout, excludeDatabase: true))
+                                                return;
                                             // A silent check reports a failure as disconnected
                                             // instead of an error icon.
                                             if (silent)
@@ -311,6 +316,10 @@ namespace MelriVik.Modules.Forms.Wpf.Contrib.Sql
                                                 new Action(
                                                     () =>
                                                         {
+                                                            // A check of a database chosen before the
+                                                            // current one is dropped.
+                                                            if (connectionString != GetConnectionString(_uiConnectionTimeout))
+                                                                return;
                                                             Database.Widget.SetConnection(
                                                                 ConnectedWidgetState.Connected,
                                                                 SERVER_STATUS_CONNECTED);
@@ -323,9 +332,12 @@ namespace MelriVik.Modules.Forms.Wpf.Contrib.Sql
                                         Database.Widget.ComboBox.Dispatcher.BeginInvoke(
                                             new Action(
                                                 () =>
-                                                    Database.Widget.SetConnection(
-                                                        ConnectedWidgetState.Error,
-                                                        $"Could not connect: {ex.Message}")));
+                                                    {
+                                                        if (connectionString == GetConnectionString(_uiConnectionTimeout))
+                                                            Database.Widget.SetConnection(
+                                                                ConnectedWidgetState.Error,
+                                                                $"Could not connect: {ex.Message}");
+                                                    }));
                                     }
                                 });
                     }
