@@ -44,13 +44,19 @@ namespace MelriVik.Modules.Forms.Winforms.Widgets
             m_disableEvent = true;
             // Null unchecks the box. A string goes through Convert.ToBoolean, so only "true" or
             // "false" in any case is accepted. Any other type must be a bool or the cast throws.
-            if (obj == null)
-                m_control.Checked = false;
-            else if (obj.GetType() == typeof (string))
-                m_control.Checked = Convert.ToBoolean((string) obj);
-            else
-                m_control.Checked = (bool) obj;
-            m_disableEvent = false;
+            try
+            {
+                if (obj == null)
+                    m_control.Checked = false;
+                else if (obj.GetType() == typeof (string))
+                    m_control.Checked = Convert.ToBoolean((string) obj);
+                else
+                    m_control.Checked = (bool) obj;
+            }
+            finally
+            {
+                m_disableEvent = false;
+            }
         }
 
         public override bool Enabled

@@ -39,26 +39,32 @@ namespace MelriVik.Modules.Forms.Wpf.Widgets
         public override void SetValue(object obj)
         {
             _doingSetValue = true;
-            switch (obj)
+            try
             {
-                case bool boolean:
-                    CheckBox.IsChecked = boolean;
-                    break;
-                case null:
-                    CheckBox.IsChecked = false;
-                    break;
-                // Convert.ToBoolean accepts "True" or "False" in any case; other text throws
-                // FormatException.
-                case string val:
-                    CheckBox.IsChecked = Convert.ToBoolean(val);
-                    break;
-                default:
-                    // Non-string values go through Convert.ToBoolean, e.g. 0 gives false and any
-                    // other number true.
-                    CheckBox.IsChecked = Convert.ToBoolean(obj);
-                    break;
+                switch (obj)
+                {
+                    case bool boolean:
+                        CheckBox.IsChecked = boolean;
+                        break;
+                    case null:
+                        CheckBox.IsChecked = false;
+                        break;
+                    // Convert.ToBoolean accepts "True" or "False" in any case; other text throws
+                    // FormatException.
+                    case string val:
+                        CheckBox.IsChecked = Convert.ToBoolean(val);
+                        break;
+                    default:
+                        // Non-string values go through Convert.ToBoolean, e.g. 0 gives false and any
+                        // other number true.
+                        CheckBox.IsChecked = Convert.ToBoolean(obj);
+                        break;
+                }
             }
-            _doingSetValue = false;
+            finally
+            {
+                _doingSetValue = false;
+            }
         }
 
         public override object GetValue()
