@@ -10,9 +10,9 @@ namespace MelriVik.Modules.Forms.Adapters
             Dictionary<string, Field> dict = new Dictionary<string, Field>();
             foreach (var field in fields)
             {
-                // The link takes precedence over the id, so a field with a link is never matched
-                // by its id. If two fields share a key, the later one wins.
-                string dictKey = field.Link ?? field.Id;
+                // A non-empty link takes precedence over the id, so a field with a link is never
+                // matched by its id. If two fields share a key, the later one wins.
+                string dictKey = string.IsNullOrEmpty(field.Link) ? field.Id : field.Link;
                 dict[dictKey] = field;
             }
 
@@ -51,7 +51,7 @@ namespace MelriVik.Modules.Forms.Adapters
         public override object GetDataForField(Field field, object dataSource)
         {
 
-            string propName = field.Link ?? field.Id;
+            string propName = string.IsNullOrEmpty(field.Link) ? field.Id : field.Link;
 
             var prop = dataSource.GetType().GetProperty(propName);
             if (prop == null)
@@ -66,7 +66,7 @@ namespace MelriVik.Modules.Forms.Adapters
 
         public override void SetDataForField(Field field, object dataSource, object data)
         {
-            string propName = field.Link ?? field.Id;
+            string propName = string.IsNullOrEmpty(field.Link) ? field.Id : field.Link;
 
             var prop = dataSource.GetType().GetProperty(propName);
             if (prop == null)
@@ -81,7 +81,7 @@ namespace MelriVik.Modules.Forms.Adapters
 
         public override bool HasField(Field field, object dataSource)
         {
-            string propName = field.Link ?? field.Id;
+            string propName = string.IsNullOrEmpty(field.Link) ? field.Id : field.Link;
 
             var prop = dataSource.GetType().GetProperty(propName);
             return prop != null;
