@@ -53,6 +53,8 @@ namespace MelriVik.Modules.Forms.Dialogs
             {
                 view = new TableLayoutView();
             }
+            // The panel of the view shown so far makes way for the new one.
+            pnlContent.Controls.Remove(_view.Panel);
             _view = view;
 
             foreach (var form in forms)
