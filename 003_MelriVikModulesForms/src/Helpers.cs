@@ -72,8 +72,8 @@ namespace MelriVik.Modules.Forms
                 return FILE_ATTRIBUTE_NORMAL;
             }
 
-            // A non-existing path counts as a directory only if it ends in "/", not a backslash.
-            if (path.EndsWith("/"))
+            // A non-existing path counts as a directory if it ends in "/" or a backslash.
+            if (path.EndsWith("/") || path.EndsWith("\\"))
             {
                 return FILE_ATTRIBUTE_DIRECTORY;
             }

@@ -10,10 +10,9 @@ namespace MelriVik.Modules.Forms.Wpf.Widgets
                 {
                     try
                     {
-                        // Containment is tested against the assembly directory, while the relative
-                        // path is built from RelativeDirectory. Any exception stores the absolute
-                        // path.
-                        if (dialog.FileName.Contains(Helpers.GetCurrentAssemblyDirectory()))
+                        // A path under RelativeDirectory is stored relative to it. Any exception
+                        // stores the absolute path.
+                        if (dialog.FileName.Contains(RelativeDirectory))
                         {
                             SetValue(Helpers.GetRelativePath(RelativeDirectory, dialog.FileName));
                         }
