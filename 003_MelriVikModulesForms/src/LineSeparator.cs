@@ -38,7 +38,7 @@ namespace MelriVik.Modules.Forms
 
             Graphics g = e.Graphics;
 
-            Pen p = new Pen(SystemColors.ActiveCaption);
+            using Pen p = new Pen(SystemColors.ActiveCaption);
             // The line runs at y = 10 from the label's right edge to the control's width.
             g.DrawLine(p, new Point(m_label.Width, 10), new Point(this.Width, 10));
         }

@@ -40,7 +40,7 @@ namespace MelriVik.Modules.Forms.Winforms.Widgets
         private void BrowseClick(object sender, EventArgs e)
         {
             // Opens at the current value, which the cast requires to be a string or null.
-            var dialog = new FolderBrowserDialog
+            using var dialog = new FolderBrowserDialog
             {
                 SelectedPath = (string) GetValue()
             };
