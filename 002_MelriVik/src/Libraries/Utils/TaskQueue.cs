@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -7,8 +8,8 @@ namespace MelriVik.Libraries.Utils
 {
     public class TaskQueue
     {
-        Thread m_worker;
-        bool m_running = false;
+        volatile Thread m_worker;
+        volatile bool m_running = false;
 
         static TaskQueue m_instance = null;
         public static TaskQueue Instance
@@ -44,7 +45,7 @@ namespace MelriVik.Libraries.Utils
         {
             get { return ((m_queueSize == 0) && (m_taskQueue.Count == 0)); }
         }
-        Queue<Action> m_taskQueue = new Queue<Action>();
+        ConcurrentQueue<Action> m_taskQueue = new ConcurrentQueue<Action>();
 
         public TaskQueue(bool start = false)
         {
@@ -57,15 +58,22 @@ namespace MelriVik.Libraries.Utils
         {
             m_worker = new Thread(() =>
             {
-                while (m_running)
+                // A stopped worker that a later Start has replaced ends at its next turn.
+                while (m_running && m_worker == Thread.CurrentThread)
                 {
-                    if (m_taskQueue.Count > 0)
+                    if (m_taskQueue.TryDequeue(out Action task))
                     {
                         m_taskProcessed = true;
-                        Action task = m_taskQueue.Dequeue();
-                        if (task != null)
-                            task();
-                        m_queueSize--;
+                        try
+                        {
+                            if (task != null)
+                                task();
+                        }
+                        catch (Exception ex)
+                        {
+                            System.Diagnostics.Trace.TraceError("TaskQueue task failed: {0}", ex);
+                        }
+                        Interlocked.Decrement(ref m_queueSize);
                     }
                     else
                     {
@@ -77,13 +85,12 @@ namespace MelriVik.Libraries.Utils
                         Thread.Sleep(1);
                     }
                 }
-                m_worker = null;
             });
             m_worker.Name = "TaskQueue";
         }
         public void Start()
         {
-            if (m_worker == null)
+            if (m_worker == null || (!m_running && (m_worker.ThreadState & ThreadState.Unstarted) == 0))
             {
                 CreateWorker();
             }
@@ -95,7 +102,8 @@ namespace MelriVik.Libraries.Utils
         public void Stop()
         {
             m_running = false;
-            m_taskQueue.Clear();
+            while (m_taskQueue.TryDequeue(out _))
+                Interlocked.Decrement(ref m_queueSize);
         }
 
         public void StopAndJoin()
@@ -110,7 +118,7 @@ namespace MelriVik.Libraries.Utils
 
         public void AddTask(Action task)
         {
-            m_queueSize++;
+            Interlocked.Increment(ref m_queueSize);
             m_taskQueue.Enqueue(task);
         }
     }
