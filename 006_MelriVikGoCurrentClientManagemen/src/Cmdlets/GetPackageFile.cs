@@ -403,9 +403,11 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
                             unfilledParameters[unfilledPackageParameters.Key][unfilledDefaultPackageParameters.Key] = unfilledDefaultPackageParameters.DefaultValue;
                         }
                     }
-                    // The same dictionary is written once per package tree, so each output holds
-                    // everything gathered so far and every output refers to the same growing
-                    // object.
+                }
+
+                // One dictionary gathers the arguments of every package tree and is written once.
+                if (installInstruction.Cache.ParameterRequests.Count > 0)
+                {
                     WriteObject(unfilledParameters);
                 }
             }
