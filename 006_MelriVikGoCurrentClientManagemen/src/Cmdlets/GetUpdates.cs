@@ -14,6 +14,7 @@ using MelriVik.GoCurrent.Common.Configs;
 using MelriVik.GoCurrent.Common.Enums;
 using MelriVik.GoCurrent.Common.Messages;
 using MelriVik.GoCurrent.Common.SemanticVersioning;
+using MelriVik.Libraries.Logger;
 using MelriVik.UpdateService.Common.Cmdlets.Helpers;
 using UpdateInstanceMode = MelriVik.GoCurrent.Client.Management.Models.UpdateInstanceMode;
 
@@ -67,13 +68,12 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets {
 			base.BeginProcessing();
 
 			try {
-				// If server authentication fails, the file package source is never set up and
-				// processing stops.
+				// If server authentication fails, the cmdlet ends here with that error, before any
+				// record is read.
 				_servers = ProcessServersWithAuthentication(Server, false);
 			} catch (Exception exc) {
-				ExceptionHelpers.WriteAsErrorRecord(exc, this, nameof(GetUpdates));
-				StopProcessing();
-				return;
+				Log.Instance.Error(exc, nameof(GetUpdates));
+				ThrowTerminatingError(ExceptionHelpers.ConvertToErrorRecord(exc));
 			}
 
 			_filePackageSource = new FilePackageSource(PackageRegistry, ClientSettings.Data.FileStorageDirectory);
