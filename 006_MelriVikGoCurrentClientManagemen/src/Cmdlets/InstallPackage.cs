@@ -332,19 +332,21 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
                 return await packageEngine.InstallAsync(instructions, CancellationToken.None);
             });
 
-            // Drains at most one queued progress action per 200 ms tick. Actions still queued when
-            // the task ends are never run.
+            // Drains every queued progress action each 200 ms tick, and once more after the task
+            // ends so that no update is dropped.
             while (!task.IsCompleted)
             {
-                if (_progressQueue.Count > 0)
+                while (_progressQueue.TryDequeue(out var action))
                 {
-                    if (_progressQueue.TryDequeue(out var action))
-                    {
-                        action();
-                    }
+                    action();
                 }
 
                 Thread.Sleep(200);
+            }
+
+            while (_progressQueue.TryDequeue(out var action))
+            {
+                action();
             }
 
             // When a restart is needed but not allowed, the pending entry is removed again so a
