@@ -43,13 +43,16 @@ namespace MelriVik.GoCurrent.Client.Management
                 if (matched != null)
                 {
                     // Each redirected assembly is loaded at most once per session; later requests
-                    // for any version reuse the same instance.
-                    if (!loaded.ContainsKey(matched))
+                    // for any version reuse the same instance. Runspaces may ask at the same time.
+                    lock (loaded)
                     {
-                        loaded[matched] = Assembly.LoadFrom(Path.Combine(assemblyPath, matched + ".dll"));
-                    }
+                        if (!loaded.ContainsKey(matched))
+                        {
+                            loaded[matched] = Assembly.LoadFrom(Path.Combine(assemblyPath, matched + ".dll"));
+                        }
 
-                    return loaded[matched];
+                        return loaded[matched];
+                    }
                 }
 
                 // Regular lookup fallback
