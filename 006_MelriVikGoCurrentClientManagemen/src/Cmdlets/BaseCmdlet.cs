@@ -142,9 +142,9 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
                 }
                 catch (UnauthorizedAccessException e)
                 {
-                    // A failed save is only logged; the processed servers are still returned for
-                    // this call.
-                    Log.Instance.Error(e, $"Trying to save to Servers.json");
+                    // A failed save is written as an error record; the processed servers are still
+                    // returned for this call.
+                    UpdateService.Common.Cmdlets.Helpers.ExceptionHelpers.WriteAsErrorRecord(e, this, $"Trying to save to Servers.json");
                 }
             }
 
