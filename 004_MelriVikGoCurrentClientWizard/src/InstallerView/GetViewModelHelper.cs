@@ -145,10 +145,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 
 			foreach (var instruction in installerDetails.Instructions)
 			{
-				// First throws when an instruction id was not returned by the server. When
-				// installInstructions is null, the conditional access yields null and the
-				// instruction is skipped.
-				var installInstructionDb = installInstructions?.First(x => x.InstallInstructionId == instruction.InstallInstructionId);
+				// An instruction the server did not return, such as one with an empty id, and
+				// every instruction when installInstructions is null, is skipped.
+				var installInstructionDb = installInstructions?.FirstOrDefault(x => x.InstallInstructionId == instruction.InstallInstructionId);
 				if (installInstructionDb != null)
 				{
 					var pq = new List<PackageQuery>();
