@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace MelriVik.GoCurrent.Client.Wizard.Arguments
 {
@@ -161,7 +162,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.Arguments
                 System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = targetPath,
-                    Arguments = String.Join(" ", args.Where(a=>!a.Equals("--InstallIfNecessary", StringComparison.InvariantCultureIgnoreCase))),
+                    Arguments = String.Join(" ", args.Where(a=>!a.Equals("--InstallIfNecessary", StringComparison.InvariantCultureIgnoreCase)).Select(QuoteArgument)),
                     WorkingDirectory = System.IO.Directory.GetCurrentDirectory()
                 };
                 var process = System.Diagnostics.Process.Start(psi);
@@ -267,6 +268,19 @@ namespace MelriVik.GoCurrent.Client.Wizard.Arguments
                     throw;
                 }
             }
+        }
+
+        /// <summary>
+        /// Quotes an argument so the started process reads it back as one argument: backslashes
+        /// before a quote or the closing quote are doubled and quotes escaped.
+        /// </summary>
+        private static string QuoteArgument(String argument)
+        {
+            if (argument.Length > 0 && argument.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
+            {
+                return argument;
+            }
+            return "\"" + Regex.Replace(Regex.Replace(argument, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
 
         private static string DecodeBase64String(string base64String)
