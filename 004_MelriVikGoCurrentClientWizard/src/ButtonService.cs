@@ -75,20 +75,11 @@ namespace MelriVik.GoCurrent.Client.Wizard
 
         private void SetCustomization(ButtonCustomization buttonCustomization)
         {
-            // Empty text keeps whatever the button shows now, normally the defaults set by
-            // RemoveCustomization.
-            if (!string.IsNullOrEmpty(buttonCustomization.Text))
-            {
-                _nextButton.Content = buttonCustomization.Text;
-            }
-            if (!string.IsNullOrEmpty(buttonCustomization.AltText))
-            {
-                _altButton.Content = buttonCustomization.AltText;
-            }
-            if (!string.IsNullOrEmpty(buttonCustomization.BackText))
-            {
-                _backButton.Content = buttonCustomization.BackText;
-            }
+            // Empty text gives the default caption, as RemoveCustomization sets it, since the
+            // previous page may not have unloaded yet.
+            _nextButton.Content = string.IsNullOrEmpty(buttonCustomization.Text) ? English.Next : buttonCustomization.Text;
+            _altButton.Content = string.IsNullOrEmpty(buttonCustomization.AltText) ? English.Next : buttonCustomization.AltText;
+            _backButton.Content = string.IsNullOrEmpty(buttonCustomization.BackText) ? English.Back : buttonCustomization.BackText;
 
             _backButton.IsEnabled = buttonCustomization.CanBack;
             _closeButton.IsEnabled = buttonCustomization.CanClose;
