@@ -112,7 +112,7 @@ public class DebugPackageService
                 // names the report page opened in the browser.
                 Guid response = client.CreateReportFromFileAsync(new FileParameter(debugFile, autoReportName), new CancellationToken()).Result;
                 debugFile.Close();
-                Process.Start($"{reportUri}/report/{response}");
+                Process.Start(new ProcessStartInfo($"{reportUri}/report/{response}") { UseShellExecute = true });
             }
         }
         finally
