@@ -76,9 +76,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
 			}
 
 			var installedPackages = WizardService.Instance.PackageRegistry.InstalledPackages.GetAll(true);
-			// The registry entry is matched by its file path containing the package id, and the
-			// first match is used.
-			var packageJson = installedPackages.FirstOrDefault(x => x.FilePath.Contains(_viewModel.Id));
+			// The registry entry is the package installed under this id without an instance, as
+			// the list shows it.
+			var packageJson = installedPackages.FirstOrDefault(x => x.Data.Package.Id == _viewModel.Id && string.IsNullOrWhiteSpace(x.Data.Package.InstanceName));
 			
 			// If no entry matches or the name does not parse, neither the file nor the view model
 			// changes.
