@@ -38,7 +38,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
             this._viewModel = GetViewModel();
             // These copies keep the full, unfiltered lists. The filter rebuilds the view model
             // collections from them, and both hold the same model objects, so status changes show
-            // up in either.
+            // up in either; the update checks walk these copies, which the filter never changes.
             this._instances = new ObservableCollection<InstalledInstanceModel>(this._viewModel.Instances);
             this._packages = new ObservableCollection<InstalledPackageModel>(this._viewModel.Packages);
             this._other = new ObservableCollection<InstalledPackageModel>(this._viewModel.Other);
@@ -252,7 +252,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
         {
             await System.Threading.Tasks.Task.Run(async () =>
             {
-                foreach (var instance in _viewModel.Instances)
+                foreach (var instance in _instances)
                 {
                     try
                     {
@@ -305,7 +305,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
         {
             await System.Threading.Tasks.Task.Run(async () =>
             {
-                foreach (var package in _viewModel.Packages)
+                foreach (var package in _packages)
                 {
                     try
                     {
