@@ -33,9 +33,10 @@ namespace MelriVik.GoCurrent.Client.Wizard
         /// <summary>
         /// loadContent runs on a thread-pool thread, so it must not touch UI objects.
         /// </summary>
-        public async Task<TValue> LoadAsync<TValue>(Func<TValue> loadContent)
+        public async Task<TValue> LoadAsync<TValue>(Func<TValue> loadContent, NavigationService navigationService)
         {
-            NavigationService.Navigate(this);
+            // A new loading page has no NavigationService of its own until it is shown.
+            navigationService.Navigate(this);
             return await Task.Run(() =>
             {
                 var result = loadContent();
