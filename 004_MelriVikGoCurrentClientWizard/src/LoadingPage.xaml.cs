@@ -72,6 +72,14 @@ namespace MelriVik.GoCurrent.Client.Wizard
                 _navigationService.RemoveBackEntry();
             }
             _removeNext = false;
+
+            // Once navigated away the page lets go of the shared service; a later load subscribes
+            // again.
+            if (_navigationService != null)
+            {
+                _navigationService.Navigated -= NavigationServiceOnNavigated;
+            }
+            _removeBackRegistered = false;
         }
 
         private void ClearFinishedSubscriptions()
