@@ -238,7 +238,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.SettingsView
         private static void MoveOrCopyDirectory(string sourceDir, string destinationDir, bool merge)
         {
             // Folders on the same drive root can be moved in place; across drives the data is
-            // copied and then the source is deleted.
+            // merged or copied and then the source is deleted.
             if (string.Equals(GetDriveLetter(sourceDir), GetDriveLetter(destinationDir), StringComparison.OrdinalIgnoreCase))
             {
                 if (merge)
@@ -257,7 +257,14 @@ namespace MelriVik.GoCurrent.Client.Wizard.SettingsView
             }
             else
             {
-                CopyDirectory(sourceDir, destinationDir);
+                if (merge)
+                {
+                    MergeDirectories(sourceDir, destinationDir);
+                }
+                else
+                {
+                    CopyDirectory(sourceDir, destinationDir);
+                }
                 Directory.Delete(sourceDir, true);
             }
         }
