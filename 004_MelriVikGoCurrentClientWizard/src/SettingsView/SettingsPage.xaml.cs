@@ -126,9 +126,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.SettingsView
             string oldDirectory = WizardService.Instance.ClientSettings.Data.FileStorageDirectory;
             string newDirectory = _fileStorageForm.FileStorageDir.Value;
 
-            // The paths are compared without case, so changing only the letter case of a path
-            // starts no move.
-            if (string.Equals(oldDirectory, newDirectory, StringComparison.OrdinalIgnoreCase))
+            // The paths are compared without case or a trailing backslash, so the same folder
+            // written another way starts no move that would delete it.
+            if (string.Equals(oldDirectory?.TrimEnd('\\'), newDirectory?.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
