@@ -133,6 +133,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallingView
                     // The instruction is stored before Shutdown is called.
                     RestartFunctions.SetInstallInstructionRestart(_installInstruction);
                     Application.Current.Shutdown();
+                    return;
                 }
             }
 
