@@ -89,7 +89,7 @@ public partial class FinishedPage : Page   {
 
     private static void SetRestartRequiredMessage(FinishedViewModel finishedViewModel, IList<OperationReport> filteredReports) {
         // Get the first report which has a error handled
-        var firstErrorReport = filteredReports.FirstOrDefault();
+        var firstErrorReport = filteredReports.FirstOrDefault(r => r.IsError);
 
         var message = new PackageMessage {
             Type = PackageMessageType.Error,
