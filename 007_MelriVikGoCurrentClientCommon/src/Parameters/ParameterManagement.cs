@@ -251,10 +251,8 @@ namespace MelriVik.GoCurrent.Client.Common.Parameters {
             foreach (var packageId in _allParameters.Keys) {
                 Log.Instance.Debug($"  - {packageId}");
                 foreach (var key in _allParameters[packageId].Keys) {
-                    // This uses case-sensitive equality against the lowercased keys. A manifest id
-                    // with capitals finds no parameter here and falls through to the default case,
-                    // which logs the value in plain text.
-                    var package = _manifests.FirstOrDefault(m => m.Id == packageId);
+                    // The keys are lowercased ids, so the manifest is found ignoring case.
+                    var package = _manifests.FirstOrDefault(m => string.Equals(m.Id, packageId, StringComparison.InvariantCultureIgnoreCase));
                     var parameter = package?.Parameters.FirstOrDefault(p => p.Key == key);
                     var parameterLogRow = "";
                     WidgetEnum? resolvedWidgetEnum = parameter?.Widget;
@@ -367,8 +365,10 @@ namespace MelriVik.GoCurrent.Client.Common.Parameters {
             if (level == 10) throw new GoCurrentException("Possible circular variable reference or too many references (max 10).");
             if (!allParameters.ContainsKey(packageId) || !allParameters[packageId].ContainsKey(parameterKey)) return false;
             // packageVariableMap only has manifest ids. A package added through AddPackage that is
-            // not in a manifest would fail this lookup.
-            var value = ReplaceVariableMap(packageVariableMap[packageId], allParameters[packageId][parameterKey]);
+            // not in a manifest has no package.* values, so its value is taken as written.
+            var value = packageVariableMap.TryGetValue(packageId, out var variableMap)
+                ? ReplaceVariableMap(variableMap, allParameters[packageId][parameterKey])
+                : allParameters[packageId][parameterKey];
             // Same-package references like ${Key} are replaced first. The pattern also allows '/'
             // in keys, but it never matches ${pkg.key} because '.' is outside its character class.
             foreach (Match match in _variablePattern.Matches(value)) {
@@ -426,7 +426,7 @@ namespace MelriVik.GoCurrent.Client.Common.Parameters {
 
         private static void ThrowOnDuplicates(List<Manifest> array) {
             var duplicates = array
-                .GroupBy(x => x.Id)
+                .GroupBy(x => x.Id, StringComparer.InvariantCultureIgnoreCase)
                 .Where(g => g.Count() > 1)
                 .Select(y => y.Key).ToList();
 
