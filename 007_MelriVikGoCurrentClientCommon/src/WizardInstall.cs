@@ -62,8 +62,8 @@ namespace MelriVik.GoCurrent.Client.Common
             string wizardLatestDir = Path.Combine(clientsDir, WizardDirName, LatestDirName);
 
             // Files, registry entry and shortcuts are only written for a version folder that is
-            // new, unless force is set.
-            if (newInstall || force)
+            // new, unless force is set; force never lets an older client write over a newer one.
+            if (newInstall || (force && latestVersion == currentVersion.ToString(true, false)))
             {
                 if (Directory.Exists(clientSourceDir))
                 {
