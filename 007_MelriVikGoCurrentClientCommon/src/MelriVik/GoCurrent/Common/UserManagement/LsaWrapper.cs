@@ -174,7 +174,7 @@ namespace MelriVik.GoCurrent.Common.UserManagement
             // The handle and SID are released only on the success path, because every failure
             // above throws first.
             LsaClose(policyHandle);
-            FreeSid(sid);
+            Marshal.FreeHGlobal(sid);
 
             // At this point the value is always zero, since non-zero results throw earlier.
             return lngReturn;
