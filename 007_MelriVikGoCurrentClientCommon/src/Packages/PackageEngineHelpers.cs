@@ -102,7 +102,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
             }
             else
             {
-                if (!string.IsNullOrWhiteSpace(serviceUser))
+                if (serviceUserSplit.Length == 1 && !string.IsNullOrWhiteSpace(serviceUser))
                 {
                     environmentContext.ServiceUser = Environment.MachineName + "\\" + serviceUser;
                     environmentContext.ServiceUserDomain = Environment.MachineName;
@@ -198,7 +198,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
 
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
             {
-                RegistryKey subKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL", false);
+                using RegistryKey subKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL", false);
                 if (subKey != null)
                 {
                     // Each value name under this key is an instance name. When the key is absent
