@@ -101,6 +101,10 @@ namespace MelriVik.GoCurrent.Client.Common.Servers
             }
             catch (Exception exc)
             {
+                // Any failure marks the server offline, not just connection errors, before
+                // HandleException may throw.
+                online = _online[serverGuid] = false;
+
                 switch (exc)
                 {
                     case AggregateException aggregateException:
@@ -110,10 +114,6 @@ namespace MelriVik.GoCurrent.Client.Common.Servers
                         HandleException(exc, serverGuid, throwOnError);
                         break;
                 }
-
-                // Any failure marks the server offline, not just connection errors. This line runs
-                // only when HandleException does not throw.
-                online = _online[serverGuid] = false;
             }
 
             return default;
