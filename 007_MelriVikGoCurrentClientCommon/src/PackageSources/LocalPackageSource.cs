@@ -195,13 +195,18 @@ namespace MelriVik.GoCurrent.Client.Common.PackageSources
             string path = Path.Combine(_fileStorageDir, hexFilename);
             var tempDir = Constants.TempDir("Manifest", Path.GetRandomFileName());
 
-            using (var archiveWrapper = new ArchiveWrapper(path, ZipArchiveMode.Read))
+            try
             {
-                var tempManifestPath = Path.Combine(tempDir, "Manifest.json");
-                archiveWrapper.ExtractToFile(archiveWrapper.EnumerateFileList().First(), tempManifestPath);
-                var manifest = JsonData<Manifest>.DeserializeFromFile(tempManifestPath, false, false);
+                using (var archiveWrapper = new ArchiveWrapper(path, ZipArchiveMode.Read))
+                {
+                    var tempManifestPath = Path.Combine(tempDir, "Manifest.json");
+                    archiveWrapper.ExtractToFile(archiveWrapper.EnumerateFileList().First(), tempManifestPath);
+                    return JsonData<Manifest>.DeserializeFromFile(tempManifestPath, false, false);
+                }
+            }
+            finally
+            {
                 Directory.Delete(tempDir, true);
-                return manifest;
             }
         }
 
