@@ -27,8 +27,7 @@ namespace MelriVik.GoCurrent.Common.Downloader
         }
 
         /// <summary>
-        /// Only throws on shortage; with no destination set nothing is checked and true is
-        /// returned.
+        /// Only throws on shortage; with no destination set only the storage drive is checked.
         /// </summary>
         public bool CheckSize() {
             var driveName = Directory.GetDirectoryRoot(FilesStorage);
@@ -40,7 +39,7 @@ namespace MelriVik.GoCurrent.Common.Downloader
 
                 // On one drive both sizes are added, e.g. 3 GB compressed plus 5 GB extracted
                 // needs 8 GB free.
-                if (driveNameDestination == driveName) {
+                if (string.Equals(driveNameDestination, driveName, StringComparison.OrdinalIgnoreCase)) {
                     // if storage and destination is on the same drive, check if both can be stored within the available space.
                     AssertEnoughSpaceOnDrive(driveNameDestination, destinationSize + storageSize);
                 }
@@ -49,6 +48,9 @@ namespace MelriVik.GoCurrent.Common.Downloader
                     AssertEnoughSpaceOnDrive(driveName, storageSize);
                     AssertEnoughSpaceOnDrive(driveNameDestination, destinationSize);
                 }
+            }
+            else {
+                AssertEnoughSpaceOnDrive(driveName, storageSize);
             }
 
             return true;
