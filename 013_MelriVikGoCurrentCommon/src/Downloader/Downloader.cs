@@ -23,7 +23,7 @@ namespace MelriVik.GoCurrent.Common.Downloader
         private readonly TaskQueue _bagProcessQueue = new TaskQueue(1);
 
         private readonly List<Task> _bagsProcessed = new List<Task>();
-        private readonly List<Task> _bagsDownloaded = new List<Task>();
+        private ConcurrentBag<Task> _bagsDownloaded = new ConcurrentBag<Task>();
         private ConcurrentBag<Task> _bagsExtracted = new ConcurrentBag<Task>();
 
         private readonly ConcurrentDictionary<string, Task<DownloadRequest>> _downloadTasks = new ConcurrentDictionary<string, Task<DownloadRequest>>();
@@ -55,8 +55,7 @@ namespace MelriVik.GoCurrent.Common.Downloader
                     .ConfigureAwait(false);
                 tasks.WhenDownloaded = bagDownloader.WhenDownloaded();
                 tasks.WhenExtracted = bagDownloader.WhenExtracted();
-                // These lists are appended from the queue task, so a wait started before this runs
-                // can miss this bag.
+                // Appended from the queue task, so the waits await the processed bags first.
                 _bagsDownloaded.Add(bagDownloader.WhenDownloaded());
                 _bagsExtracted.Add(bagDownloader.WhenExtracted());
             }, _cancellationToken);
@@ -77,8 +76,10 @@ namespace MelriVik.GoCurrent.Common.Downloader
         /// Waits until all packages are downloaded.
         /// </summary>
         /// <returns></returns>
-        public Task WhenDownloaded() {
-            return Task.WhenAll(_bagsDownloaded);
+        public async Task WhenDownloaded() {
+            // Each bag's download task is added only once that bag is processed.
+            await Task.WhenAll(_bagsProcessed).ConfigureAwait(false);
+            await Task.WhenAll(_bagsDownloaded).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -99,7 +100,7 @@ namespace MelriVik.GoCurrent.Common.Downloader
         public void Clear() {
             _bags.Clear();
             _bagsProcessed.Clear();
-            _bagsDownloaded.Clear();
+            _bagsDownloaded = new ConcurrentBag<Task>();
             _bagsExtracted = new ConcurrentBag<Task>();
             ActiveBag = null;
         }
