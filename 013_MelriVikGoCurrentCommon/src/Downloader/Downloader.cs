@@ -181,10 +181,10 @@ namespace MelriVik.GoCurrent.Common.Downloader
                         }
                         continue;
                     }
-                    // Every queued bag is dequeued, so the last unfinished one becomes active and
-                    // the ones before it are dropped.
+                    // The first unfinished queued bag becomes active; the ones after it wait for its end.
                     if (!nextBag.WhenDownloaded().IsCompleted) {
                         ActiveBag = nextBag;
+                        return;
                     }
                 }
             }
