@@ -106,7 +106,7 @@ namespace MelriVik.GoCurrent.Common.Utils
         /// <summary>
         /// Yields dependencies before the packages that use them, each only once. Dependencies
         /// outside the input are skipped. A cycle does not recurse forever, because a package is
-        /// added to processed only after its own dependencies.
+        /// added to processed before its own dependencies are visited.
         /// </summary>
         public static IEnumerable<T> OrderByDependencies<T>(this IEnumerable<T> packages)
             where T : IPackageVersion
@@ -127,6 +127,7 @@ namespace MelriVik.GoCurrent.Common.Utils
           where T : IPackageVersion
         {
             if (processed.Contains(package)) yield break; // if package has already been considered
+            processed.Add(package);
             foreach (var dep in package.Dependencies)
             {
                 if (processed.Any(p => p.Id == dep.PackageId)) continue;
@@ -140,7 +141,6 @@ namespace MelriVik.GoCurrent.Common.Utils
                 }
             }
 
-            processed.Add(package);
             yield return package;
         }
 
