@@ -26,10 +26,14 @@ namespace MelriVik.GoCurrent.Common.Configs
                         // works from a path, not a stream.
                         var file = Constants.TempPath(Path.GetRandomFileName());
                         entry.ExtractToFile(file);
-                        var manifest = JsonData<Manifest>.DeserializeFromFile(file, false, false);
-                        File.Delete(file);
-
-                        return manifest;
+                        try
+                        {
+                            return JsonData<Manifest>.DeserializeFromFile(file, false, false);
+                        }
+                        finally
+                        {
+                            File.Delete(file);
+                        }
                     }
                 }
             }
