@@ -43,9 +43,9 @@ namespace MelriVik.GoCurrent.Common
                 var b = new WebHttpBinding();
                 binding = b;
 
-                // Certificate security alone has no branch for WebHttpBinding, so
-                // secureWithCertificate without windowsAuthentication ends up with no security.
-                if (windowsAuthentication && secureWithCertificate)
+                // A certificate means https, which needs transport security with or without
+                // Windows credentials.
+                if (secureWithCertificate)
                 {
                     b.Security.Mode = WebHttpSecurityMode.Transport;
                 }
@@ -210,8 +210,7 @@ namespace MelriVik.GoCurrent.Common
 
         /// <summary>
         /// Hosts serviceImpl on this machine's DNS name. A non-null certificateSelection switches
-        /// on certificate security and https. Exception details are always sent to clients in
-        /// faults.
+        /// on certificate security and https, for the metadata too.
         /// </summary>
         public static ServiceHost GetServiceHost<TBinding, TContract>(object serviceImpl, int port, string name, bool stream = false, bool windowsAuthentication = false, IServiceBehavior behavior = null, CertificateSelection certificateSelection = null)
             where TBinding : Binding, new()
@@ -229,27 +228,15 @@ namespace MelriVik.GoCurrent.Common
                     certificateSelection.FindValue);
             }
 
-            var serviceDebug = host.Description.Behaviors.Find<ServiceDebugBehavior>();
-
-            // Turns on exception details in faults whether or not a debug behavior was already
-            // registered.
-            if (serviceDebug == null)
-            {
-                host.Description.Behaviors.Add(new ServiceDebugBehavior() {IncludeExceptionDetailInFaults = true});
-            }
-            else
-            {
-                serviceDebug.IncludeExceptionDetailInFaults = true;
-            }
-
-            // For SOAP HTTP bindings, metadata is published over HTTP GET and through a "mex"
-            // endpoint.
+            // For SOAP HTTP bindings, metadata is published over HTTP GET (HTTPS GET with a
+            // certificate) and through a "mex" endpoint.
             if(typeof(TBinding) == typeof(BasicHttpBinding) || typeof(TBinding) == typeof(WSHttpBinding))
             {
                 var smd = host.Description.Behaviors.Find<ServiceMetadataBehavior>() ?? new ServiceMetadataBehavior();
-                smd.HttpGetEnabled = true;
+                smd.HttpGetEnabled = certificateSelection == null;
+                smd.HttpsGetEnabled = certificateSelection != null;
                 host.Description.Behaviors.Add(smd);
-                host.AddServiceEndpoint("IMetadataExchange", MetadataExchangeBindings.CreateMexHttpBinding(), "mex");
+                host.AddServiceEndpoint("IMetadataExchange", certificateSelection == null ? MetadataExchangeBindings.CreateMexHttpBinding() : MetadataExchangeBindings.CreateMexHttpsBinding(), "mex");
             }
 
             // WebHttpBinding needs WebHttpBehavior on the endpoint to handle REST-style calls, so
