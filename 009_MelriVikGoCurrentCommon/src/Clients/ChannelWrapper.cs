@@ -211,6 +211,8 @@ namespace MelriVik.GoCurrent.Common.Clients
             }
 
             Close();
+            // The channel is closed by now, so the factory it came from has nothing left to wait for.
+            _channelFactory?.Abort();
         }
     }
 }

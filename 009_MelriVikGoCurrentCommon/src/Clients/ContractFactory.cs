@@ -54,21 +54,20 @@ namespace MelriVik.GoCurrent.Common.Clients
             // way for every contract.
             var endpointAddress = new EndpointAddress(WcfUtil.GetAddress(_channels[type].Binding.GetType(), host, port, serviceName, false));
 
-            TContract channel;
+            ChannelFactory<TContract> factory;
             // A callback instance makes this a duplex channel that calls back into that instance;
             // without one a plain one-way factory is used.
             if (instance != null)
             {
-                channel = new DuplexChannelFactory<TContract>(new InstanceContext(instance), _channels[type].Binding, endpointAddress).CreateChannel();
+                factory = new DuplexChannelFactory<TContract>(new InstanceContext(instance), _channels[type].Binding, endpointAddress);
             }
             else
             {
-                channel = new ChannelFactory<TContract>(_channels[type].Binding, endpointAddress).CreateChannel();
+                factory = new ChannelFactory<TContract>(_channels[type].Binding, endpointAddress);
             }
 
-            // The factory is not kept after the channel is built; only the channel goes into the
-            // wrapper.
-            return new ChannelWrapper<TContract>(channel, headers);
+            // The wrapper builds the channel from the factory and releases both on Dispose.
+            return new ChannelWrapper<TContract>(factory, headers);
         }
     }
 
