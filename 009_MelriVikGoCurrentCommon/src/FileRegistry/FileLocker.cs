@@ -47,7 +47,16 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
                     continue;
                 }
 
-                _streamsDict[path] = Lock(path);
+                try
+                {
+                    _streamsDict[path] = Lock(path);
+                }
+                catch
+                {
+                    // Releases the paths locked before this one, as the caller gets no locker to dispose.
+                    Dispose();
+                    throw;
+                }
             }
         }
         
