@@ -370,7 +370,9 @@ namespace MelriVik.GoCurrent.Common
         lastlable2string = data;
       }      
       // Copied because failing callbacks are removed inside the loop.
-      DebugSockCallback[] cbArray = callbacks.ToArray();
+      DebugSockCallback[] cbArray;
+      lock (statusLock)
+        cbArray = callbacks.ToArray();
       foreach (DebugSockCallback cb in cbArray) // if some socket had a comm error
       {
         if(cb.dbglevel== -1) 
@@ -381,7 +383,8 @@ namespace MelriVik.GoCurrent.Common
           }
           catch
           {
-            callbacks.Remove(cb);
+            lock (statusLock)
+              callbacks.Remove(cb);
           }
         }
       }

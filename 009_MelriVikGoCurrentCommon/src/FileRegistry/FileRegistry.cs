@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -8,13 +9,12 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
 {
     /// <summary>
     /// Caches one JsonData object per full path and keeps it in step with a FileSystemWatcher on
-    /// the folder. The dictionary is not locked, so watcher events and caller calls can touch it at
-    /// the same time.
+    /// the folder. Watcher events arrive on another thread, so the dictionary is a concurrent one.
     /// </summary>
     public class FileRegistry<TDataType> : IDisposable where TDataType : class, new()
     {
         public readonly string Dir;
-        private readonly Dictionary<string, JsonData<TDataType>> _files = new Dictionary<string, JsonData<TDataType>>();
+        private readonly ConcurrentDictionary<string, JsonData<TDataType>> _files = new ConcurrentDictionary<string, JsonData<TDataType>>();
         private readonly FileSystemWatcher _watcher;
         private readonly Func<TDataType, string> _fileNameGenerator;
 
@@ -76,8 +76,7 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
                 throw new Exception($"File already exists {fileName}.");
             }
             var fullPath = GetFullPath(fileName);
-            _files[fullPath] = new JsonData<TDataType>(fullPath, data);
-            return _files[fullPath];
+            return _files[fullPath] = new JsonData<TDataType>(fullPath, data);
         }
 
         public void RemoveData(TDataType data)
@@ -93,10 +92,7 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
         public void RemoveData(string fileName)
         {
             var fullPath = GetFullPath(fileName);
-            if (_files.ContainsKey(fullPath))
-            {
-                _files.Remove(fullPath);
-            }
+            _files.TryRemove(fullPath, out _);
             if (File.Exists(fullPath))
             {
                 File.Delete(fullPath);
@@ -216,14 +212,13 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
         }
 
         /// <summary>
-        /// ClearCache runs before removal in case callers still hold the JsonData object.
+        /// The removed entry's cache is cleared too, in case callers still hold the JsonData object.
         /// </summary>
         private void _watcher_Deleted(object sender, FileSystemEventArgs e)
         {
-            if (_files.ContainsKey(e.FullPath))
+            if (_files.TryRemove(e.FullPath, out JsonData<TDataType> data))
             {
-                _files[e.FullPath].ClearCache();
-                _files.Remove(e.FullPath);
+                data.ClearCache();
             }
         }
 
@@ -237,9 +232,9 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
         /// </summary>
         private void _watcher_Changed(object sender, FileSystemEventArgs e)
         {
-            if (_files.ContainsKey(e.FullPath))
+            if (_files.TryGetValue(e.FullPath, out JsonData<TDataType> data))
             {
-                _files[e.FullPath].ClearCache();
+                data.ClearCache();
             }
         }
 

@@ -76,11 +76,9 @@ namespace MelriVik.GoCurrent.Common.Servers.ConnectionBucket.Providers
                     IChannelWrapper<TContract> channel = _contractDetailsFactory.Create<TContract>(serverInstance, new ClientCreationOptions {Headers = _headers});
                     _channels[key][type] = channel;
                 }
-            }
 
-            // This read happens outside the lock. It relies on the entry never being removed once
-            // it has been added.
-            return (IChannelWrapper<TContract>) _channels[key][type];
+                return (IChannelWrapper<TContract>) _channels[key][type];
+            }
         }
 
         /// <summary>
