@@ -93,8 +93,7 @@ namespace MelriVik.GoCurrent.Common
 
     public static bool UninstallPsModule(string path)
     {
-      // With a trailing backslash first: "C:\M" gives ["C:\M\", "C:\M"]. Removing ";C:\M" first
-      // would leave a stray "\" from ";C:\M\".
+      // Both spellings, with and without a trailing backslash, count as the module path.
       List<string> pathlist = new List<string> { path };
       if (path.EndsWith("\\"))
       {
@@ -104,20 +103,13 @@ namespace MelriVik.GoCurrent.Common
       {
         pathlist.Insert(0, path + "\\");
       }
-      string machinepath = Environment.GetEnvironmentVariable("PSModulePath");
+      string machinepath = Environment.GetEnvironmentVariable("PSModulePath", EnvironmentVariableTarget.Machine);
       if (machinepath == null)
         return false;
 
-      foreach (string p in pathlist)
-      {
-        // Only entries preceded by ';' match, so a first entry is never removed.
-        string s = ";" + p;
-        if(machinepath.Contains(s) )
-        {
-          machinepath = machinepath.Replace(s, "");
-        }
-      }
-      Environment.SetEnvironmentVariable("PSModulePath", machinepath, EnvironmentVariableTarget.Machine);
+      // Whole entries only, so other folders that start with the same text stay.
+      List<string> machpathlist = machinepath.Split(';').Where(s => !pathlist.Contains(s)).ToList();
+      Environment.SetEnvironmentVariable("PSModulePath", string.Join(";", machpathlist), EnvironmentVariableTarget.Machine);
       return true;
     }
   }
