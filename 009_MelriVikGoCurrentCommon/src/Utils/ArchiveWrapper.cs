@@ -31,7 +31,16 @@ namespace MelriVik.GoCurrent.Common.Utils
             }
             var f = File.Open(archivePath, fileMode);
 
-            _archive = new ZipArchive(f, mode);
+            try
+            {
+                _archive = new ZipArchive(f, mode);
+            }
+            catch
+            {
+                // A file that is no zip would otherwise stay open and locked.
+                f.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
