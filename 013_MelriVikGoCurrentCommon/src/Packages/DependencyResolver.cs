@@ -264,7 +264,7 @@ namespace MelriVik.GoCurrent.Common.Packages
                         SelectVersion(resolveInfo, instanceName, shouldUpdate, indentationLevel);
                         if (resolveInfo.PackageVersion == null)
                         {
-                            NoVersionSelected(resolveInfo, instanceName, packageId, externalQuery, userQuery, dependentNode, selectedPackageId, packageQuery, restrictive, nodeKey);
+                            NoVersionSelected(resolveInfo, instanceName, packageId, externalQuery, userQuery, dependentNode, selectedPackageId, packageQuery, restrictive, nodeKey, lastResort);
                             UndoVersionQueryFromDependent(resolveInfo, dependentNode);
                             // The failed substitution is undone, so later lookups resolve to the
                             // original package again.
