@@ -63,7 +63,9 @@ namespace MelriVik.GoCurrent.Common.Packages
             for (var idx = 0; idx < newResolved.Count; idx++)
             {
                 var node = newResolved[idx];
-                var installed = PullOut(installedResolved, node.PackageId, node.InstanceName);
+                // A package that is not an instance package only carries the instance name of the
+                // package that pulled it in, so it is matched by id alone.
+                var installed = PullOut(installedResolved, node.PackageId, node.IsInstance ? node.InstanceName : null);
                 var action = ActionType.Install;
                 if (installed != null)
                 {
@@ -176,11 +178,11 @@ namespace MelriVik.GoCurrent.Common.Packages
 
             if (!string.IsNullOrWhiteSpace(instanceName))
             {
-                predicate = t => t.Id == packageId;
+                predicate = t => t.Id == packageId && string.Equals(t.InstanceName, instanceName, StringComparison.OrdinalIgnoreCase);
             }
             else
             {
-                predicate = t => t.Id == packageId && t.InstanceName == instanceName;
+                predicate = t => t.Id == packageId;
             }
 
             var idx = packages.FindIndex(predicate);
