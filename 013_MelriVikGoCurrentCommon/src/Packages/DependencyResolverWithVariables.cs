@@ -27,6 +27,7 @@ namespace MelriVik.GoCurrent.Common.Packages
         /// </summary>
         private readonly DependencyResolver _newResolver;
         private readonly IPackageAdapter<IPackageVersion> _packageSource;
+        private readonly IInstalledAdapter _installedSource;
 
         // Store all package adds for later reconstruction
         private readonly List<DeferredPackageAdd> _allPackageAdds = new List<DeferredPackageAdd>();
@@ -41,6 +42,7 @@ namespace MelriVik.GoCurrent.Common.Packages
         public DependencyResolverWithVariables(IPackageAdapter<IPackageVersion> packageSource, IInstalledAdapter installedSource, ILogger logger = null, bool includeOptionalDependencies = false)
         {
             _packageSource = packageSource;
+            _installedSource = installedSource;
             _initialResolver = new DependencyResolver(packageSource, installedSource, logger, includeOptionalDependencies, false);
             _newResolver = new DependencyResolver(packageSource, installedSource, logger, includeOptionalDependencies, false);
         }
@@ -149,6 +151,7 @@ namespace MelriVik.GoCurrent.Common.Packages
             _deferredPackages.Add(new DeferredPackageAdd
             {
                 PackageId = packageQuery.Id,
+                InstanceName = packageQuery.InstanceName,
                 PackageQuery = packageQuery,
                 ExternalQuery = externalQueryWithVars,
                 UserQuery = userQueryWithVars
@@ -227,9 +230,9 @@ namespace MelriVik.GoCurrent.Common.Packages
         }
 
         /// <summary>
-        /// Fills variables from the cache of chosen versions, adding each newly resolved query to
-        /// the cache so later packages can refer to it. Stops after four passes or a pass with no
-        /// progress, then re-adds every package to the second resolver.
+        /// Fills variables from the cache of chosen versions, adding the version each newly resolved
+        /// package selects to the cache so later packages can refer to it. Stops after four passes
+        /// or a pass with no progress, then re-adds every package to the second resolver.
         /// </summary>
         private void ResolveDeferredPackages(Dictionary<string, string> resolveCache)
         {
@@ -255,9 +258,6 @@ namespace MelriVik.GoCurrent.Common.Packages
                             if (resolvedExternal.VersionQuery != null)
                             {
                                 deferred.ExternalQueryResolved = resolvedExternal;
-                                // The cache is keyed by package id, so a later resolution for the
-                                // same id, including the user query below, replaces this entry.
-                                resolveCache[deferred.PackageId] = resolvedExternal.ToString();
                                 externalResolved = true;
                             }
                             // Progress counts whenever parsing succeeds, so a pass can be marked
@@ -279,7 +279,6 @@ namespace MelriVik.GoCurrent.Common.Packages
                             if (resolvedUser.VersionQuery != null)
                             {
                                 deferred.UserQueryResolved = resolvedUser;
-                                resolveCache[deferred.PackageId] = resolvedUser.ToString();
                                 userResolved = true;
                             }
                             resolvedInPass = true;
@@ -293,6 +292,15 @@ namespace MelriVik.GoCurrent.Common.Packages
                     if (externalResolved && userResolved)
                     {
                         deferred.Resolved = true;
+                        // The cache holds versions, so packages that refer to this one get the
+                        // version its resolved queries select. It is keyed by package id, so a
+                        // later package with the same id replaces the entry.
+                        var queries = new[] { deferred.ExternalQueryResolved, deferred.UserQueryResolved }.Where(q => q?.VersionQuery != null).Select(q => q.VersionQuery).ToList();
+                        var selected = DependencyResolver.SelectVersion(_packageSource, _installedSource, deferred.Servers, deferred.PackageId, queries, deferred.InstanceName, out _, out _, out _, out _, true);
+                        if (selected != null)
+                        {
+                            resolveCache[deferred.PackageId] = selected.Version;
+                        }
                     }
                 }
 
@@ -304,11 +312,9 @@ namespace MelriVik.GoCurrent.Common.Packages
                     break;
             }
 
-            // A package that is not fully resolved is still accepted when at least one side
-            // parsed; only packages with neither side resolved raise an error.
+            // A package with either side still unresolved raises an error.
             var unresolvedPackages = _deferredPackages
                 .Where(x => !x.Resolved)
-                .Where(x => !(x.ExternalQueryResolved?.VersionQuery != null || x.UserQueryResolved?.VersionQuery != null))
                 .ToList();
 
             if (unresolvedPackages.Any())
@@ -396,17 +402,17 @@ namespace MelriVik.GoCurrent.Common.Packages
 
         private static List<DeferredPackageAdd> GetPackagesWithResolvedVersions(IEnumerable<DeferredPackageAdd> allPackages, IEnumerable<DeferredPackageAdd> deferredPackages)
         {
-            // ToDictionary throws on a duplicate package id, so two resolved deferred adds for the
-            // same package fail here.
+            // Keyed by package id and instance name, so each instance of a package is matched
+            // with its own deferred add.
             var resolvedLookup = deferredPackages
                 .Where(d => d.Resolved)
-                .ToDictionary(d => d.PackageId, d => d);
+                .ToDictionary(d => PackageHelpers.GetKey(d.PackageId, d.InstanceName), d => d);
 
             return allPackages.Select(pkg =>
             {
-                // Every add with a matching id is replaced by the single resolved deferred entry,
-                // including its servers and instance name.
-                if (resolvedLookup.TryGetValue(pkg.PackageId, out var resolved))
+                // An add is replaced by the resolved deferred entry of the same package and
+                // instance, including its servers.
+                if (resolvedLookup.TryGetValue(PackageHelpers.GetKey(pkg.PackageId, pkg.InstanceName), out var resolved))
                 {
                     // Prefer the original query if it was already resolved, otherwise use the resolved one
                     var resolvedPkg = new DeferredPackageAdd
