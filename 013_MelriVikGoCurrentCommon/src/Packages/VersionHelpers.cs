@@ -122,8 +122,11 @@ namespace MelriVik.GoCurrent.Common.Packages
             if (!TryParseVersion(selection, out var parts))
                 return $"Invalid version: {selection}";
 
-            // A two-part version gets ".1" appended. A one-part version reaches parts[2] and
-            // throws IndexOutOfRangeException.
+            // A two-part version gets ".1" appended and a one-part version ".0.1". For example
+            // "5" gives "5.0.1".
+            if (parts.Length == 1)
+                return $"{selection}.0.1";
+
             if (parts.Length == 2)
                 return $"{selection}.1";
 
@@ -137,8 +140,8 @@ namespace MelriVik.GoCurrent.Common.Packages
         }
 
         /// <summary>
-        /// With no '-' present, "-0" is appended. Otherwise the last character is incremented, e.g.
-        /// "1.0-3" gives "1.0-4".
+        /// With no '-' present, "-0" is appended. Otherwise a trailing number is incremented, e.g.
+        /// "1.0-9" gives "1.0-10", and else the last character.
         /// </summary>
         public static string GetNextPreRelease(string version)
         {
@@ -147,6 +150,12 @@ namespace MelriVik.GoCurrent.Common.Packages
 
             if (!version.Contains('-'))
                 return $"{version}-0";
+
+            var numberStart = version.Length;
+            while (numberStart > 0 && char.IsDigit(version[numberStart - 1]))
+                numberStart--;
+            if (numberStart < version.Length)
+                return version.Substring(0, numberStart) + (long.Parse(version.Substring(numberStart)) + 1);
 
             var selection = version.ToCharArray();
             selection[selection.Length - 1]++;
