@@ -270,16 +270,17 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
                 result2.Add(lowerResult2);
             }
 
-            // ">=x" together with "<=x" collapses to "=x".
+            // ">=x" together with "<=x" collapses to "=x", which then meets any "=" item and
+            // filter below as an "=" item does.
             if (lowerResult2 != null && upperCompareResult != null && upperCompareResult.Operation.Contains("=") &&
                 lowerResult2.Operation.Contains("=") && upperCompareResult.Version == lowerResult2.Version)
             {
-                return new AndRanges { new RangeItem("=", upperCompareResult.Version) };
+                equalResult = equalResult ?? new RangeItem("=", upperCompareResult.Version);
             }
 
             // When both bounds remain, this rejects the group when the lower-bound version is
             // greater than or equal to the upper-bound version.
-            if (lowerResult2 != null && upperCompareResult != null)
+            else if (lowerResult2 != null && upperCompareResult != null)
             {
                 if (upperCompareResult.Version > lowerResult2.Version ||
                     upperCompareResult.Version == lowerResult2.Version)
