@@ -162,6 +162,8 @@ public class CmdletTests : IClassFixture<ModuleFixture>
     {
         var arguments = (IDictionary<string, Dictionary<string, string>>)Run("Get-Arguments -InputHashtable @{ Id = 'sample-site'; InstanceName = 'Lab' } -Directory $d").Output.Last().BaseObject;
         Assert.Equal("8080", arguments["sample-site"]["Port"]);
+        // The packages of several instances give one dictionary of their arguments.
+        Assert.Single(Run("@{ Id = 'sample-site'; InstanceName = 'Lab' }, @{ Id = 'sample-site'; InstanceName = 'Lab2' } | Get-Arguments -Directory $d").Output);
 
         Assert.Contains("requires an instance name", Run("Get-Arguments -Id sample-site -Directory $d").Errors.Single());
     }
@@ -173,6 +175,16 @@ public class CmdletTests : IClassFixture<ModuleFixture>
         Assert.Equal(new[] { "sample-app 1.1.0 Install", "sample-tools 2.0.0 Install" }, rows.Select(r => $"{Prop(r, "Id")} {Prop(r, "Version")} {Prop(r, "Command")}").OrderBy(r => r));
 
         Assert.Contains("No version of package", Run("Get-Updates -Id sample-tools -Version 7.0.0 -Directory $d").Errors.Single());
+
+        // A refused sign-in ends the cmdlet with that error alone: nothing is resolved for an id,
+        // and a package folder is not read.
+        const string wrong = "-Server @{ Url = $srv; Credential = [pscredential]::new('sample@example.com', (ConvertTo-SecureString wrong -AsPlainText -Force)) } -Directory $d";
+        foreach (var script in new[] { $"Get-Updates -Id sample-tools {wrong}", $"[pscustomobject]@{{ Path = Join-Path $pkgs sample-app-1.1.0 }} | Get-Updates {wrong}" })
+        {
+            var run = Run(script);
+            Assert.Empty(run.Output);
+            Assert.Contains("401", run.Errors.Single());
+        }
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using MelriVik.GoCurrent.Client.Common.Packages;
 using MelriVik.GoCurrent.Common.Configs;
 using MelriVik.GoCurrent.Common.Exceptions;
 using MelriVik.GoCurrent.Common.Messages;
@@ -68,6 +69,84 @@ public class ResolverTests
         resolver.Add(new Guid[0], "app", none, VersionQueryWithVariables.Parse("^ ${base:parts(2)}"), "i1");
         var resolved = resolver.Resolve().ToDictionary(r => r.PackageId, r => r.PackageVersion.Version);
         Assert.Equal("1.4.9", resolved["app"]);
+    }
+
+    [Fact]
+    public void Resolve_LastResortSubstituteWithoutVersionFails()
+    {
+        // "s" replaces "x", which "b" needs at >=2.0; "s" has 1.0 only. Installed "i" holds "s"
+        // back until "i" itself is resolved, and installed "k" holds "i" back the same way, so
+        // "s" is only tried as a substitute in the last-resort pass.
+        var substitute = Pv("s", "1.0.0");
+        substitute.SubstituteFor = "x";
+        var source = Source(Pv("b", "1.0.0", false, new Dependency("x", ">=2.0")), Pv("x", "2.0.0"), substitute, Pv("i", "1.0.0"), Pv("k", "1.0.0"),
+            Pv("a", "1.0.0", false, new Dependency("s", ">=1.0"), new Dependency("i", ">=1.0"), new Dependency("k", ">=1.0")));
+        var installed = new ListInstalledAdapter(new List<PackageInfo>
+        {
+            new PackageInfo { Id = "i", Version = "1.0.0", Dependencies = { new Dependency("s", "=9.0") } },
+            new PackageInfo { Id = "k", Version = "1.0.0", Dependencies = { new Dependency("i", "=9.0") } }
+        });
+        var resolver = new DependencyResolver(source, installed);
+        resolver.Add(new Guid[0], "b", VersionQuery.EmptyAggressive, null, null);
+        resolver.Add(new Guid[0], "a", VersionQuery.EmptyAggressive, null, null);
+        var error = Assert.Throws<DependencyResolverException>(() => resolver.Resolve().ToList());
+        Assert.Equal("s", error.PackageId);
+    }
+
+    [Fact]
+    public void ResolverWithDiff_MatchesInstancePackagesByInstance()
+    {
+        var source = Source(Pv("site", "1.0.0", true, new Dependency("app", ">=1.0")), Pv("app", "1.0.0"));
+        using var dir = new TempDir();
+        var registry = new PackageRegistry(dir.Path);
+        registry.UpdateInstalled(new PackageContext { Package = new PackageInfo { Id = "app", Version = "1.0.0" } });
+        registry.UpdateInstalled(new PackageContext { Package = new PackageInfo { Id = "site", Version = "1.0.0", InstanceName = "Other", Dependencies = { new Dependency("app", ">=1.0") } } });
+
+        // A new instance "Lab" resolved before the installed instance "Other".
+        var resolver = new DependencyResolverWithDiff(source, new PackageRegistryAdapter(registry));
+        resolver.Add(new Guid[0], "site", VersionQuery.EmptyAggressive, null, "Lab");
+        resolver.Add(new Guid[0], "site", VersionQuery.EmptyAggressive, null, "Other");
+        var diff = resolver.Resolve().Select(d => $"{d.Action} {d.NewPackage?.PackageId} {d.NewPackage?.InstanceName} {d.InstalledPackage?.InstanceName}").ToList();
+        Assert.Equal(new[] { "Nothing app Lab ", "Install site Lab ", "Nothing site Other Other" }, diff);
+    }
+
+    private static DependencyResolverWithVariables VariablesResolver() => new DependencyResolverWithVariables(
+        Source(new[] { "tool 1.4.0", "base 1.1.0", "base 1.4.0", "app 1.1.5", "app 1.4.2", "app 1.4.9", "app 2.0.0" }
+            .Select(p => p.Split(' ')).Select(p => Pv(p[0], p[1], true)).ToArray()), new EmptyInstalledAdapter());
+
+    private static void AddUserQuery(DependencyResolverWithVariables resolver, string id, string query, string instance) =>
+        resolver.Add(new Guid[0], id, new VersionQueryWithVariables(VersionQuery.EmptyAggressive), VersionQueryWithVariables.Parse(query), instance);
+
+    [Fact]
+    public void ResolverWithVariables_KeepsEachInstanceOfAPackage()
+    {
+        var resolver = VariablesResolver();
+        AddUserQuery(resolver, "base", "=1.4.0", "i1");
+        AddUserQuery(resolver, "app", "^ ${base:parts(2)}", "i1");
+        AddUserQuery(resolver, "app", "${base:parts(2)}.2", "i2");
+        AddUserQuery(resolver, "app", "=1.1.5", "i3");
+        var apps = resolver.Resolve().Where(r => r.PackageId == "app").Select(r => $"{r.InstanceName} {r.PackageVersion.Version}").OrderBy(s => s);
+        Assert.Equal(new[] { "i1 1.4.9", "i2 1.4.2", "i3 1.1.5" }, apps);
+    }
+
+    [Fact]
+    public void ResolverWithVariables_VariableOfDeferredPackageIsItsVersion()
+    {
+        var resolver = VariablesResolver();
+        AddUserQuery(resolver, "tool", "=1.4.0", "i1");
+        AddUserQuery(resolver, "base", "^ ${tool:parts(2)}", "i1");
+        AddUserQuery(resolver, "app", "^ ${base:parts(2)}", "i1");
+        Assert.Equal("1.4.9", resolver.Resolve().Single(r => r.PackageId == "app").PackageVersion.Version);
+    }
+
+    [Fact]
+    public void ResolverWithVariables_FailsWhenOneQueryKeepsItsVariable()
+    {
+        var resolver = VariablesResolver();
+        AddUserQuery(resolver, "base", "=1.4.0", "i1");
+        resolver.Add(new Guid[0], "app", VersionQueryWithVariables.Parse("${base:parts(2)}"), VersionQueryWithVariables.Parse("${missing}"), "i1");
+        var error = Assert.Throws<GoCurrentException>(() => resolver.Resolve());
+        Assert.Contains("${missing}", error.Message);
     }
 
     [Fact]

@@ -73,6 +73,28 @@ public sealed class WizardServerTests : IDisposable
     }
 
     [Fact]
+    public void ServerInstaller_WithAnEmptyInstructionId_BuildsTheOtherInstructions()
+    {
+        using var client = new TempDir();
+        var service = WizardService.Instance;
+        service.Init(new WizardArguments { ClientDirectory = client.Path });
+
+        var installerId = Guid.NewGuid();
+        var instructionId = Guid.NewGuid();
+        Directory.CreateDirectory(_data.File("instructions"));
+        File.WriteAllText(_data.File("instructions", instructionId + ".json"),
+            $"{{\"InstallInstructionId\":\"{instructionId}\",\"Name\":\"App\",\"Steps\":[{{\"PackageId\":\"sample-app\",\"VersionQuery\":\"1.0.0\"}}]}}");
+        File.WriteAllText(_data.File("installers", installerId + ".json"),
+            $"{{\"Name\":\"with instructions\",\"Instructions\":[{{\"InstallInstructionId\":\"{Guid.Empty}\"}},{{\"InstallInstructionId\":\"{instructionId}\"}}]}}");
+        InstallerHelpers.ProcessMetadata(new InstallerMetadata { Guid = installerId, Name = "m", PackageGroups = [], Servers = [new InstallerMetadataServer { Url = _server.Url }] },
+            service.InstallersData.Data, service.ServersData.Data);
+
+        var item = GetViewModelHelper.GetViewModel(installerId).Packages.Single();
+
+        Assert.Equal(("App", "Install", "1.0.0"), (item.Name, item.Text, item.PostName));
+    }
+
+    [Fact]
     public void DebugPackage_ZipsClientFiles_ReportsInvalidJson_AndKeepsRecentLogs()
     {
         using var client = new TempDir();
