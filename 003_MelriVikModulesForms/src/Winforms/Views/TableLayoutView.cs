@@ -75,14 +75,12 @@ namespace MelriVik.Modules.Forms.Winforms.Views
 
         private void AddColumn(TableLayoutPanel table, SizeType sizeType, float width)
         {
-            var column1 = new ColumnStyle(sizeType, width);
-            table.ColumnStyles.Add(column1);
+            table.ColumnStyles.Add(new ColumnStyle(sizeType, width));
         }
 
         private void AddRow(TableLayoutPanel table, SizeType sizeType, float height)
         {
-            var row1 = new RowStyle(sizeType, height);
-            table.RowStyles.Add(row1);
+            table.RowStyles.Add(new RowStyle(sizeType, height));
         }
 
         private int CountFields()

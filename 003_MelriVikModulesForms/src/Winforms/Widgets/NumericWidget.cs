@@ -46,7 +46,7 @@ namespace MelriVik.Modules.Forms.Winforms.Widgets
             if (obj == null)
                 m_control.Value = 0;
             else if (obj is int)
-                m_control.Value = (decimal) (int) obj;
+                m_control.Value = (int) obj;
             else if (obj is decimal)
                 m_control.Value = (decimal) obj;
             else if (obj is string)

@@ -99,7 +99,7 @@ namespace MelriVik.Modules.Forms.Wpf.Widgets
         /// </summary>
         public override void SetValue(object obj)
         {
-            var previousValue = PauseSelectionChanged;
+            var wasPaused = PauseSelectionChanged;
             PauseSelectionChanged = true;
 
             if (!AlwaysSelectItem && obj == null)
@@ -126,7 +126,7 @@ namespace MelriVik.Modules.Forms.Wpf.Widgets
 
             // The baseline is the selected item, or null for free text.
             OriginalObject = ComboBox.SelectedItem;
-            PauseSelectionChanged = previousValue;
+            PauseSelectionChanged = wasPaused;
         }
 
         public override object GetValue()

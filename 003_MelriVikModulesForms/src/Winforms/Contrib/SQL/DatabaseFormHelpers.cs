@@ -80,11 +80,11 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.SQL
 
             foreach (var row in dataTable.Rows)
             {
-                string t = ((DataRow)row)["database_name"].ToString();
+                string databaseName = ((DataRow)row)["database_name"].ToString();
                 // System databases and those starting with "ReportServer" are hidden.
-                if (!defaultDatabases.Contains(t) && !t.StartsWith("ReportServer"))
+                if (!defaultDatabases.Contains(databaseName) && !databaseName.StartsWith("ReportServer"))
                 {
-                    userDatabases.Add(t);
+                    userDatabases.Add(databaseName);
                 }
             }
 

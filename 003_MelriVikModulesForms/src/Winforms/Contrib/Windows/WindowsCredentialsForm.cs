@@ -72,9 +72,9 @@ namespace MelriVik.Modules.Forms.Winforms.Contrib.Windows {
                 return;
             }
 
-            CheckBoxWidget s = (CheckBoxWidget)sender;
+            CheckBoxWidget checkBox = (CheckBoxWidget)sender;
             // When credentials are asked for on startup, no password is entered here.
-            Password.Widget.Enabled = !s.Checked;
+            Password.Widget.Enabled = !checkBox.Checked;
         }
 
         /// <summary>

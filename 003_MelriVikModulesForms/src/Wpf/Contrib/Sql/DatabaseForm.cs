@@ -262,10 +262,10 @@ namespace MelriVik.Modules.Forms.Wpf.Contrib.Sql
         /// </summary>
         private void SetDatabaseList(string[] databaseList, string connectionString)
         {
-            var correctconstring = GetConnectionString(_uiConnectionTimeout, excludeDatabase: true);
+            var currentConnectionString = GetConnectionString(_uiConnectionTimeout, excludeDatabase: true);
             // Checks finish in any order; for example, one started for server A that ends after
             // the user typed server B is dropped.
-            if (!string.IsNullOrWhiteSpace(connectionString) && connectionString != correctconstring)
+            if (!string.IsNullOrWhiteSpace(connectionString) && connectionString != currentConnectionString)
                 return;
 
             _databaseList = databaseList;
