@@ -218,14 +218,14 @@ public class DebugPackageService
             // Get all JSON files from the directory (and subdirectories)
             var jsonFiles = Directory.GetFiles(directory, "*.json", SearchOption.AllDirectories);
 
-            var errorsPackages = GetInstalledPackagesWithJsonErrors(jsonFiles).ToList();
+            var invalidJsonFiles = GetInstalledPackagesWithJsonErrors(jsonFiles).ToList();
 
             // Check for invalid JSON files
-            if (errorsPackages.Any())
+            if (invalidJsonFiles.Any())
             {
                 report.AppendLine("Found invalid JSON files in directory: " + directory);
                 report.AppendLine(new string('-', 40));
-                foreach (var filePath in errorsPackages)
+                foreach (var filePath in invalidJsonFiles)
                 {
                     report.AppendLine("Invalid JSON: " + filePath.FullPath);
                 }
@@ -337,47 +337,47 @@ public class DebugPackageService
         }
 
         // Step 3.1 - Servers.json
-        var clientSettings = Path.Combine(from, "Servers.json");
-        if (File.Exists(clientSettings))
+        var serversFile = Path.Combine(from, "Servers.json");
+        if (File.Exists(serversFile))
         {
-            var destClientSettings = Path.Combine(to, "Servers.json");
-            File.Copy(clientSettings, destClientSettings);
+            var destServersFile = Path.Combine(to, "Servers.json");
+            File.Copy(serversFile, destServersFile);
         }
 
 
         // Step 4 - ClientSettings.json
-        var installSettings = Path.Combine(from, "ClientSettings.json");
-        if (!File.Exists(installSettings))
+        var clientSettings = Path.Combine(from, "ClientSettings.json");
+        if (!File.Exists(clientSettings))
             return;
 
-        var destInstallSettings = Path.Combine(to, "ClientSettings.json");
-        File.Copy(installSettings, destInstallSettings);
+        var destClientSettings = Path.Combine(to, "ClientSettings.json");
+        File.Copy(clientSettings, destClientSettings);
     }
 
     private static void CopyDirectory(string sourceDir, string targetDir)
     {
-        var dirInfo = new DirectoryInfo(sourceDir);
-        var dirInfo1 = new DirectoryInfo(targetDir);
+        var sourceDirInfo = new DirectoryInfo(sourceDir);
+        var targetDirInfo = new DirectoryInfo(targetDir);
 
-        if (!dirInfo.Exists)
+        if (!sourceDirInfo.Exists)
             return;
 
-        if (!dirInfo1.Exists)
-            dirInfo1.Create();
+        if (!targetDirInfo.Exists)
+            targetDirInfo.Create();
 
-        var fileInfos = dirInfo.GetFiles();
+        var fileInfos = sourceDirInfo.GetFiles();
         foreach (var fileInfo in fileInfos)
         {
-            var destFileName = Path.Combine(dirInfo1.FullName, fileInfo.Name);
+            var destFileName = Path.Combine(targetDirInfo.FullName, fileInfo.Name);
             fileInfo.CopyTo(destFileName, true);
         }
 
-        var directories = dirInfo.GetDirectories();
+        var directories = sourceDirInfo.GetDirectories();
         foreach (var directoryInfo in directories)
         {
-            var targetDir1 = Path.Combine(dirInfo1.FullName, directoryInfo.Name);
+            var subTargetDir = Path.Combine(targetDirInfo.FullName, directoryInfo.Name);
             // Recurses once per subfolder, so depth follows the source tree.
-            CopyDirectory(directoryInfo.FullName, targetDir1);
+            CopyDirectory(directoryInfo.FullName, subTargetDir);
         }
     }
 

@@ -37,11 +37,7 @@ namespace MelriVik.GoCurrent.Client.Wizard
         {
             // A new loading page has no NavigationService of its own until it is shown.
             navigationService.Navigate(this);
-            return await Task.Run(() =>
-            {
-                var result = loadContent();
-                return result;
-            });
+            return await Task.Run(() => loadContent());
         }
 
         private void OnLoaded(object sender, System.Windows.RoutedEventArgs routedEventArgs)

@@ -25,10 +25,10 @@ namespace MelriVik.GoCurrent.Client.Wizard.Arguments
             Boolean install = false;
             Boolean installIfNecessary = false;
             Boolean openLatestVersion = false;
-            Boolean debig = false;
+            Boolean debug = false;
             Boolean uninstall = false;
 
-            String installerMetadataPath = null;
+            String clientSourceDirectory = null;
             Boolean skipAddAsInstalled = false;
 
             while (argumentIndex < args.Length)
@@ -64,7 +64,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.Arguments
                 else if (argument == "Install".ToLower())
                 {
                     install = true;
-                    installerMetadataPath = nextArgument;
+                    clientSourceDirectory = nextArgument;
                     argumentIndex++;
                 }
                 else if (argument == "InstallIfNecessary".ToLower())
@@ -89,7 +89,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.Arguments
                 }
                 else if (argument == "Debug".ToLower())
                 {
-                    debig = true;
+                    debug = true;
                 }
                 else if (argument == "Silent".ToLower())
                 {
@@ -144,7 +144,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.Arguments
 
             if (install)
             {
-                WizardInstall.Install(wizardArguments.ClientDirectory ?? ClientConstants.DefaultClientDirectory, installerMetadataPath, currentVersion, false, skipAddAsInstalled, debig);
+                WizardInstall.Install(wizardArguments.ClientDirectory ?? ClientConstants.DefaultClientDirectory, clientSourceDirectory, currentVersion, false, skipAddAsInstalled, debug);
                 if (!installIfNecessary) { 
                     Environment.Exit(0);
                 }
@@ -242,7 +242,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.Arguments
                         break;
                     default:
                         var commandId = parts[2].Replace("/", "");
-                        var task = ((RestClientUnsafe)rc).GetClientCommandAsync(Guid.Parse(commandId));
+                        var task = rc.GetClientCommandAsync(Guid.Parse(commandId));
                         var clientCommand = task.Result;
                         if (clientCommand.Type == MelriVik.UpdateService.Common.Rest.ClientCommandType.ProcessInstaller)
                         {

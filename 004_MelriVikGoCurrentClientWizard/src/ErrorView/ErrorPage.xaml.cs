@@ -146,9 +146,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.ErrorView
                     break;
                 // Reported as a regular-coloured title with the default text and no suggested
                 // fixes.
-                case GoCurrentException goLiveException:
+                case GoCurrentException goCurrentException:
                     viewModel.TitleRed = false;
-                    viewModel.Message = goLiveException.Message;
+                    viewModel.Message = goCurrentException.Message;
                     viewModel.StackTrace = e.StackTrace;
                     viewModel.InnerMessages = e.InnerException.EnumerateAll().Select(ex => ex.Message).ToArray();
                     break;

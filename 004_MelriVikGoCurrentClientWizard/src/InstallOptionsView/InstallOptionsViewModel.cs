@@ -5,9 +5,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallOptionsView
         /// <summary>
         /// A null or blank strategy is later treated as Latest by the overview page.
         /// </summary>
-        public InstallOptionsViewModel(string _updateStrategy)
+        public InstallOptionsViewModel(string updateStrategy)
         {
-            UpdateStrategy = _updateStrategy;
+            UpdateStrategy = updateStrategy;
         }
 
         public string UpdateStrategy { get; set; }

@@ -84,11 +84,11 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallOverviewView
 
         private void OptionsButton_OnClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            var emailMessageFunction = new InstallOptionsPageFunction(new InstallOptionsViewModel(_viewModel.UpdateStrategyOverview));
+            var installOptionsPage = new InstallOptionsPageFunction(new InstallOptionsViewModel(_viewModel.UpdateStrategyOverview));
             // The strategy comes back through this event rather than the page function's return
             // value, which carries only a fixed string.
-            emailMessageFunction.MyReturnValue += InstallOptionsOnMyReturnValue;
-            NavigationService?.Navigate(emailMessageFunction);
+            installOptionsPage.MyReturnValue += InstallOptionsOnMyReturnValue;
+            NavigationService?.Navigate(installOptionsPage);
         }
 
         private void InstallOptionsOnMyReturnValue(object sender, InstallOptionsViewModel installOptionsViewModel)

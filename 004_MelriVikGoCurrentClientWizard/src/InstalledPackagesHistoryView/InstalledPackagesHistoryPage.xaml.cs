@@ -11,7 +11,6 @@ using MelriVik.GoCurrent.Client.Common.Packages;
 using MelriVik.GoCurrent.Client.Wizard.Forms;
 using MelriVik.GoCurrent.Common.Utils;
 using Form = MelriVik.Modules.Forms.Form;
-using IComponent = MelriVik.GoCurrent.Client.Common.Interfaces.IPackage;
 
 namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesHistoryView
 {
@@ -24,7 +23,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesHistoryView
 		/// Unfiltered snapshot taken once. Every filter pass starts from this list, never from the
 		/// displayed collection.
 		/// </summary>
-		private List<InstalledPackagesHistoryModel> Components;
+		private List<InstalledPackagesHistoryModel> _allHistoryModels;
 		private readonly InstalledPackagesHistoryViewModel _viewModel;
 		private readonly ButtonCustomization _buttonCustomization = new ButtonCustomization()
 		{
@@ -37,7 +36,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesHistoryView
 			_viewModel = GetViewModel();
 			// Copied before binding, so clearing the displayed collection while filtering loses no
 			// entries.
-			Components = new List<InstalledPackagesHistoryModel>(_viewModel.InstalledPackagesHistoryModels);
+			_allHistoryModels = new List<InstalledPackagesHistoryModel>(_viewModel.InstalledPackagesHistoryModels);
 			DataContext = _viewModel;
 			// Attached after the XAML handler, so the "no history" check runs after filtering has
 			// refilled the list.
@@ -78,9 +77,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesHistoryView
 			return model;
 		}
 
-		private void GetPackages(InstalledPackagesHistoryViewModel viewModel, IEnumerable<IComponent> clientComponents, Func<IComponent, bool> whereIsPackage)
+		private void GetPackages(InstalledPackagesHistoryViewModel viewModel, IEnumerable<IPackage> packageHistory, Func<IPackage, bool> whereIsPackage)
 		{
-			var getPackages = clientComponents.Where(whereIsPackage);
+			var getPackages = packageHistory.Where(whereIsPackage);
 			foreach (var package in getPackages)
 			{
 				viewModel.InstalledPackagesHistoryModels.Add(GetInstalledPackagesHistoryModel(package));
@@ -88,9 +87,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesHistoryView
 
 		}
 
-		private void GetInstances(InstalledPackagesHistoryViewModel viewModel, IEnumerable<IComponent> clientComponents, Func<IComponent, bool> whereIsInstance)
+		private void GetInstances(InstalledPackagesHistoryViewModel viewModel, IEnumerable<IPackage> packageHistory, Func<IPackage, bool> whereIsInstance)
 		{
-			var getInstances = clientComponents.Where(whereIsInstance);
+			var getInstances = packageHistory.Where(whereIsInstance);
 			foreach (var instance in getInstances)
 			{
 				// An instance joins an existing group only when both the instance name and the
@@ -109,19 +108,19 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesHistoryView
 				}
 			}
 		}
-		private InstalledPackagesHistoryModel GetInstalledPackagesHistoryModel(IComponent component) =>
+		private InstalledPackagesHistoryModel GetInstalledPackagesHistoryModel(IPackage package) =>
 			new InstalledPackagesHistoryModel()
 			{
-				PackageId = component.PackageId,
-				PackageName = component.PackageName,
-				Date = component.Date,
-				Version = component.Version,
-				PreviousVersion = component.PreviousVersion,
-				IsInstance = component.IsInstance,
-				InstanceName = component.InstanceName,
-				Process = component.Process,
-				ProcessType = component.ProcessType,
-				ProcessTypeVersion = component.ProcessTypeVersion
+				PackageId = package.PackageId,
+				PackageName = package.PackageName,
+				Date = package.Date,
+				Version = package.Version,
+				PreviousVersion = package.PreviousVersion,
+				IsInstance = package.IsInstance,
+				InstanceName = package.InstanceName,
+				Process = package.Process,
+				ProcessType = package.ProcessType,
+				ProcessTypeVersion = package.ProcessTypeVersion
 			};
 		private void OnFilterTextBoxTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
 		{
@@ -131,7 +130,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesHistoryView
 			var filter = FilterTextBox.Text.ToLower();
 			string[] filterWords = filter.Trim().Split(' ');
 
-			var filteredList = Components.Where(p => filterWords.All(w =>
+			var filteredList = _allHistoryModels.Where(p => filterWords.All(w =>
 				!p.IsInstance && p.PackageName.ToLower().Contains(w) ||
 				p.IsInstance && p.InstanceName.ToLower().Contains(w))).ToList();
 			// The bound collection is refilled in place, so the binding keeps the same

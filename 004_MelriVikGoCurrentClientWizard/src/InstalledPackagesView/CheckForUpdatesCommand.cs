@@ -52,16 +52,12 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
             // An empty result is still passed to Process.
             var checkForUpdates = installedInstanceModel.Packages
                 .Where(p => p.VersionQuery is not null)
-                .Select(p =>
+                .Select(p => new PackageQuery
                 {
-                    PackageQuery installedPackage = new()
-                    {
-                        Id = p.Id.Trim().ToLower(), 
-                        VersionQuery = p.VersionQuery,
-                        InstanceName = installedInstanceModel.InstanceName,
-                        Servers = p.ServerSourceGuid.HasValue ? [p.ServerSourceGuid.Value] : []
-                    };
-                    return installedPackage;
+                    Id = p.Id.Trim().ToLower(), 
+                    VersionQuery = p.VersionQuery,
+                    InstanceName = installedInstanceModel.InstanceName,
+                    Servers = p.ServerSourceGuid.HasValue ? [p.ServerSourceGuid.Value] : []
                 }).ToList();
 
             Process(checkForUpdates);

@@ -77,10 +77,10 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
 
             if (selectedUpdateStrategy == UpdateStrategy.Automatic.ToString())
             {
-                var clientServicePackages = WizardService.Instance.PackageRegistry.InstalledPackages.GetAll();
+                var installedPackages = WizardService.Instance.PackageRegistry.InstalledPackages.GetAll();
                 // The client service counts as installed when any installed package's file path
                 // contains its id; a package whose path merely contains that text also counts.
-                var clientServiceIsInstalled = clientServicePackages.Any(x => x.FilePath.Contains("go-current-client-service"));
+                var clientServiceIsInstalled = installedPackages.Any(x => x.FilePath.Contains("go-current-client-service"));
                 if (!clientServiceIsInstalled)
                 {
                     var packages = new List<PackageQuery>()
@@ -92,13 +92,13 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
                         }
                     };
 
-                    var inst = WizardService.Instance.PackageEngine.PrepareInstall(packages);
+                    var installInstruction = WizardService.Instance.PackageEngine.PrepareInstall(packages);
                     // Navigating from the page function that raised the event, not this control,
                     // so the install overview opens in the frame that is currently showing the
                     // options page.
-                    if (sender is InstallOptionsPageFunction p)
-                        p.NavigationService?.Navigate(
-                            new InstallOverviewPage(InstallOverviewPage.GetViewModel(inst, Languages.English.UpdateClientServiceInstall)));
+                    if (sender is InstallOptionsPageFunction installOptionsPage)
+                        installOptionsPage.NavigationService?.Navigate(
+                            new InstallOverviewPage(InstallOverviewPage.GetViewModel(installInstruction, Languages.English.UpdateClientServiceInstall)));
                 }
             }
 

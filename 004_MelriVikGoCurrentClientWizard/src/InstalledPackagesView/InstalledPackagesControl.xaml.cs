@@ -25,7 +25,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
 	/// </summary>
 	public partial class InstalledPackagesControl : System.Windows.Controls.UserControl
 	{
-		private InstalledPackageModel _viewModel;
+		private InstalledPackageModel _installedPackageModel;
 		private readonly ExpandPanelHelper _expandPanelHelper = new ExpandPanelHelper();
 		public InstalledPackagesControl()
 		{
@@ -51,25 +51,25 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
 
 		private void InstallOptions_ButtonClick(object sender, RoutedEventArgs e)
 		{
-			if (!(sender is Button button) || !(button.CommandParameter is InstalledPackageModel viewModel))
+			if (!(sender is Button button) || !(button.CommandParameter is InstalledPackageModel installedPackageModel))
 			{
 				return;
 			}
 
 			// The clicked package is kept because the return handler receives only the options
 			// view model and must still know which package to update.
-			_viewModel = viewModel;
+			_installedPackageModel = installedPackageModel;
 
 			// The options page receives the strategy as its enum name, and the return handler
 			// parses that name back.
-			var installOptions = new InstallOptionsPageFunction(new InstallOptionsViewModel(viewModel.UpdateStrategy.ToString()));
+			var installOptions = new InstallOptionsPageFunction(new InstallOptionsViewModel(installedPackageModel.UpdateStrategy.ToString()));
 			installOptions.MyReturnValue += InstallOptionsOnMyReturnValue;
 			NavigationService.GetNavigationService(this)?.Navigate(installOptions);
 		}
 
 		private void InstallOptionsOnMyReturnValue(object sender, InstallOptionsViewModel installOptionsViewModel)
 		{
-			var selectedPackage = installOptionsViewModel.UpdateStrategy;
+			var selectedUpdateStrategy = installOptionsViewModel.UpdateStrategy;
 			if (WizardService.Instance.PackageRegistry.InstalledDir == null)
 			{
 				return;
@@ -78,11 +78,11 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
 			var installedPackages = WizardService.Instance.PackageRegistry.InstalledPackages.GetAll(true);
 			// The registry entry is the package installed under this id without an instance, as
 			// the list shows it.
-			var packageJson = installedPackages.FirstOrDefault(x => x.Data.Package.Id == _viewModel.Id && string.IsNullOrWhiteSpace(x.Data.Package.InstanceName));
+			var packageJson = installedPackages.FirstOrDefault(x => x.Data.Package.Id == _installedPackageModel.Id && string.IsNullOrWhiteSpace(x.Data.Package.InstanceName));
 			
 			// If no entry matches or the name does not parse, neither the file nor the view model
 			// changes.
-			if (packageJson == null || !Enum.TryParse(selectedPackage, out UpdateStrategy updateStrategy))
+			if (packageJson == null || !Enum.TryParse(selectedUpdateStrategy, out UpdateStrategy updateStrategy))
 			{
 				return;
 			}
@@ -90,7 +90,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
 			// The strategy is saved to the package file before the view model is updated.
 			packageJson.Data.UpdateStrategy = updateStrategy;
 			packageJson.Save();
-			_viewModel.UpdateStrategy = updateStrategy;
+			_installedPackageModel.UpdateStrategy = updateStrategy;
 
 			// Only a switch to Automatic can need the background client service.
 			if (updateStrategy != UpdateStrategy.Automatic)
@@ -99,8 +99,8 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
 			}
 			
 			// If any installed entry's path contains the service id, nothing more is installed.
-			var isClientService = WizardService.Instance.PackageRegistry.InstalledPackages.GetAll(true).Any(x => x.FilePath.Contains("go-current-client-service"));
-			if (isClientService)
+			var clientServiceIsInstalled = WizardService.Instance.PackageRegistry.InstalledPackages.GetAll(true).Any(x => x.FilePath.Contains("go-current-client-service"));
+			if (clientServiceIsInstalled)
 			{
 				return;
 			}

@@ -115,9 +115,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
             model.ViewHistory.ViewHistoryCommanded += this.OnViewHistoryCommand;
 
             var packages = WizardService.Instance.PackageRegistry.GetAllInstalled();
-            foreach (FileNameInfo pwe in WizardService.Instance.PackageRegistry.GetAllInstalledPackagesWithErrors())
+            foreach (FileNameInfo fileWithErrors in WizardService.Instance.PackageRegistry.GetAllInstalledPackagesWithErrors())
             {
-                model.FilesWithErrors.Add(pwe);
+                model.FilesWithErrors.Add(fileWithErrors);
             }
 
             var instanceNames = packages.Where(p => !string.IsNullOrWhiteSpace(p.Package.InstanceName))
@@ -201,10 +201,10 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
 
         private void FilterTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            var str = FilterTextBox.Text.ToLower();
+            var filterText = FilterTextBox.Text.ToLower();
             // Every word must match the name (or, for packages, the name or id) as a prefix or
             // substring.
-            var filterWords = str.Trim().Split(' ');
+            var filterWords = filterText.Trim().Split(' ');
             // The fields are assigned only after InitializeComponent, so a TextChanged raised
             // while the XAML loads would find them null.
             if (_instances != null)
@@ -352,7 +352,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
             // The credential provider is shared through ServersCache, so the page's
             // login-prompting provider is installed only for these checks; the finally block puts
             // the previous one back, even when a check throws.
-            var aux = WizardService.Instance.ServersCache.CredentialProvider;
+            var previousCredentialProvider = WizardService.Instance.ServersCache.CredentialProvider;
             try
             {
                 WizardService.Instance.ServersCache.CredentialProvider = (string microsoftClientId, string microsoftAuthorityEndpoint, string serverName, Guid serverId) =>
@@ -404,7 +404,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstalledPackagesView
             }
             finally
             {
-                WizardService.Instance.ServersCache.CredentialProvider = aux;
+                WizardService.Instance.ServersCache.CredentialProvider = previousCredentialProvider;
             }
         }
     }

@@ -85,13 +85,13 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 					// Empty identifiers are dropped and duplicates are removed, so each
 					// instruction is requested once. For example, ids [A, A, Empty, B] become [A,
 					// B].
-					var instalInstructionsIdentifiers = installerDetails.Instructions.Where(x => x.InstallInstructionId != Guid.Empty).Select(x => x.InstallInstructionId).Distinct().ToArray();
+					var installInstructionIds = installerDetails.Instructions.Where(x => x.InstallInstructionId != Guid.Empty).Select(x => x.InstallInstructionId).Distinct().ToArray();
 
 					installInstructions = serversCache.OnlineServers.Execute((serverGuid, connectionBucket) =>
 					{
 						var instructions = serversCache.GetClientRequired<IInstallersContract>(
 							serverGuid,
-							connectionBucket).GetInstallInstructions(instalInstructionsIdentifiers);
+							connectionBucket).GetInstallInstructions(installInstructionIds);
 
 						if (instructions == null)
 						{
@@ -150,11 +150,11 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 				var installInstructionDb = installInstructions?.FirstOrDefault(x => x.InstallInstructionId == instruction.InstallInstructionId);
 				if (installInstructionDb != null)
 				{
-					var pq = new List<PackageQuery>();
-					var arg = new Dictionary<string, Dictionary<string, string>>();
+					var packageQueries = new List<PackageQuery>();
+					var arguments = new Dictionary<string, Dictionary<string, string>>();
 					foreach (var step in installInstructionDb.Steps)
 					{
-						pq.Add(new PackageQuery
+						packageQueries.Add(new PackageQuery
 						{
 							Id = step?.PackageId,
 							VersionQuery = step.VersionQuery,
@@ -169,7 +169,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 						{
 							// Arguments are keyed by package id, so two steps with the same
 							// package id and arguments make Add throw.
-							arg.Add(step.PackageId, step.Arguments.ToDictionary(x => x.Key, y => y.Value));
+							arguments.Add(step.PackageId, step.Arguments.ToDictionary(x => x.Key, y => y.Value));
 						}
 					}
 
@@ -177,8 +177,8 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 					{
 						Name = installInstructions.First(x => x.InstallInstructionId == instruction.InstallInstructionId).Name,
 						Description = installInstructions.First(x => x.InstallInstructionId == instruction.InstallInstructionId).Description,
-						PackageQueries = pq,
-						Arguments = arg,
+						PackageQueries = packageQueries,
+						Arguments = arguments,
 						OptionalDependencies = new List<PackageQuery>()
 					});
 				}
@@ -261,23 +261,23 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 					var package = installItemModel.PackageQueries.First();
 
 					var versionQuery = package.VersionQuery;
-					var controledVersionQuery = GetControlledVersion(package, serversCache, connectionBucket, cachedPackageVersion);
+					var controlledVersionQuery = GetControlledVersion(package, serversCache, connectionBucket, cachedPackageVersion);
 
 					// A server-controlled version query replaces the package's own query only when
 					// it is non-blank.
-					if (!string.IsNullOrWhiteSpace(controledVersionQuery))
+					if (!string.IsNullOrWhiteSpace(controlledVersionQuery))
 					{
-						versionQuery = controledVersionQuery;
+						versionQuery = controlledVersionQuery;
 					}
 
-					var result1 = SelectVersionHelper(
+					var selectedVersion = SelectVersionHelper(
 						new SourceListAdapterWithUpdating(serversCache, connectionBucket),
 						package.Id,
 						versionQuery,
 						package.Servers);
 					// No matching version, for example only pre-releases fall in the range, marks
 					// the item Invalid and shows the package id as its name.
-					if (result1 == null)
+					if (selectedVersion == null)
 					{
 						installItemModel.Name         = package.Id;
 						installItemModel.Description  = $"Could not determine a version for the package \"{package.Id}\" for version query: \"{versionQuery}\". Either there are no versions for the specified version range or only pre-releases..";
@@ -292,17 +292,17 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 						// Registry lookup runs only when the selected version is not an instance
 						// package. For instance packages, installed and installedFromReg stay
 						// false, so the item shows Install.
-						if (!result1.Instance)
+						if (!selectedVersion.Instance)
 						{
-							var package1 = WizardService.Instance.PackageRegistry.GetInstalled(result1.Id);
+							var installedPackage = WizardService.Instance.PackageRegistry.GetInstalled(selectedVersion.Id);
 
-							if (package1 != null)
+							if (installedPackage != null)
 							{
 								// The item counts as installed when the registered version is at
 								// least the selected one. Any registry entry marks it as an update
 								// candidate. For example, installed 2.0 against selected 1.5 gives
 								// Installed, and installed 1.0 against 2.0 gives Update.
-								installed        = package1.Package.GetVersion() >= result1.GetVersion();
+								installed        = installedPackage.Package.GetVersion() >= selectedVersion.GetVersion();
 								installedFromReg = true;
 							}
 						}
@@ -316,7 +316,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 							itemDescription = GetPackageDescription(serversCache,
 							                                    connectionBucket,
 							                                    package.Id,
-							                                    result1.Version,
+							                                    selectedVersion.Version,
 							                                    package.Servers);
 						}
 
@@ -327,14 +327,14 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
 						installItemModel.Description = itemDescription;
 						if (string.IsNullOrWhiteSpace(installItemModel.Name))
 						{
-							installItemModel.Name = result1.Name;
+							installItemModel.Name = selectedVersion.Name;
 						}
 						// Optional dependencies inherit the first non-empty instance name among
 						// the item's queries, or null when there is none.
 						var instanceName = installItemModel.PackageQueries.FirstOrDefault(p => !string.IsNullOrEmpty(p.InstanceName))?.InstanceName;
-						installItemModel.OptionalDependencies.AddRange(result1.Dependencies.Where(d => d.Optional)
+						installItemModel.OptionalDependencies.AddRange(selectedVersion.Dependencies.Where(d => d.Optional)
 						                                                .Select(d => new PackageQuery(d.PackageId, d.GetVersionQuery(), instanceName)));
-						installItemModel.PostName = SemanticVersion.Parse(result1.Version).ToString(true, false);
+						installItemModel.PostName = SemanticVersion.Parse(selectedVersion.Version).ToString(true, false);
 						installItemModel.NoGo                 = installed;
 						installItemModel.Go                   = !installed;
 						installItemModel.IsUpdate             = installedFromReg;

@@ -45,10 +45,10 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
                 var viewModel = GetViewModelHelper.GetViewModel(installerMetadata, instanceName, updateInstanceMode);
                 if (selectFirst)
                 {
-                    var onlyPackage = viewModel.Packages.FirstOrDefault();
-                    if (onlyPackage != null && !onlyPackage.IsInvalid)
+                    var firstPackage = viewModel.Packages.FirstOrDefault();
+                    if (firstPackage != null && !firstPackage.IsInvalid)
                     {
-                        if (onlyPackage.NoGo)
+                        if (firstPackage.NoGo)
                             return new NoUpdatesAvailableViewModel();
                         else
                             return GetNextViewModel(viewModel.Packages.First());
@@ -82,11 +82,11 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallerView
                     // offered.
                     if (alreadyInstalled == null)
                     {
-                        var selectedPackge = GetViewModelHelper.SelectVersionHelper(new SourceListAdapter(WizardService.Instance.ServersCache.GetSourceListForPackage(optionalDependency.Id)), optionalDependency.Id, optionalDependency.VersionQuery, optionalDependency.Servers);
-                        if (selectedPackge != null)
+                        var selectedPackage = GetViewModelHelper.SelectVersionHelper(new SourceListAdapter(WizardService.Instance.ServersCache.GetSourceListForPackage(optionalDependency.Id)), optionalDependency.Id, optionalDependency.VersionQuery, optionalDependency.Servers);
+                        if (selectedPackage != null)
                             optionalPackages.Add(new OptionalPackageModel
                             {
-                                Name = selectedPackge.Name, Description = selectedPackge.Id, Id = selectedPackge.Id, PackageQuery = optionalDependency
+                                Name = selectedPackage.Name, Description = selectedPackage.Id, Id = selectedPackage.Id, PackageQuery = optionalDependency
                             });
                     }
                 }

@@ -91,10 +91,10 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallingView
             {
                 try
                 {
-                    var r = await WizardService.Instance.PackageEngine.InstallAsync(_installInstruction, _cancellationTokenSource.Token).ConfigureAwait(false);
+                    var reports = await WizardService.Instance.PackageEngine.InstallAsync(_installInstruction, _cancellationTokenSource.Token).ConfigureAwait(false);
                     // This is materialized here so that CheckRestartRequired and the finished page
                     // enumerate a fixed list and never re-run the query.
-                    report = r.ToList();
+                    report = reports.ToList();
                 }
                 catch (OperationCanceledException ex)
                 {
@@ -150,8 +150,8 @@ namespace MelriVik.GoCurrent.Client.Wizard.InstallingView
         {
             if (exception != null)
             {
-                var p = exception as InstallPackageException;
-                if (p is { RestartRequired: true })
+                var installPackageException = exception as InstallPackageException;
+                if (installPackageException is { RestartRequired: true })
                 {
                     return true;
                 }

@@ -82,13 +82,12 @@ namespace MelriVik.GoCurrent.Client.Wizard.NoUpdatesAvailableView
                 updateStrategyOverview = installInstruction.Cache.AlreadyInstalledPackages.FirstOrDefault(p => p.UpdateStrategy != UpdateStrategy.Default)?.UpdateStrategy.ToString() ?? "Manual";
             }
 
-            var noUpdatesView = new NoUpdatesAvailableViewModel
+            return new NoUpdatesAvailableViewModel
             {
                 _updateStrategyOverview = updateStrategyOverview,
                 PackageId = selectedPackage?.Id,
                 Package = selectedPackage
             };
-            return noUpdatesView;
         }
 
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)

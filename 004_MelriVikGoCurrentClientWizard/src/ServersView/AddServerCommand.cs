@@ -14,7 +14,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
     /// </summary>
     public class AddServerCommand : ICommand
     {
-        private readonly ServersPage _listControl;
+        private readonly ServersPage _serversPage;
         private readonly ServersCache _serversCache;
 
         public event EventHandler CanExecuteChanged;
@@ -24,9 +24,9 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
             ProcessAddInstance();
         }
 
-        public AddServerCommand(ServersPage listControl, ServersCache serversCache)
+        public AddServerCommand(ServersPage serversPage, ServersCache serversCache)
         {
-            _listControl = listControl;
+            _serversPage = serversPage;
             _serversCache = serversCache;
         }
 
@@ -38,20 +38,20 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
         private void ProcessAddInstance()
         {
             var instanceModel = new ServerInstanceModel();
-            var serverInstanceControl = new ServerInstancePage(instanceModel, _serversCache);
+            var serverInstancePage = new ServerInstancePage(instanceModel, _serversCache);
 
             // The return handler does the adding, so nothing changes if the page is left without
             // returning a value.
-            serverInstanceControl.MyReturnValue += AddInstanceOnMyReturn;
+            serverInstancePage.MyReturnValue += AddInstanceOnMyReturn;
 
-            var navService = NavigationService.GetNavigationService(_listControl);
-            navService.Navigate(serverInstanceControl);
+            var navService = NavigationService.GetNavigationService(_serversPage);
+            navService.Navigate(serverInstancePage);
         }
 
-        private void AddInstanceOnMyReturn(object sender, ServerInstanceModel instanceViewModel)
+        private void AddInstanceOnMyReturn(object sender, ServerInstanceModel serverInstanceModel)
         {
-            var instanceViewModelList = _listControl.DataContext as ServersViewModel;
-            if (instanceViewModelList is not null)
+            var serversViewModel = _serversPage.DataContext as ServersViewModel;
+            if (serversViewModel is not null)
             {
                 // A new server gets a fresh Guid and the name "Untitled", and it starts out marked
                 // as connected.
@@ -61,26 +61,26 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
                     {
                         Guid = Guid.NewGuid(),
                         Name = "Untitled",
-                        Url = instanceViewModel.Url
+                        Url = serverInstanceModel.Url
                     },
                     IsConnected = ConnectionEnum.Connected
                 };
 
                 // A URL already in the list is ignored, matched with an exact, case-sensitive
                 // comparison.
-                if (instanceViewModelList.Servers.Count(si => si.ServerInstance.Url == newServerInstance.ServerInstance.Url) > 0)
+                if (serversViewModel.Servers.Count(si => si.ServerInstance.Url == newServerInstance.ServerInstance.Url) > 0)
                 {
                     return;
                 }
 
                 // Inserting at index 0 puts the new server first, so the Move Up state of the old
                 // first item has to be re-evaluated.
-                instanceViewModelList.Servers.Insert(0, newServerInstance);
-                _listControl?.Save(instanceViewModelList.Servers.Select(s => s.ServerInstance).ToList());
+                serversViewModel.Servers.Insert(0, newServerInstance);
+                _serversPage?.Save(serversViewModel.Servers.Select(s => s.ServerInstance).ToList());
 
                 RestClientService.UpdateServerInstance(newServerInstance.ServerInstance.Guid, _serversCache);
 
-                var vm = _listControl.DataContext as ServersViewModel;
+                var vm = _serversPage.DataContext as ServersViewModel;
                 (vm?.MoveUpCommand as MoveUpCommand)?.OnCanExecuteChanged();
             }
         }

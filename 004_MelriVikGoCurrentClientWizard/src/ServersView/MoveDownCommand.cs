@@ -9,13 +9,13 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
     /// </summary>
     public class MoveDownCommand : ICommand
     {
-        private readonly ServersPage _listControl;
+        private readonly ServersPage _serversPage;
 
         public event EventHandler CanExecuteChanged;
 
-        public MoveDownCommand(ServersPage listControl)
+        public MoveDownCommand(ServersPage serversPage)
         {
-            _listControl = listControl;
+            _serversPage = serversPage;
         }
 
         public virtual void OnCanExecuteChanged()
@@ -33,40 +33,40 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
             var serverInstance = parameter as ServerInstanceViewModel;
             if (serverInstance != null)
             {
-                ProcessInstalledInstanceModel(serverInstance);
+                ProcessMoveDownInstance(serverInstance);
 
                 // Moving an item changes which items can move up as well as down, so both commands
                 // are notified.
                 OnCanExecuteChanged();
-                var vm = _listControl.DataContext as ServersViewModel;
+                var vm = _serversPage.DataContext as ServersViewModel;
                 (vm?.MoveUpCommand as MoveUpCommand)?.OnCanExecuteChanged();
             }
         }
 
-        private void ProcessInstalledInstanceModel(ServerInstanceViewModel serverInstance)
+        private void ProcessMoveDownInstance(ServerInstanceViewModel serverInstance)
         {
             if (!CanMoveDown(serverInstance))
             {
                 return;
             }
 
-            var vm = _listControl.DataContext as ServersViewModel;
+            var vm = _serversPage.DataContext as ServersViewModel;
             int currentIndex = vm.Servers.IndexOf(serverInstance);
             int nextIndex = currentIndex + 1;
             // This check repeats the CanMoveDown guard against the page's view model as the bound.
-            if (nextIndex < _listControl.GetViewModel().Servers.Count)
+            if (nextIndex < _serversPage.GetViewModel().Servers.Count)
             {
                 vm.Servers.RemoveAt(currentIndex);
                 vm.Servers.Insert(nextIndex, serverInstance);
             }
 
             // The list is saved even when nothing moved.
-            _listControl.Save(vm.Servers.Select(s => s.ServerInstance).ToList());
+            _serversPage.Save(vm.Servers.Select(s => s.ServerInstance).ToList());
         }
 
         private bool CanMoveDown(ServerInstanceViewModel selectedItem)
         {
-            var vm = _listControl.DataContext as ServersViewModel;
+            var vm = _serversPage.DataContext as ServersViewModel;
             // An item not in the list has index -1, which counts as movable down whenever the list
             // is not empty.
             return vm.Servers.IndexOf(selectedItem) < vm.Servers.Count - 1;

@@ -9,7 +9,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
     /// </summary>
     public class MoveUpCommand : ICommand
     {
-        private readonly ServersPage _listControl;
+        private readonly ServersPage _serversPage;
 
         public event EventHandler CanExecuteChanged;
 
@@ -24,17 +24,17 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
 
             if (serverInstance != null)
             {
-                ProcessInstalledInstanceModel(serverInstance);
+                ProcessMoveUpInstance(serverInstance);
 
                 OnCanExecuteChanged();
-                var vm = _listControl.DataContext as ServersViewModel;
+                var vm = _serversPage.DataContext as ServersViewModel;
                 (vm?.MoveDownCommand as MoveDownCommand)?.OnCanExecuteChanged();
             }
         }
 
-        public MoveUpCommand(ServersPage listControl)
+        public MoveUpCommand(ServersPage serversPage)
         {
-            _listControl = listControl;
+            _serversPage = serversPage;
         }
 
         public bool CanExecute(object parameter)
@@ -42,14 +42,14 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
             return parameter is ServerInstanceViewModel serverInstance && CanMoveUp(serverInstance);
         }
 
-        private void ProcessInstalledInstanceModel(ServerInstanceViewModel serverInstance)
+        private void ProcessMoveUpInstance(ServerInstanceViewModel serverInstance)
         {
             if (!CanMoveUp(serverInstance))
             {
                 return;
             }
 
-            var vm = _listControl.DataContext as ServersViewModel;
+            var vm = _serversPage.DataContext as ServersViewModel;
             if (vm != null)
             {
                 int currentIndex = vm.Servers.IndexOf(serverInstance);
@@ -60,13 +60,13 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
                     vm.Servers.RemoveAt(currentIndex);
                     vm.Servers.Insert(nextIndex, serverInstance);
                 }
-                _listControl.Save(vm.Servers.Select(s => s.ServerInstance).ToList());
+                _serversPage.Save(vm.Servers.Select(s => s.ServerInstance).ToList());
             }
         }
 
         private bool CanMoveUp(ServerInstanceViewModel selectedItem)
         {
-            var vm = _listControl.DataContext as ServersViewModel;
+            var vm = _serversPage.DataContext as ServersViewModel;
             // An item not in the list has index -1, so it cannot move up.
             return vm.Servers.IndexOf(selectedItem) > 0;
         }

@@ -9,7 +9,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
     /// </summary>
     public class RemoveCommand : ICommand
     {
-        private readonly ServersPage _listControl;
+        private readonly ServersPage _serversPage;
 
         public event EventHandler CanExecuteChanged;
         public void Execute(object parameter)
@@ -17,15 +17,15 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
             if (parameter is ServerInstanceViewModel serverInstance)
             {
                 ProcessRemoveInstance(serverInstance);
-                var vm = _listControl.DataContext as ServersViewModel;
+                var vm = _serversPage.DataContext as ServersViewModel;
                 (vm?.MoveUpCommand as MoveUpCommand)?.OnCanExecuteChanged();
                 (vm?.MoveDownCommand as MoveDownCommand)?.OnCanExecuteChanged();
             }
         }
 
-        public RemoveCommand(ServersPage listControl)
+        public RemoveCommand(ServersPage serversPage)
         {
-            _listControl = listControl;
+            _serversPage = serversPage;
         }
 
         public bool CanExecute(object parameter)
@@ -35,7 +35,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
 
         private void ProcessRemoveInstance(ServerInstanceViewModel serverInstance)
         {
-            var vm = _listControl.DataContext as ServersViewModel;
+            var vm = _serversPage.DataContext as ServersViewModel;
             if (vm != null)
             {
                 int currentIndex = vm.Servers.IndexOf(serverInstance);
@@ -45,7 +45,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.ServersView
                     vm.Servers.RemoveAt(currentIndex);
                 }
                 
-                _listControl.Save(vm.Servers.Select(s => s.ServerInstance).ToList());
+                _serversPage.Save(vm.Servers.Select(s => s.ServerInstance).ToList());
             }
         }
     }

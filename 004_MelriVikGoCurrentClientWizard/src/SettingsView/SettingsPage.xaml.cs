@@ -53,7 +53,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.SettingsView
             _view.LoadData();
             _view.Render();
 
-            InputForm.Children.Add((UIElement)_view.Panel);
+            InputForm.Children.Add(_view.Panel);
 
             _viewFileStorage.SetDataSourceAdapter(new ReflectionAdapter());
             _viewFileStorage.AddForm(_fileStorageForm);
@@ -61,7 +61,7 @@ namespace MelriVik.GoCurrent.Client.Wizard.SettingsView
             _viewFileStorage.LoadData();
             _viewFileStorage.Render();
 
-            FileStorageFormContainer.Children.Add((UIElement)_viewFileStorage.Panel);
+            FileStorageFormContainer.Children.Add(_viewFileStorage.Panel);
 
             Loaded += OnLoaded;
         }

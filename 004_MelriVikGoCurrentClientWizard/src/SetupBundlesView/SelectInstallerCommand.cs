@@ -36,9 +36,8 @@ namespace MelriVik.GoCurrent.Client.Wizard.SetupBundlesView
         public void Execute(object parameter)
         {
             // Any other parameter, including null, is ignored without navigating.
-            if (parameter is Guid)
+            if (parameter is Guid param)
             {
-                Guid param = (Guid)parameter;
                 // Uses the owner page's NavigationService, so the page must be hosted where
                 // navigation is available.
                 InstallerPage.NavigateToPage(_ownerPage.NavigationService, param);
