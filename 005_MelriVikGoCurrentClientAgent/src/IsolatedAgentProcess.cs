@@ -53,7 +53,7 @@ namespace MelriVik.GoCurrent.Client.Agent
             catch (Exception ex)
             {
                 Log.Instance.Error(ex, "Could not authenticate.");
-                Environment.Exit(100);
+                Environment.Exit(IsolatedAgentProvider.FallbackExitCode);
             }
 
             // Pipe logging starts only after authentication; earlier failures are logged through
@@ -87,9 +87,9 @@ namespace MelriVik.GoCurrent.Client.Agent
         /// </summary>
         private void Authenticate(IIsolatedAgentContract channel)
         {
-            var processPid = channel.Authenticate(Process.GetCurrentProcess().Id);
+            var secret = channel.Authenticate(Process.GetCurrentProcess().Id);
             var sha = new SHA1CryptoServiceProvider();
-            var hashed =Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(processPid)));
+            var hashed =Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(secret)));
             if (_token != hashed)
             {
                 Log.Instance.Info("Authentication failed.");
