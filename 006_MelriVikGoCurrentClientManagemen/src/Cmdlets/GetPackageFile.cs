@@ -188,23 +188,23 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
     [Cmdlet(VerbsCommon.Get, "InstalledPackage", DefaultParameterSetName = "any")]
     public class GetInstalledPackage : BaseCmdlet
     {
-        private const string ByInstanceNameParamSet1 = "By Instance Name";
-        private const string OnlyInstanceParamSet2 = "Only Instance";
-        private const string NotInstanceParamSet3 = "Not Instance";
+        private const string ParamSetByInstanceName = "By Instance Name";
+        private const string ParamSetOnlyInstance = "Only Instance";
+        private const string ParamSetNotInstance = "Not Instance";
         private const string ParamSetHashtable = "Hashtable";
 
         [Parameter(ValueFromPipeline = true, ValueFromPipelineByPropertyName = true, Position = 1)]
         [Alias("Id")]
         public string PackageId { get; set; }
 
-        [Parameter(ParameterSetName = ByInstanceNameParamSet1, ValueFromPipelineByPropertyName = true, Position = 2)]
+        [Parameter(ParameterSetName = ParamSetByInstanceName, ValueFromPipelineByPropertyName = true, Position = 2)]
         [Parameter(ParameterSetName = ParamSetHashtable, ValueFromPipelineByPropertyName = true, Position = 2)]
         public string InstanceName { get; set; }
 
-        [Parameter(ParameterSetName = OnlyInstanceParamSet2)]
+        [Parameter(ParameterSetName = ParamSetOnlyInstance)]
         public SwitchParameter OnlyInstance { get; set; }
 
-        [Parameter(ParameterSetName = NotInstanceParamSet3)]
+        [Parameter(ParameterSetName = ParamSetNotInstance)]
         public SwitchParameter NotInstance { get; set; }
 
         [Parameter(ValueFromPipeline = true, ParameterSetName = ParamSetHashtable, Mandatory = true)]
@@ -276,8 +276,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
             foreach (var package in packages)
             {
-                var po = ConvertPackageContext(package);
-                WriteObject(po);
+                WriteObject(ConvertPackageContext(package));
             }
         }
 
@@ -322,17 +321,17 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
                 return null;
             }
 
-            using (PowerShell vJsonToPsObjectConverter = PowerShell.Create())
+            using (PowerShell jsonToPsObjectConverter = PowerShell.Create())
             {
                 // A nested PowerShell runspace parses the JSON with ConvertFrom-Json, so Info
                 // carries the same object shape a script would get. The path is passed as a
                 // parameter instead of being pasted into the script text, so quotes or spaces in
                 // it cannot change the script.
-                vJsonToPsObjectConverter.AddScript(@"param($filePath);Get-Content $filePath -Raw | ConvertFrom-Json");
-                vJsonToPsObjectConverter.AddParameter("filePath", filePath);
+                jsonToPsObjectConverter.AddScript(@"param($filePath);Get-Content $filePath -Raw | ConvertFrom-Json");
+                jsonToPsObjectConverter.AddParameter("filePath", filePath);
 
                 // Only the first output object is returned; an empty result gives null.
-                return vJsonToPsObjectConverter.Invoke().FirstOrDefault();
+                return jsonToPsObjectConverter.Invoke().FirstOrDefault();
             }
         }
     }

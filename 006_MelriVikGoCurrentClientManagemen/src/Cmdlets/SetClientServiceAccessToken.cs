@@ -102,7 +102,7 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
         /// </summary>
         public void GenerateAccessTokenEx(Guid serverId)
         {
-            IServerContract ServerClientService = ServersCache.GetClientRequired<IServerContract>(serverId, ServersCache.NewConnectionBucket());
+            IServerContract serverClient = ServersCache.GetClientRequired<IServerContract>(serverId, ServersCache.NewConnectionBucket());
 
             // Check if a access token already exists
             if (GetPatService().Get(serverId) != null)
@@ -117,10 +117,10 @@ namespace MelriVik.GoCurrent.Client.Management.Cmdlets
 
             // Create our authToken (and save we just created)
             DateTimeOffset expiryDate = DateTimeOffset.UtcNow.AddMonths(12);
-            var authToken = ServerClientService.NewToken($"Access token for {Dns.GetHostName()}", $"Access token generated on {Dns.GetHostName()} for background service.", expiryDate);
+            var authToken = serverClient.NewToken($"Access token for {Dns.GetHostName()}", $"Access token generated on {Dns.GetHostName()} for background service.", expiryDate);
 
             // Query for the username of the associated token
-            UserDto me = ServerClientService.GetMe();
+            UserDto me = serverClient.GetMe();
             // The token is saved as the password, with the email the server returns for the
             // token's user as the user name.
             SavePassword(serverId, me.Email, authToken);
