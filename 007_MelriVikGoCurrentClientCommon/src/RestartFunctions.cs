@@ -27,10 +27,10 @@ namespace MelriVik.GoCurrent.Client.Common
 
         public static void SetPowerShellStartupSettingsInRegistry(string pathToScriptToRun, string arguments)
         {
-            string userSystemroot = @"%systemroot%\system32\windowspowershell\v1.0\powershell.exe";
+            string powerShellPath = @"%systemroot%\system32\windowspowershell\v1.0\powershell.exe";
             string command = @"-ExecutionPolicy Bypass -File """ + pathToScriptToRun + @""" " + arguments;
 
-            string startupEntry = userSystemroot + " " + command;
+            string startupEntry = powerShellPath + " " + command;
 
             // Stored as ExpandString so %systemroot% is expanded when the entry runs; this HKLM
             // key needs admin rights.

@@ -13,7 +13,7 @@ public class ClientDataManagement
         string fileName = Path.Combine(clientDirectory, "ClientData.json");
         bool exists     = File.Exists(fileName);
 
-        var jsonData = new JsonData<ClientData>(fileName, true)!;
+        var jsonData = new JsonData<ClientData>(fileName, true);
 
         // An empty id means new or missing data; a new id is assigned once and kept.
         if (jsonData.Data.Id == Guid.Empty)
@@ -33,8 +33,8 @@ public class ClientDataManagement
         // Backslashes and quotes are escaped so the name cannot break out of the quoted WQL
         // literal.
         var escapedUserAccount = (userAccount ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
-        var objuser = new ManagementObjectSearcher("Select * From Win32_UserAccount where LocalAccount=True and (Name=\"" + escapedUserAccount + "\")");
-        foreach (var userData in objuser.Get())
+        var searcher = new ManagementObjectSearcher("Select * From Win32_UserAccount where LocalAccount=True and (Name=\"" + escapedUserAccount + "\")");
+        foreach (var userData in searcher.Get())
         {
             string name = "";
             string sid  = "";

@@ -88,14 +88,14 @@ namespace MelriVik.GoCurrent.Client.Common.PackageSources
         {
             if (_sourceListService == null)
             {
-                if (!string.IsNullOrEmpty((ServerInstance as IRestServerInstance)?.Url))
+                if (!string.IsNullOrEmpty(ServerInstance?.Url))
                 {
-                    _sourceListService = new SourceListService(_directory, new Uri((ServerInstance as IRestServerInstance).Url));
+                    _sourceListService = new SourceListService(_directory, new Uri(ServerInstance.Url));
                 }
-                else if (!string.IsNullOrEmpty((ServerInstance as IWcfServerInstance)?.Host))
+                else if (!string.IsNullOrEmpty(ServerInstance?.Host))
                 {
-                    _sourceListService = new SourceListService(_directory, (ServerInstance as IWcfServerInstance).Host,
-                        (ServerInstance as IWcfServerInstance).Port);
+                    _sourceListService = new SourceListService(_directory, ServerInstance.Host,
+                        ServerInstance.Port);
                 }
                 else
                 {

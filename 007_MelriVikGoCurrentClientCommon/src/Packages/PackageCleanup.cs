@@ -86,9 +86,9 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
                     {
                         // Age is measured from the last access time; 60 days means a file last
                         // read 60 or more days ago is deleted.
-                        DateTime lastModificationDate = File.GetLastAccessTime(file);
+                        DateTime lastAccessDate = File.GetLastAccessTime(file);
 
-                        if ((DateTime.Now - lastModificationDate).TotalDays >= cleanUpDays)
+                        if ((DateTime.Now - lastAccessDate).TotalDays >= cleanUpDays)
                         {
                             File.Delete(file);
                         }

@@ -30,18 +30,18 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         /// </summary>
         public static bool RestartRequired()
         {
-            using (var registryKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Control\Session Manager"))
+            using (var sessionManagerKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Control\Session Manager"))
             {
                 // Only presence is checked; the value's contents are ignored. A missing Session
                 // Manager key falls through to the update check instead of throwing.
-                if (registryKey?.GetValue("PendingFileRenameOperations") != null)
+                if (sessionManagerKey?.GetValue("PendingFileRenameOperations") != null)
                 {
                     return true;
                 }
 
-                using (var registryKey2 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"))
+                using (var rebootRequiredKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"))
                 {
-                    return registryKey2 != null;
+                    return rebootRequiredKey != null;
                 }
             }
         }
@@ -126,7 +126,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
         /// than reported. Evaluation is lazy, so tokens saved during enumeration can affect later
         /// servers.
         /// </summary>
-        public static IEnumerable<Guid> GetServersMissingAccessToken(List<PackageContext> packages, IPatCredentialsRepository patRepsitory, ServersAuthCacheService serversAuthCacheService)
+        public static IEnumerable<Guid> GetServersMissingAccessToken(List<PackageContext> packages, IPatCredentialsRepository patRepository, ServersAuthCacheService serversAuthCacheService)
         {
             var missingServers = packages
                 .Where(p => p.Cache.CommandType == CommandType.Install && p.UpdateStrategy == UpdateStrategy.Automatic && p.ServerSourceGuid.HasValue)
@@ -142,7 +142,7 @@ namespace MelriVik.GoCurrent.Client.Common.Packages
                         continue; // When authentication is disabled in the server no need of access token
                     }
 
-                    var accessToken = patRepsitory.Get(serverGuid);
+                    var accessToken = patRepository.Get(serverGuid);
                     if (accessToken == null)
                     {
                         yield return serverGuid;

@@ -31,17 +31,17 @@ public class PackageRegistryAdapter : IInstalledAdapter
             packageContexts = packageContexts.Where(i => string.IsNullOrWhiteSpace(i.Package.InstanceName) || i.Package.InstanceName == instanceName).ToArray();
         }
 
-		foreach (var installedPackaged in packageContexts)
+		foreach (var installedPackage in packageContexts)
 		{
 			// A skip entry matches on package id and either the same instance name or an installed
 			// package with no instance name.
-			if (skipFromPackageIds == null || !skipFromPackageIds.Any(s => s.Key == installedPackaged.Package.Id && (s.Value == installedPackaged.Package.InstanceName || string.IsNullOrWhiteSpace(installedPackaged.Package.InstanceName))))
+			if (skipFromPackageIds == null || !skipFromPackageIds.Any(s => s.Key == installedPackage.Package.Id && (s.Value == installedPackage.Package.InstanceName || string.IsNullOrWhiteSpace(installedPackage.Package.InstanceName))))
 			{
-				if (installedPackaged.Package.Dependencies != null)
+				if (installedPackage.Package.Dependencies != null)
 				{
-					foreach (var dependency in installedPackaged.Package.Dependencies.Where(d => d.PackageId == packageId))
+					foreach (var dependency in installedPackage.Package.Dependencies.Where(d => d.PackageId == packageId))
 					{
-						yield return new KeyValuePair<string,VersionQuery>(installedPackaged.Package.Id, dependency.GetVersionQuery());
+						yield return new KeyValuePair<string,VersionQuery>(installedPackage.Package.Id, dependency.GetVersionQuery());
 					}
 				}
 			}

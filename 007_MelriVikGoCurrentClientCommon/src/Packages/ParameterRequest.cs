@@ -81,8 +81,8 @@ public class ParameterRequest
     private void ResolveVariables()
     {
         // ToDictionary throws on a duplicate package id.
-        var packageNames = PackageContexts.ToDictionary(c => c.Package.Id, c => c.Package.InstanceName);
-        _parameterManagement.ResolveVariables(packageNames);
+        var packageToInstanceNameMap = PackageContexts.ToDictionary(c => c.Package.Id, c => c.Package.InstanceName);
+        _parameterManagement.ResolveVariables(packageToInstanceNameMap);
     }
 
     private void LogParameters()
@@ -113,8 +113,8 @@ public class ParameterRequest
         copy.ApplyDefaultValues();
         UpdateSystemValues(copy);
 
-        var packageNames = PackageContexts.ToDictionary(c => c.Package.Id, c => c.Package.InstanceName);
-        copy.ResolveVariables(packageNames);
+        var packageToInstanceNameMap = PackageContexts.ToDictionary(c => c.Package.Id, c => c.Package.InstanceName);
+        copy.ResolveVariables(packageToInstanceNameMap);
 
         return copy;
     }

@@ -255,8 +255,7 @@ namespace MelriVik.GoCurrent.Client.Common.Parameters {
                     var package = _manifests.FirstOrDefault(m => string.Equals(m.Id, packageId, StringComparison.InvariantCultureIgnoreCase));
                     var parameter = package?.Parameters.FirstOrDefault(p => p.Key == key);
                     var parameterLogRow = "";
-                    WidgetEnum? resolvedWidgetEnum = parameter?.Widget;
-                    switch (resolvedWidgetEnum) {
+                    switch (parameter?.Widget) {
                         case WidgetEnum.Password:
                             parameterLogRow = $"    - {key}: **********";
                             break;
@@ -424,8 +423,8 @@ namespace MelriVik.GoCurrent.Client.Common.Parameters {
             return result;
         }
 
-        private static void ThrowOnDuplicates(List<Manifest> array) {
-            var duplicates = array
+        private static void ThrowOnDuplicates(List<Manifest> manifests) {
+            var duplicates = manifests
                 .GroupBy(x => x.Id, StringComparer.InvariantCultureIgnoreCase)
                 .Where(g => g.Count() > 1)
                 .Select(y => y.Key).ToList();

@@ -277,7 +277,7 @@ public class ServersCache
 	public void SetFilePackageSource(FilePackageSource filePackageSource)
 	{
 		_filePackageSource = filePackageSource;
-		((ClientsProviderService)ClientsProviderService).RegisterClientFactory<IPackageSourceContract>(filePackageSource);
+		ClientsProviderService.RegisterClientFactory<IPackageSourceContract>(filePackageSource);
 	}
 
 	public bool ContainsServer(Guid server)

@@ -48,10 +48,9 @@ namespace MelriVik.GoCurrent.Client.Common.Servers.ServerClientService.Clients
 
             // ToList forces mapping now, so a mapping failure throws inside this method rather
             // than when the caller enumerates.
-            var mappippedInstallerPackages = installerPackages.Data.Select(p =>
+            return installerPackages.Data.Select(p =>
                                                             _mapper.Map<InstallerPackageDto, InstallerPackage>(p)
                                                             ).ToList();
-            return mappippedInstallerPackages;
         }
 
         public IList<InstallInstructionServerDb> GetInstallInstructions(Guid[] InstallInstructionGuids)
@@ -61,10 +60,9 @@ namespace MelriVik.GoCurrent.Client.Common.Servers.ServerClientService.Clients
             // server order.
             var installInstructionDb = new RestClient(httpClient.BaseAddress.ToString(), httpClient).GetListOfInstallInstructionsAsync(InstallInstructionGuids, false).Result;
 
-            var mappippedInstallInstructions = installInstructionDb.Select(p =>
+            return installInstructionDb.Select(p =>
                                             _mapper.Map<UpdateService.Common.Rest.InstallInstructionDto, InstallInstructionServerDb>(p)
             ).ToList();
-            return mappippedInstallInstructions;
         }
     }
 }
