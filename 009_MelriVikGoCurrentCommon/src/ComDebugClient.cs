@@ -10,8 +10,8 @@ namespace MelriVik.GoCurrent.Common
   [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Single, UseSynchronizationContext = false)]
   public class ComDebugClient : DuplexClientBase<IComDebugService>, IComDebugService
   {
-    public ComDebugClient(InstanceContext inst, Binding ps, EndpointAddress add)
-            : base(inst, ps, add) { }
+    public ComDebugClient(InstanceContext instanceContext, Binding binding, EndpointAddress address)
+            : base(instanceContext, binding, address) { }
 
     public void SetDebugMode(int level)
     {

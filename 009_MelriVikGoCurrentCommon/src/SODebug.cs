@@ -265,7 +265,7 @@ namespace MelriVik.GoCurrent.Common
           callbacks.Remove(tcb);
 
         // -1 marks an install-data viewer, which gets the last Label2 text at once.
-        if (level == -1 && !string.IsNullOrWhiteSpace(lastlable2string))
+        if (level == (int)DebugLevel.Install && !string.IsNullOrWhiteSpace(lastlable2string))
           SendInstallData(DebugTrayType.Label2, lastlable2string);
       }
       // Socket mode does nothing there, so this call has no effect.
@@ -375,7 +375,7 @@ namespace MelriVik.GoCurrent.Common
         cbArray = callbacks.ToArray();
       foreach (DebugSockCallback cb in cbArray) // if some socket had a comm error
       {
-        if(cb.dbglevel== -1) 
+        if(cb.dbglevel == (int)DebugLevel.Install) 
         {
           try
           {

@@ -262,16 +262,16 @@ namespace MelriVik.GoCurrent.Common
             return GetAddress(typeof(TBinding), host, port, serviceName, secureWithCertificate);
         }
 
-        public static string GetAddress(Type binding, string host, int port, string serviceName, bool secure)
+        public static string GetAddress(Type bindingType, string host, int port, string serviceName, bool secure)
         {
             string prefix;
-            string hostname = string.Format(":{0}", port);
+            string portSuffix = string.Format(":{0}", port);
 
-            if (binding == typeof (NetTcpBinding))
+            if (bindingType == typeof (NetTcpBinding))
             {
                 prefix = "net.tcp";
             }
-            else if (binding == typeof(WSHttpBinding) || binding == typeof(BasicHttpBinding) || binding == typeof(WebHttpBinding))
+            else if (bindingType == typeof(WSHttpBinding) || bindingType == typeof(BasicHttpBinding) || bindingType == typeof(WebHttpBinding))
             {
                 if (secure)
                 {
@@ -282,21 +282,21 @@ namespace MelriVik.GoCurrent.Common
                     prefix = "http";
                 }
             }
-            else if (binding ==typeof(NetNamedPipeBinding))
+            else if (bindingType ==typeof(NetNamedPipeBinding))
             {
                 prefix = "net.pipe";
-                hostname = "";
+                portSuffix = "";
             }
             else
             {
-                throw new Exception(string.Format("Unsupported binding {0}", binding));
+                throw new Exception(string.Format("Unsupported binding {0}", bindingType));
             }
 
             // An empty service name yields an address with no trailing path.
             if (String.IsNullOrEmpty(serviceName))
-                return prefix + "://" + host.ToUpper() + hostname;
+                return prefix + "://" + host.ToUpper() + portSuffix;
 
-            return prefix + "://" + host.ToUpper() + hostname + "/" + serviceName;
+            return prefix + "://" + host.ToUpper() + portSuffix + "/" + serviceName;
         }
 
         public static ServiceHost GetServiceHostPipe(Type contract, object serviceImpl, string name)

@@ -36,12 +36,12 @@ namespace MelriVik.GoCurrent.Common.Downloader
 
 
         /// <summary>
-        /// fileSize is sent as StartByte, so a partly stored file is resumed from its current
+        /// alreadyDownloadedSize is sent as StartByte, so a partly stored file is resumed from its current
         /// length. For example, 4096 stored bytes means the request starts at byte 4096.
         /// </summary>
         protected override async Task<FileDownloaderStream> GetFile(string hash, long compressedSize,
             CurrentDownload currentDownload, IServerInstance serverInstance,
-            long fileSize, CancellationToken cancellationToken)
+            long alreadyDownloadedSize, CancellationToken cancellationToken)
         {
             var channel = _connectionProvider.GetChannel<IFileContract>(serverInstance);
             // The synchronous WCF call runs on the thread pool. The token only stops the task if
@@ -49,7 +49,7 @@ namespace MelriVik.GoCurrent.Common.Downloader
             var response = await System.Threading.Tasks.Task.Run(() => channel.Execute(c => c.GetFile(new Messages.FileRequestMessage
                 {
                     Hash = hash,
-                    StartByte = fileSize
+                    StartByte = alreadyDownloadedSize
                 })), cancellationToken)
                 .ConfigureAwait(false);
 
@@ -61,7 +61,7 @@ namespace MelriVik.GoCurrent.Common.Downloader
 
             return new FileDownloaderStream
             {
-                FileSize = fileSize,
+                FileSize = alreadyDownloadedSize,
                 Stream = response.File,
                 Hash = hash,
                 CompressedHash = response.CompressedHash

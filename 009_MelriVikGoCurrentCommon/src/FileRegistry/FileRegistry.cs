@@ -114,11 +114,11 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
         }
 
         /// <summary>
-        /// The result is a full path even though the parameter name suggests a list.
+        /// The result is a full path.
         /// </summary>
-        public string GetFilePath(TDataType dataList)
+        public string GetFilePath(TDataType data)
         {
-            return Path.Combine(Dir, _fileNameGenerator.Invoke(dataList));
+            return Path.Combine(Dir, _fileNameGenerator.Invoke(data));
         }
 
         /// <summary>
@@ -160,10 +160,10 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
                 // String.Replace removes every occurrence of Dir, not only the leading one. This
                 // relies on the trailing backslash added in the constructor.
                 var fileName = file.Replace(Dir, "");
-                var filePath = GetData(fileName);
-                if (filePath?.Data != null)
+                var jsonData = GetData(fileName);
+                if (jsonData?.Data != null)
                 {
-                    yield return filePath;                    
+                    yield return jsonData;                    
                 }
             }
         }
@@ -173,8 +173,8 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
             foreach (var file in EnumerateJsonFiles(recursive))
             {
                 var fileName = file.Replace(Dir, "");
-                var filePath = GetData(fileName);
-                if (filePath?.Data == null)
+                var jsonData = GetData(fileName);
+                if (jsonData?.Data == null)
                 {
                     yield return new FileNameInfo{FullPath = file, FileName = fileName};
                 }
@@ -201,12 +201,12 @@ namespace MelriVik.GoCurrent.Common.FileRegistry
                 if (file.ToLower().EndsWith(".json"))
                 {
                     var fileName = file.Replace(Dir, "");
-                    var filePath = GetData(fileName);
-                    if (filePath is null)
+                    var jsonData = GetData(fileName);
+                    if (jsonData is null)
                     {
                         continue;
                     }
-                    yield return filePath;
+                    yield return jsonData;
                 }
             }
         }

@@ -17,10 +17,10 @@ namespace MelriVik.GoCurrent.Common.Messages
 
         public string Value { get; set; }
 
-        public LabelValueModel(string _label, string _value)
+        public LabelValueModel(string label, string value)
         {
-            Label = _label;
-            Value = _value;
+            Label = label;
+            Value = value;
         }
 
         public override string ToString()

@@ -29,8 +29,7 @@ namespace MelriVik.GoCurrent.Common.Utils
                 i2 = Random.Next(0, Names.Length);
             }
 
-            var name = Names[i1] + "-" + Names[i2];
-            return name;
+            return Names[i1] + "-" + Names[i2];
         }
     }
 }

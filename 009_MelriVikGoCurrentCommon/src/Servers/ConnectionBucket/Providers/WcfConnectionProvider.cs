@@ -46,12 +46,11 @@ namespace MelriVik.GoCurrent.Common.Servers.ConnectionBucket.Providers
         }
 
         /// <summary>
-        /// Null gives false. The value is cast to IWcfServerInstance before Host is read, so an
-        /// instance of another type throws InvalidCastException instead of returning false.
+        /// Null gives false.
         /// </summary>
         public static bool IsWcfSupported(IServerInstance serverInstance)
         {
-            return serverInstance != null && !string.IsNullOrEmpty(((IWcfServerInstance) serverInstance).Host);
+            return serverInstance != null && !string.IsNullOrEmpty(serverInstance.Host);
         }
 
         public IChannelWrapper<TContract> GetChannel<TContract>(IWcfServerInstance serverInstance)
@@ -73,8 +72,7 @@ namespace MelriVik.GoCurrent.Common.Servers.ConnectionBucket.Providers
 
                 if (!_channels[key].ContainsKey(type))
                 {
-                    IChannelWrapper<TContract> channel = _contractDetailsFactory.Create<TContract>(serverInstance, new ClientCreationOptions {Headers = _headers});
-                    _channels[key][type] = channel;
+                    _channels[key][type] = _contractDetailsFactory.Create<TContract>(serverInstance, new ClientCreationOptions {Headers = _headers});
                 }
 
                 return (IChannelWrapper<TContract>) _channels[key][type];
@@ -94,11 +92,11 @@ namespace MelriVik.GoCurrent.Common.Servers.ConnectionBucket.Providers
 
             if (disposing)
             {
-                foreach (string host in _channels.Keys)
+                foreach (string key in _channels.Keys)
                 {
-                    foreach (Type type in _channels[host].Keys)
+                    foreach (Type type in _channels[key].Keys)
                     {
-                        ((IDisposable) _channels[host][type]).Dispose();
+                        ((IDisposable) _channels[key][type]).Dispose();
                     }
                 }
             }

@@ -50,11 +50,11 @@ namespace MelriVik.GoCurrent.Common.Servers.ServerClientService.Clients
 
         public List<PackageFile> GetFileList(string packageId, SemanticVersion version)
         {
-            var file = _connectionBucket
+            var channel = _connectionBucket
                 .GetProvider<IWcfConnectionProvider>()
                 .GetChannel<Contracts.IFileContract>(_serverInstance);
 
-            var response = file
+            var response = channel
                 .Execute(c => c.GetFilesForPackage(new GetFilesForPackageRequest
                 {
                     PackageId = packageId,
