@@ -77,12 +77,10 @@ namespace MelriVik.UpdateService.Common.Cmdlets.Helpers
 
             // The message shown to the user comes from ErrorDetails; the original exception is
             // still attached.
-            var errorRecord = new ErrorRecord(exception, errorId, ErrorCategory.WriteError, null)
+            return new ErrorRecord(exception, errorId, ErrorCategory.WriteError, null)
             {
                 ErrorDetails = new ErrorDetails(errorDetail)
             };
-
-            return errorRecord;
         }
 
         private static string GetAllMessages(Exception exception)

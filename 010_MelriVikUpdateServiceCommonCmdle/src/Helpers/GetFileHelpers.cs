@@ -64,8 +64,8 @@ namespace MelriVik.UpdateService.Common.Cmdlets.Helpers
         {
             // Record 1 is the parent bar. Record 2 below is nested under it through
             // ParentActivityId.
-            var progressRecordLocal = new ProgressRecord(1, "Downloading packages", "Starting...");
-            var progressLocal = new CmdletProgressBar(progressRecordLocal, writeProgress, progressRecord =>
+            var downloadProgressRecord = new ProgressRecord(1, "Downloading packages", "Starting...");
+            var downloadProgress = new CmdletProgressBar(downloadProgressRecord, writeProgress, progressRecord =>
             {
                 // Marking the record Completed makes PowerShell remove the bar instead of leaving
                 // it on screen.
@@ -73,11 +73,11 @@ namespace MelriVik.UpdateService.Common.Cmdlets.Helpers
                 writeProgress(progressRecord);
             });
 
-            var progressRecordGlobal = new ProgressRecord(2, "Downloading packages", "Starting...")
+            var subDownloadProgressRecord = new ProgressRecord(2, "Downloading packages", "Starting...")
             {
                 ParentActivityId = 1,
             };
-            var progressGlobal = new CmdletProgressBar(progressRecordGlobal, writeProgress, progressRecord =>
+            var subDownloadProgress = new CmdletProgressBar(subDownloadProgressRecord, writeProgress, progressRecord =>
             {
                 progressRecord.RecordType = ProgressRecordType.Completed;
                 writeProgress(progressRecord);
@@ -86,7 +86,7 @@ namespace MelriVik.UpdateService.Common.Cmdlets.Helpers
 
             // The bars are initialised before requests are queued, so the first progress updates
             // have bars to write to.
-            ProgressBarHelpers.UpdateProgressBarsInitial(downloader, progressLocal, progressGlobal).Wait();
+            ProgressBarHelpers.UpdateProgressBarsInitial(downloader, downloadProgress, subDownloadProgress).Wait();
 
             foreach (var getFileArgument in requests)
             {
@@ -98,7 +98,7 @@ namespace MelriVik.UpdateService.Common.Cmdlets.Helpers
                 }
             }
 
-            ProgressBarHelpers.ShowDownloadProgressBars(downloader, progressLocal, progressGlobal, false).Wait();
+            ProgressBarHelpers.ShowDownloadProgressBars(downloader, downloadProgress, subDownloadProgress, false).Wait();
         }
     }
 }
