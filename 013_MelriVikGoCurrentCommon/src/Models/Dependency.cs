@@ -33,7 +33,7 @@ namespace MelriVik.GoCurrent.Common.Models
         public bool Optional { get; set; }
 
         /// <summary>
-        /// Flag carried as given. No code shown here reads it.
+        /// Flag carried as given.
         /// </summary>
         public bool OnlyRestrictVersion { get; set; }
 

@@ -138,13 +138,13 @@ namespace MelriVik.GoCurrent.Common.Packages
             }
 
             Node<TType> toSubstituteNode = _lookup[toSubstituteKey];
-            Node<TType> subsituteNode = _lookup[withKey];
+            Node<TType> substituteNode = _lookup[withKey];
 
             // Callbacks are copied first so that dependents moved to the substitute are still
             // notified when they are removed later.
             foreach (string callbackKey in toSubstituteNode.RemoveCallbacks.Keys)
             {
-                subsituteNode.RemoveCallbacks[callbackKey] = toSubstituteNode.RemoveCallbacks[callbackKey];
+                substituteNode.RemoveCallbacks[callbackKey] = toSubstituteNode.RemoveCallbacks[callbackKey];
             }
 
             foreach (Node<TType> dependent in toSubstituteNode.Dependents)
@@ -158,9 +158,9 @@ namespace MelriVik.GoCurrent.Common.Packages
                 // Keep same priority by inserting at the same index:
                 int index = dependent.DependsOn.IndexOf(toSubstituteNode);
                 dependent.DependsOn.Remove(toSubstituteNode);
-                dependent.DependsOn.Insert(index, subsituteNode);
+                dependent.DependsOn.Insert(index, substituteNode);
 
-                subsituteNode.Dependents.Add(dependent);
+                substituteNode.Dependents.Add(dependent);
             }
 
             // toSubstituteNode still lists the dependents, but their DependsOn already points at

@@ -483,8 +483,8 @@ namespace MelriVik.GoCurrent.Common.Packages
             // The installed-dependent constraints are skipped for instance packages, checked
             // through the first candidate on an empty prerelease query. Each instance is treated
             // on its own.
-            var isCandidateReleaseCandidate = packageSource?.GetCandidates(servers, packageId, VersionQuery.EmptyPreReleases).FirstOrDefault()?.Instance ?? false;
-            if (!isCandidateReleaseCandidate)
+            var isInstancePackage = packageSource?.GetCandidates(servers, packageId, VersionQuery.EmptyPreReleases).FirstOrDefault()?.Instance ?? false;
+            if (!isInstancePackage)
             {
                 constraintsFromInstalled = installedSource.GetQueriesFromDependents(packageId, instanceName, beingResolved).ToList();
                 versionQueries.AddRange(constraintsFromInstalled.Select(v => v.Value));

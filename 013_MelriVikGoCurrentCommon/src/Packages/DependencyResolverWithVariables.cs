@@ -182,8 +182,7 @@ namespace MelriVik.GoCurrent.Common.Packages
             ResolveDeferredPackages(resolveCache);
 
             // Resolve everything again
-            var result = _newResolver.ResolveAsInfo().ToList();
-            return result;
+            return _newResolver.ResolveAsInfo().ToList();
         }
 
         public IEnumerable<PackageResolveInfo> Resolve()
@@ -224,9 +223,7 @@ namespace MelriVik.GoCurrent.Common.Packages
             ResolveDeferredPackages(resolveCache);
 
             // Resolve everything again
-            var result = _newResolver.ResolveWithChecks().ToList();
-
-            return result;
+            return _newResolver.ResolveWithChecks().ToList();
         }
 
         /// <summary>

@@ -63,11 +63,11 @@ namespace MelriVik.GoCurrent.Common.Packages
             }
             if (versionQuery != null)
             {
-                bool fromMethod; bool fromRqThreshold; Guid? serverId;
+                bool newOrUpdated; bool isInstance; Guid? sourceGuid;
                 // A query selects at most one version, chosen by the resolver; the out values are
                 // not used here.
                 var selected = DependencyResolver.SelectVersion(adapter, null, new Guid[0], packageId,
-                    new List<VersionQuery> { VersionQuery.Parse(versionQuery) }, out fromMethod, out fromRqThreshold, out serverId, false);
+                    new List<VersionQuery> { VersionQuery.Parse(versionQuery) }, out newOrUpdated, out isInstance, out sourceGuid, false);
                 if (selected != null)
                     result.Add(selected);
                 return result;

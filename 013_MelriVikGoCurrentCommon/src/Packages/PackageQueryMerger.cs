@@ -65,7 +65,7 @@ namespace MelriVik.GoCurrent.Common.Packages
                 }
                 else
                 {
-                    var match2 = firstUsed.Any(
+                    var alreadyCovered = firstUsed.Any(
                             p =>
                             p.Id == installedQuery.Id &&
                             ((!string.IsNullOrWhiteSpace(installedQuery.InstanceName) &&
@@ -75,7 +75,7 @@ namespace MelriVik.GoCurrent.Common.Packages
                     );
                     // An installed query already covered by a moved new query is dropped.
                     // Otherwise it is kept at its place in the installed order.
-                    if (!match2)
+                    if (!alreadyCovered)
                     {
                         firstUsed.Add(installedQuery);
                     }

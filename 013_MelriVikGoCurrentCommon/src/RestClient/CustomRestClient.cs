@@ -76,8 +76,7 @@ namespace MelriVik.GoCurrent.Common.RestClient
             }
             // ResponseHeadersRead returns once headers arrive so the body can be streamed; the
             // caller owns the response and must dispose it.
-            var response = await HttpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
-            return response;
+            return await HttpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<string> GetPackageVersionFiles(string packageId, string version)
@@ -91,11 +90,11 @@ namespace MelriVik.GoCurrent.Common.RestClient
             return await HttpClient.GetStringAsync(Combine(HttpClient, $"api/v1/Installers/{installerGuid}")).ConfigureAwait(false);
         }
 
-        private static string Combine(HttpClient uri1, string uri2)
+        private static string Combine(HttpClient httpClient, string relativeUri)
         {
-            string uriA = uri1.BaseAddress.ToString().TrimEnd(new[] { '/' });
-            uri2 = uri2.TrimStart(new[] { '/' });
-            return uriA + "/" + uri2;
+            string baseUri = httpClient.BaseAddress.ToString().TrimEnd(new[] { '/' });
+            relativeUri = relativeUri.TrimStart(new[] { '/' });
+            return baseUri + "/" + relativeUri;
         }
 
         public async Task<StorageSettingsDto> GetAzureStorage()

@@ -202,22 +202,22 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
 				case "<=":
 					return delegate (SemanticVersion version, bool allowPreRelease)
 					{
-						return C(version, versionQuery, allowPreRelease, out var gate) <= versionQuery && gate;
+						return GetComparableVersion(version, versionQuery, allowPreRelease, out var gate) <= versionQuery && gate;
 					};
 				case ">=":
 					return delegate (SemanticVersion version, bool allowPreRelease)
 					{
-						return C(version, versionQuery, allowPreRelease, out var gate) >= versionQuery && gate;
+						return GetComparableVersion(version, versionQuery, allowPreRelease, out var gate) >= versionQuery && gate;
 					};
 				case "<":
 					return delegate (SemanticVersion version, bool allowPreRelease)
 					{
-						return C(version, versionQuery, allowPreRelease, out var gate) < versionQuery && gate;
+						return GetComparableVersion(version, versionQuery, allowPreRelease, out var gate) < versionQuery && gate;
 					};
 				case ">":
 					return delegate (SemanticVersion version, bool allowPreRelease)
 					{
-						return C(version, versionQuery, allowPreRelease, out var gate) > versionQuery && gate;
+						return GetComparableVersion(version, versionQuery, allowPreRelease, out var gate) > versionQuery && gate;
 					};
 				case "=":
 					return delegate (SemanticVersion version, bool allowPreRelease)
@@ -237,7 +237,7 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
 		/// only against a pre-release query with the same front part. Otherwise it is rejected, and
 		/// a release is compared by its front part only.
 		/// </summary>
-		private static SemanticVersion C(SemanticVersion version, SemanticVersion versionQuery, bool allowPreRelease,
+		private static SemanticVersion GetComparableVersion(SemanticVersion version, SemanticVersion versionQuery, bool allowPreRelease,
 			out bool gate)
 		{
 			gate = true;

@@ -15,14 +15,14 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
 	    /// </summary>
 	    public static PriorityRanges Intersection(IEnumerable<PriorityRanges> rangesList)
 	    {
-		    bool check = true;
+		    bool isFirst = true;
 		    PriorityRanges result = null;
 
 		    foreach (var ranges in rangesList)
 		    {
-			    if (check)
+			    if (isFirst)
 			    {
-				    check = false;
+				    isFirst = false;
 				    result = ranges;
 			    }
 			    else
@@ -83,14 +83,14 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
 
 		public static OrRanges Intersection(IEnumerable<OrRanges> orRangesList)
 		{
-			bool check = true;
+			bool isFirst = true;
 			OrRanges result = null;
 
 			foreach (var orRanges in orRangesList)
 			{
-				if (check)
+				if (isFirst)
 				{
-					check = false;
+					isFirst = false;
 					result = orRanges;
 				}
 				else
@@ -188,13 +188,13 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
 
 			// Filter and "R" items are already handled above; only items that compare against a
 			// version remain here.
-			IEnumerable<RangeItem> andCompares2 = andCompares.Where(c =>
+			IEnumerable<RangeItem> versionCompares = andCompares.Where(c =>
                 string.IsNullOrEmpty(c.PreReleaseFilter) && !c.OnlyRelease);
 
             List<RangeItem> equalsResult = new List<RangeItem>();
             List<RangeItem> upperResult = new List<RangeItem>();
             List<RangeItem> lowerResult = new List<RangeItem>();
-            foreach (var value in andCompares2)
+            foreach (var value in versionCompares)
             {
                 if (value.Operation == "=")
                 {
@@ -217,7 +217,7 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
             }
 
             // Several "=" items must all name the same version. The check uses the == operator on
-            // SemanticVersion; if that is not overloaded it compares references.
+            // SemanticVersion.
             if (equalsResult.Count > 1)
             {
                 equalResult = equalsResult.First();
@@ -246,44 +246,44 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
             }
 
             // For upper bounds the lowest version is kept, and on a tie the strict "<" is kept.
-            RangeItem lowerResult2 = lowerResult.FirstOrDefault();
+            RangeItem lowerCompareResult = lowerResult.FirstOrDefault();
             foreach (var result in lowerResult)
             {
-                if (result.Version < lowerResult2.Version)
+                if (result.Version < lowerCompareResult.Version)
                 {
-                    lowerResult2 = result;
+                    lowerCompareResult = result;
                 }
-                else if (result.Version == lowerResult2.Version && result.Operation == "<")
+                else if (result.Version == lowerCompareResult.Version && result.Operation == "<")
                 {
-                    lowerResult2 = result;
+                    lowerCompareResult = result;
                 }
             }
 
-            AndRanges result2 = new AndRanges();
+            AndRanges reducedRanges = new AndRanges();
             if (upperCompareResult != null)
             {
-                result2.Add(upperCompareResult);
+                reducedRanges.Add(upperCompareResult);
             }
 
-            if (lowerResult2 != null)
+            if (lowerCompareResult != null)
             {
-                result2.Add(lowerResult2);
+                reducedRanges.Add(lowerCompareResult);
             }
 
             // ">=x" together with "<=x" collapses to "=x", which then meets any "=" item and
             // filter below as an "=" item does.
-            if (lowerResult2 != null && upperCompareResult != null && upperCompareResult.Operation.Contains("=") &&
-                lowerResult2.Operation.Contains("=") && upperCompareResult.Version == lowerResult2.Version)
+            if (lowerCompareResult != null && upperCompareResult != null && upperCompareResult.Operation.Contains("=") &&
+                lowerCompareResult.Operation.Contains("=") && upperCompareResult.Version == lowerCompareResult.Version)
             {
                 equalResult = equalResult ?? new RangeItem("=", upperCompareResult.Version);
             }
 
             // When both bounds remain, this rejects the group when the lower-bound version is
             // greater than or equal to the upper-bound version.
-            else if (lowerResult2 != null && upperCompareResult != null)
+            else if (lowerCompareResult != null && upperCompareResult != null)
             {
-                if (upperCompareResult.Version > lowerResult2.Version ||
-                    upperCompareResult.Version == lowerResult2.Version)
+                if (upperCompareResult.Version > lowerCompareResult.Version ||
+                    upperCompareResult.Version == lowerCompareResult.Version)
                 {
                     return null;
                 }
@@ -293,17 +293,17 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
             {
                 // An "=" item overrides the bounds as long as its version satisfies them;
                 // pre-releases are allowed only when that version is itself a pre-release.
-                if (result2.Count == 0 || SemanticVersionRange.Satisfies(equalResult.Version, result2,
+                if (reducedRanges.Count == 0 || SemanticVersionRange.Satisfies(equalResult.Version, reducedRanges,
                         equalResult.Version.IsPreRelease))
                 {
-                    result2 = new AndRanges { equalResult };
+                    reducedRanges = new AndRanges { equalResult };
 
                     if (preReleaseFilterResult!=null)
                     {
-	                    result2.Add(preReleaseFilterResult);
+	                    reducedRanges.Add(preReleaseFilterResult);
                     }
 
-                    return result2;
+                    return reducedRanges;
                 }
                 else
                 {
@@ -313,10 +313,10 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
 
 			if (preReleaseFilterResult!=null)
 			{
-				result2.Add(preReleaseFilterResult);
+				reducedRanges.Add(preReleaseFilterResult);
 			}
 
-			return result2;
+			return reducedRanges;
         }
 
         /// <summary>

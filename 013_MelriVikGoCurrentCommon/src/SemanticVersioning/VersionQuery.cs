@@ -115,9 +115,9 @@ namespace MelriVik.GoCurrent.Common.SemanticVersioning
 
 		public bool IsEmpty()
 		{
-			foreach (OrRanges andRanges in Range)
+			foreach (OrRanges orRanges in Range)
 			{
-				if (andRanges.Count>0)
+				if (orRanges.Count>0)
 				{
 					return false;
 				}

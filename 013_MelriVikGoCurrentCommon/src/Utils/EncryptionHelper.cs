@@ -52,10 +52,10 @@ namespace MelriVik.GoCurrent.Common.Utils
                                 var blockSizeBytes = aes.BlockSize / 8;
                                 var data = new byte[blockSizeBytes];
                                 int bytesRead = 0;
-                                for (int Wrote = 0; Wrote < plainTextBytes.Length; Wrote += blockSizeBytes)
+                                for (int offset = 0; offset < plainTextBytes.Length; offset += blockSizeBytes)
                                 {
-                                    bytesRead = Math.Min(blockSizeBytes, plainTextBytes.Length - Wrote);
-                                    cryptoStream.Write(plainTextBytes, Wrote, bytesRead);
+                                    bytesRead = Math.Min(blockSizeBytes, plainTextBytes.Length - offset);
+                                    cryptoStream.Write(plainTextBytes, offset, bytesRead);
                                 }
 
                                 // Writes the final PKCS7-padded block; the ciphertext is
@@ -123,9 +123,9 @@ namespace MelriVik.GoCurrent.Common.Utils
 
         #region Utilities
 
-        static byte[] GenerateBitsOfRandomEntropy(int num)
+        static byte[] GenerateBitsOfRandomEntropy(int byteCount)
         {
-            var randomBytes = new byte[num];
+            var randomBytes = new byte[byteCount];
             // Fill the array with cryptographically secure random bytes.
             using (var rngCsp = new RNGCryptoServiceProvider())
             {

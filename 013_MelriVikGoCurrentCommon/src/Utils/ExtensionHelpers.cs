@@ -86,7 +86,7 @@ namespace MelriVik.GoCurrent.Common.Utils
 
         public static PackageInfo ToPackageInfo(this Packages.PackageResolveInfo payload)
         {
-            var installState = new PackageInfo
+            return new PackageInfo
             {
                 Dependencies = payload.PackageVersion.Dependencies,
                 Hash = payload.PackageVersion.Hash,
@@ -99,8 +99,6 @@ namespace MelriVik.GoCurrent.Common.Utils
                 VersionQuery = VariableResolverExtensions.GetVersionQueryPreservingVariables(payload?.UserVersionQuery),
                 SubstituteFor = payload.PackageVersion.SubstituteFor
             };
-
-            return installState;
         }
 
         /// <summary>
