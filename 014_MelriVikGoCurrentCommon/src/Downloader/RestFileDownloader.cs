@@ -77,7 +77,7 @@ namespace MelriVik.GoCurrent.Common.Downloader
         protected override async Task<FileDownloaderStream> GetFile(string hash, long compressedSize, CurrentDownload currentDownload,
             IServerInstance serverInstance, long alreadyDownloadedSize, CancellationToken cancellationToken)
         {
-            var httpClient = _connectionProvider.GetHttpClient((IRestServerInstance)serverInstance);
+            var httpClient = _connectionProvider.GetHttpClient(serverInstance);
             var restClient = new CustomRestClient(httpClient);
 
             var storageSettings = await GetStorageSettings(restClient, serverInstance.Guid);
@@ -224,7 +224,7 @@ namespace MelriVik.GoCurrent.Common.Downloader
 
                 else if (statusCode >= 300 || statusCode < 200)
                     throw new GoCurrentException(
-                        $"Something went wrong ({(int)response.StatusCode} {response.StatusCode}) while downloading \"{hash}\" from \"{((IRestServerInstance)serverInstance).Url}\".");
+                        $"Something went wrong ({(int)response.StatusCode} {response.StatusCode}) while downloading \"{hash}\" from \"{serverInstance.Url}\".");
 
                 var compressedHeaderName = CommunicationHeaderConstants.GetUsHeaderKey("compressedHash");
                 string compressedHash = null;
